@@ -1,0 +1,218 @@
+using System;
+
+namespace Virtual {
+    /// <summary>
+    /// Summary description for VirtualByteArray.
+    /// </summary>
+    public class VirtualByteArray { 
+
+		private int Levels; /* The number of levels in the page table tree. */
+
+		private long TotalSize; /* The total size of the virtual byte array. */
+		private long Size; /* The amount of the virtual byte array that has 
+							 * actually been addressed */
+
+		private int allocatedPages; /* The number of pages currently allocated in 
+									   the virtual byte array */
+		private int maxPages; /* The maximum number of pages that the virtual 
+							   array may allocate before swapping old ones out. 
+							   If set to -1 then there is no maximum. */
+		
+		private Random rand; /* A random number generator, used when a page is removed 
+							  to pick which one */
+
+		private System.Collections.ArrayList pageList;
+
+		private int currentGetPage;
+
+		private BytePageTable TopPageTable;
+
+        public VirtualByteArray() {
+			Levels = 1;
+			TotalSize = 1024*2048;
+			TopPageTable = new BytePageTable();	 
+			allocatedPages = 0;
+
+			pageList = new System.Collections.ArrayList();
+
+			maxPages = -1;
+			rand = new Random();
+			currentGetPage = 0;
+        }
+
+		public VirtualByteArray(int maxpages) {
+			Levels = 1;
+			TotalSize = 1024*2048;
+			TopPageTable = new BytePageTable();	 
+			allocatedPages = 0;
+
+			pageList = new System.Collections.ArrayList();
+
+			maxPages = maxpages;
+			rand = new Random();
+			currentGetPage = 0;
+        }
+
+        public byte this[int i] {
+			/* Indexer for accessing individual bytes.  This is definitely the 
+			 * slowest way to access bytes from the array.  Use it only when a 
+			 * trivial amount of data is being accessed. 
+			 */
+            get {
+				BytePage newbuff;
+				BytePage oldbuff;
+				BytePage tpage = get_page(i,out newbuff,out oldbuff);
+				return (tpage[i & 0x7FF]);
+			}
+            set {
+				BytePage newbuff;
+				BytePage oldbuff;
+				BytePage tpage = get_page(i,out newbuff,out oldbuff);
+				tpage[i & 0x7FF] = value;
+				if (i >= Size)
+					Size = i + 1;				
+			}
+        }
+
+		public byte GetByte(long i, out BytePage newbuff, out BytePage oldbuff) {
+			BytePage tpage = get_page(i,out newbuff,out oldbuff);
+			return (tpage[i & 0x7FF]);
+		}
+		 
+		public void SetByte(long i, byte b, out BytePage newbuff, out BytePage oldbuff) {
+			BytePage tpage = get_page(i,out newbuff,out oldbuff);
+			tpage[i & 0x7FF] = b;
+			if (i >= Size)
+				Size = i + 1;				
+		}
+		 
+		public long PageSize {
+			get { return 2048; }
+		}
+
+		public long Length {
+			get { return Size; }
+		}
+		public int AllocatedPages { 
+			get { return allocatedPages; } 
+		}
+
+		private void DeletePage(BytePage target) {
+			/* This method deletes the passed page out of the page table and
+			 * allows the garbage collector to remove it from memory.  It should
+			 * only be called when removing pages in a random manner */
+
+			long addr = target.Addr;
+			BytePageTable ptab = TopPageTable;			
+			for (int iter = Levels; iter > 1; iter--) {
+				long index = (addr >> (10*(iter - 1) + 11)) & 0x3FF;
+				ptab = (BytePageTable) ptab[index];
+			}
+			long ind = (addr >> 11) & 0x3FF; 
+			BytePage tmp = (BytePage) ptab[ind];	
+			ptab[ind] = null;
+			
+			tmp = null;			
+		}
+		private BytePage get_page(long index, out BytePage newpage, out BytePage oldpage) {
+			/* This method returns the BytePage object associated with a given
+			 * index into the virtual byte array; if this index is outside of
+			 * the array's current allocation, it makes one big enough.  It also
+			 * allocates for missing pages.
+			 */
+			newpage = null;
+			oldpage = null;
+			/* Expand the array if the specified index is out of range */
+			while (index >= TotalSize)
+				AddTableLevel();			
+			int iter;
+			BytePageTable ptab = TopPageTable;
+			for (iter = Levels; iter > 1; iter--) {
+				long ind = (index >> (10*(iter - 1) + 11)) & 0x3FF;
+				if (ptab[ind] == null)
+					ptab[ind] = new BytePageTable();
+				ptab = (BytePageTable) ptab[ind];
+			}
+			long pind = (index >> 11) & 0x3FF; 
+			if (ptab[pind] == null) {
+				newpage = new BytePage(index & (~0x7FF));
+				ptab[pind] = newpage;
+				if (maxPages > 0) {
+					if (allocatedPages >= maxPages) {
+						int randindex = rand.Next(allocatedPages - 1);
+						oldpage = (BytePage) pageList[randindex];
+						pageList.RemoveAt(randindex);
+
+						DeletePage(oldpage);
+						allocatedPages--;
+					}
+					pageList.Add(newpage);
+					allocatedPages++;
+				}
+			}
+			return ((BytePage) ptab[pind]);
+		}
+		private void AddTableLevel() {
+			/* This method adds another level to the page table, effectively
+			 * increasing the size of the array.
+			 */
+			BytePageTable tmp;
+
+			tmp = TopPageTable;
+			TopPageTable = new BytePageTable();
+			TopPageTable[0] = tmp;
+
+			long multfactor = 1024;
+			TotalSize *= multfactor;
+			Levels++;
+		}	
+
+		public BytePage StripFirstPage() {
+			currentGetPage = -1;
+			return (StripNextPage());
+		}
+		public BytePage StripNextPage() {
+			currentGetPage++;
+			if (pageList.Count > currentGetPage) {
+				BytePage bp = (BytePage) pageList[currentGetPage];
+				DeletePage(bp);
+				pageList[currentGetPage] = null;
+				return bp;
+			}
+			else
+				return null;
+		}		
+    }
+	internal class BytePageTable {
+		private Object[] PageTable;
+
+		public BytePageTable() {
+			PageTable = new Object[1024];
+		}
+		
+		public Object this[long i] {
+			get {
+				return PageTable[i];
+			}
+			set {
+				PageTable[i] = value;
+			}
+		}
+	}
+	public class BytePage {		
+		public byte[] Page;
+		public long Addr;	    			
+		public BytePage(long addr) {		
+			Addr = addr & (~0x7FF);
+			Page = new byte[2048];
+		}
+		public byte this[long i] {
+			get {
+				return Page[i];
+			}
+			set {
+				Page[i] = value;
+			}
+		}
+    }
+}
