@@ -17,7 +17,6 @@ namespace Evbedex
     using System.Collections;
     using System.Text.RegularExpressions;
     using PdfTools;
-    using Server;
     using Virtual;
     using Evbedex.GUI;
 

@@ -12,7 +12,6 @@ using System.Security.Principal;
     using Microsoft.Win32;
     using CalreVik;
     using Evbedex.GUI;
-    using Subtrees;
 
     public class FHMain : System.Windows.Forms.Control
     {
@@ -496,6 +495,8 @@ using System.Security.Principal;
         private bool Running2kOrXP() {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && 
                 Environment.OSVersion.Version.Major == 5)
+                return true;
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
                 return true;
             return false;
         }

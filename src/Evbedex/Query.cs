@@ -39,6 +39,7 @@ namespace Evbedex
                 }
                 return null;
             }
+            else if (path.StartsWith ("/")) return (LogicalDriveInfo) table ["/"];
             else return null;
         }
 

@@ -2120,6 +2120,11 @@ namespace PdfTools
 
 			while (m_StreamRemaining > 0)
 			{
+				ParseWhiteSpace();
+				if (PeekChar() == '\0')
+				{
+					break;
+				}
 				token = GetToken();
 				if (! (Char.IsLetter(token[0]) || token[0] == '\'' || token[0] == '"'))
 				{

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace PdfTools
+{
+	public class ViewerForm : Form
+	{
+	}
+}

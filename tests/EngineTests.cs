@@ -1,0 +1,232 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CalreVik;
+using Evbedex;
+using Evbedex.GUI;
+using Evbedex.GUI.Panels;
+using Microsoft.Win32;
+using Xunit;
+
+namespace MidaDorSearch.Tests
+{
+    /// <summary>
+    /// The engine as FHMain sets it up, over a folder of its own, indexed by the builder on its own
+    /// thread as FHMain.DoBuild runs it. The copy is unregistered: the registry values it writes are
+    /// the installer's and the user's choices, never a registration or an evaluation date.
+    /// </summary>
+    public class EngineFixture : IDisposable
+    {
+        const string Key = @"Software\MidaDor\MidaDorSearch";
+        static readonly string[] Names = { "ApplicationData", "Folders", "Extensions", "AllowBuild", "MainWindowHandle" };
+        readonly object[] saved = new object[Names.Length];
+        readonly string root;
+        public readonly string Docs;
+
+        public EngineFixture()
+        {
+            root = Path.Combine(Path.GetTempPath(), "midador-engine-" + Guid.NewGuid().ToString("N"));
+            Docs = Path.Combine(root, "docs");
+            string app = Path.Combine(root, "app");
+            Directory.CreateDirectory(Docs);
+            Directory.CreateDirectory(app);
+
+            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
+            for (int i = 0; i < Names.Length; i++)
+                saved[i] = rk.GetValue(Names[i]);
+            rk.SetValue("ApplicationData", app);
+            rk.SetValue("Folders", Docs);
+            rk.SetValue("Extensions", ".txt .htm .html .pdf");
+            rk.SetValue("AllowBuild", "True");
+            rk.Close();
+
+            // as FHMain.Main and the FHMain constructor do
+            Notes.Check();
+            Constants.sApplicationData = app;
+            FHMain.EBS = new Class1();
+            FHMain.EBS.G = new MainForm(Notes.isBigEndian);
+            FHMain.EBS.start_server(null);
+
+            // an unregistered copy's builder stops after a batch of more than one file (Builder.build_index_batch),
+            // so the files arrive one at a time, each indexed by a run of its own
+            Add("harbour.txt", "The lighthouse keeper rowed across the harbour at dawn.");
+            Add("orchard.txt", "Apple trees in the orchard need pruning before the lighthouse festival.");
+            Add("recipe.html", "<html><head><title>Soup</title></head><body><p>Simmer the pumpkin soup slowly.</p></body></html>");
+            Add("draft.txt", "A quince draft that is thrown away.");
+
+            // the next run finds draft.txt deleted: its index records go (read them with the reader open)
+            File.Delete(Path.Combine(Docs, "draft.txt"));
+            Build();
+            Search(Query(all: "lighthouse"));
+            DeletedFileRecords = FHMain.EBS.DBW.Lookup("quince", FHMain.EBS.G);
+            KeptFileRecords = FHMain.EBS.DBW.Lookup("keeper", FHMain.EBS.G);
+
+            // two new files at once: the run is stopped after their batch, before they are searchable
+            File.WriteAllText(Path.Combine(Docs, "kestrel1.txt"), "A kestrel hovers.");
+            File.WriteAllText(Path.Combine(Docs, "kestrel2.txt"), "The kestrel dives.");
+            PairRunStopped = (Build() & ThreadState.AbortRequested) != 0;
+        }
+
+        public readonly Hashtable DeletedFileRecords, KeptFileRecords;
+        public readonly bool PairRunStopped;
+
+        void Add(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(Docs, name), text);
+            Build();
+        }
+
+        /// <summary>One run of the builder thread, as FHMain.DoBuild starts it; gives how the thread ended.</summary>
+        ThreadState Build()
+        {
+            Thread builder = new Thread(() => {
+                int phase = FHMain.EBS.do_builder(null, 0, IndexMode.Sample, false);
+                FHMain.EBS.do_builder(null, phase, IndexMode.IncrCut, false);
+            });
+            builder.Start();
+            Assert.True(builder.Join(60000), "the builder did not finish");
+            return builder.ThreadState;
+        }
+
+        public static string Query(string all = "", string phrase = "", string none = "", string name = "")
+        {
+            return "all=" + all + "&phrase=" + phrase + "&any=&none=" + none + "&date=&name=" + name;
+        }
+
+        /// <summary>The results page the engine writes for a search-LO-HI?... request.</summary>
+        public string Search(string query)
+        {
+            FHMain.EBS.service_request(new string[] { "GET", "search-1-10?" + query }, "", 0, 200, true);
+            return Page;
+        }
+
+        public string Page
+        {
+            get { return FHMain.EBS.G.Controls.OfType<FHMainPanel>().First().rtfArea.Text; }
+        }
+
+        public void Dispose()
+        {
+            FHMain.EBS.finish_server();
+            FHMain.EBS.Efs.Close();
+            FHMain.EBS.G.Dispose();
+            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
+            for (int i = 0; i < Names.Length; i++)
+            {
+                if (saved[i] == null)
+                    rk.DeleteValue(Names[i], false);
+                else
+                    rk.SetValue(Names[i], saved[i]);
+            }
+            rk.Close();
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Collection("registry")]
+    public class EngineTests : IClassFixture<EngineFixture>
+    {
+        readonly EngineFixture engine;
+
+        public EngineTests(EngineFixture engine)
+        {
+            this.engine = engine;
+        }
+
+        [Fact]
+        public void AWordInOneFileFindsThatFileOnlyWithAnExtract()
+        {
+            string page = engine.Search(EngineFixture.Query(all: "pumpkin"));
+            Assert.Contains("Result 1 of 1", page);
+            Assert.Contains("recipe.html", page);
+            Assert.Contains("Simmer the pumpkin soup", page);
+            Assert.DoesNotContain("harbour.txt", page);
+        }
+
+        [Fact]
+        public void PhraseFindsOnlyTheExactPhrase()
+        {
+            string page = engine.Search(EngineFixture.Query(phrase: "lighthouse keeper"));
+            Assert.Contains("harbour.txt", page);
+            Assert.DoesNotContain("orchard.txt", page);
+            Assert.Contains("There are no files", engine.Search(EngineFixture.Query(phrase: "keeper lighthouse")));
+        }
+
+        [Fact]
+        public void NoneDropsTheFilesWithTheWord()
+        {
+            Assert.Contains("orchard.txt", engine.Search(EngineFixture.Query(all: "lighthouse")));
+            string page = engine.Search(EngineFixture.Query(all: "lighthouse", none: "apple"));
+            Assert.Contains("harbour.txt", page);
+            Assert.DoesNotContain("orchard.txt", page);
+        }
+
+        [Fact]
+        public void NameMatchesTheFileName()
+        {
+            string page = engine.Search(EngineFixture.Query(name: "orch"));
+            Assert.Contains("orchard.txt", page);
+            Assert.DoesNotContain("harbour.txt", page);
+            Assert.DoesNotContain("orchard.txt", engine.Search(EngineFixture.Query(name: "*.html")));
+            Assert.Contains("Bad filename specification", engine.Search(EngineFixture.Query(name: "a<b")));
+        }
+
+        [Fact]
+        public void AWordInNoFileGivesTheEmptyResultMessage()
+        {
+            Assert.Contains("There are no files that match the search terms.", engine.Search(EngineFixture.Query(all: "zeppelin")));
+        }
+
+        [Fact]
+        public void ASimpleQueryIsSearchedAsItsAdvancedPartsAndMendedWhenMalformed()
+        {
+            SearchEventArgs search = new SearchEventArgs();
+            search.SimpleQuery = "lighthouse -apple";
+            FHMain.EBS.G.PerformSearch(search, false, true);
+            Assert.Equal(SearchMode.Advanced, search.Mode);
+            Assert.Equal("apple", search.AdvancedWithout);
+            Assert.Contains("harbour.txt", engine.Page);
+            Assert.DoesNotContain("orchard.txt", engine.Page);
+            Assert.DoesNotContain("corrected", engine.Page);
+
+            search = new SearchEventArgs();
+            search.SimpleQuery = "keeper \"rowed across -";
+            FHMain.EBS.G.PerformSearch(search, false, true);
+            Assert.Equal("keeper rowed across", search.SimpleQuery);
+            Assert.Contains("Errors in your search request have been corrected.", engine.Page);
+            Assert.Contains("harbour.txt", engine.Page);
+        }
+
+        [Fact]
+        public void TheRecordsOfADeletedFileAreRemovedFromTheIndex()
+        {
+            Assert.NotNull(engine.KeptFileRecords);
+            Assert.Null(engine.DeletedFileRecords);
+        }
+
+        [Fact]
+        public void AnUnregisteredCopyStopsAfterABatchOfNewFiles()
+        {
+            Assert.True(engine.PairRunStopped);
+            Assert.Contains("There are no files that match the search terms.", engine.Search(EngineFixture.Query(all: "kestrel")));
+            Assert.Contains("harbour.txt", engine.Search(EngineFixture.Query(all: "keeper")));
+        }
+
+        [Fact]
+        public void AWrongRegistrationIsRefused()
+        {
+            Assert.Equal(Notes.NameCodeTest.MissingName, Notes.cursoryNameCodeTest("", "22222-22222-22222-22222-22222-22222"));
+            Assert.Equal(Notes.NameCodeTest.MissingCode, Notes.cursoryNameCodeTest("Ann Lee", ""));
+            Assert.Equal(Notes.NameCodeTest.CodeBadFormat, Notes.cursoryNameCodeTest("Ann Lee", "22222-22222"));
+            // well formed, but its check bits do not match the bits of the number it spells in base 36
+            Assert.Equal(Notes.NameCodeTest.CodeCheckSum, Notes.cursoryNameCodeTest("Ann Lee", "22222-22222-22222-22222-22222-22222"));
+            Assert.Equal(Notes.NameCodeTest.CodeCheckSum, Notes.cursoryNameCodeTest("Ann Lee", "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY-Z0234"));
+            // its check bits match, so it goes on to the name check, whose key this copy holds only as a
+            // placeholder that is not hex: the check throws rather than let it pass
+            Assert.Throws<FormatException>(() => Notes.cursoryNameCodeTest("Ann Lee", "22222-22222-22222-22222-22222-22229"));
+            Assert.True(Notes.isBigEndian);
+        }
+    }
+}

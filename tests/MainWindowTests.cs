@@ -1,0 +1,212 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Evbedex;
+using Evbedex.GUI;
+using Evbedex.GUI.Panels;
+using Xunit;
+
+namespace MidaDorSearch.Tests
+{
+    /// <summary>
+    /// The main window over the engine's index (EngineFixture): its search panel,
+    /// Back and Forward, the links of the results page, and the preferences file.
+    /// </summary>
+    [Collection("registry")]
+    public class MainWindowTests : IClassFixture<EngineFixture>
+    {
+        readonly EngineFixture engine;
+        readonly FHMainPanel panel;
+
+        public MainWindowTests(EngineFixture engine)
+        {
+            this.engine = engine;
+            panel = FHMain.EBS.G.Controls.OfType<FHMainPanel>().First();
+            FHMain.EBS.G.Show();
+        }
+
+        // the button as the user clicks it: only when it is shown and enabled
+        void Click(string text)
+        {
+            Button button = All(panel).OfType<Button>().First(b => b.Text == text && b.Parent.Visible);
+            button.PerformClick();
+        }
+
+        static Control[] All(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
+        }
+
+        [Fact]
+        public void ASearchTypedIntoThePanelShowsItsHits()
+        {
+            panel.ShowSearchSimple();
+            panel.SimpleQuery = "zeppelin";                  // a short page first
+            Click("Search");
+            Assert.Contains("There are no files", panel.rtfArea.Text);
+            int shortPage = panel.Height;
+            panel.SimpleQuery = "pumpkin";
+            Click("Search");
+            Assert.Contains("recipe.html", panel.rtfArea.Text);
+            Assert.Contains("Simmer the pumpkin soup", panel.rtfArea.Text);
+            Assert.DoesNotContain("harbour.txt", panel.rtfArea.Text);
+            // the results area and the panel grow to show the whole page
+            Assert.True(panel.Height > shortPage);
+            Assert.True(panel.rtfArea.GetPositionFromCharIndex(panel.rtfArea.TextLength - 1).Y < panel.rtfArea.Height);
+            Assert.True(panel.rtfArea.Bottom <= panel.Height);
+
+            panel.ShowSearchAdvanced();
+            panel.AdvancedAll = "lighthouse";
+            panel.AdvancedWithout = "apple";
+            Click("Search");
+            Assert.Contains("harbour.txt", panel.rtfArea.Text);
+            Assert.DoesNotContain("orchard.txt", panel.rtfArea.Text);
+            panel.ShowSearchSimple();
+        }
+
+        [Fact]
+        public void BackAndForwardGoThroughTheSearchesMade()
+        {
+            panel.ShowSearchSimple();
+            panel.SimpleQuery = "pumpkin";
+            Click("Search");
+            panel.SimpleQuery = "harbour";
+            Click("Search");
+            Assert.False(panel.FwdEnabled);
+
+            Click("< Back");
+            Assert.Contains("recipe.html", panel.rtfArea.Text);
+            Assert.DoesNotContain("harbour.txt", panel.rtfArea.Text);
+            Assert.Equal("pumpkin", panel.SimpleQuery);
+            Assert.True(panel.FwdEnabled);
+
+            Click("Forward >");
+            Assert.Contains("harbour.txt", panel.rtfArea.Text);
+            Assert.False(panel.FwdEnabled);
+        }
+
+        [Fact]
+        public void TheLinkUnderTheMouseIsFoundByItsCharacterIndex()
+        {
+            panel.ShowSearchSimple();
+            panel.SimpleQuery = "pumpkin";
+            Click("Search");
+            FHStatusBar status = FHMain.EBS.G.Controls.OfType<FHStatusBar>().First();
+            string page = panel.rtfArea.Text;
+            string file = engine.Docs + @"\recipe.html";
+
+            MoveMouseTo(page.IndexOf("Soup") + 1);                  // the title opens the file
+            Assert.Equal(file, status.LinkStatusText);
+            MoveMouseTo(page.IndexOf(engine.Docs + "/recipe") + 3);  // its path shows its folder
+            Assert.NotEqual("", status.LinkStatusText);
+            Assert.NotEqual(file, status.LinkStatusText);
+            Assert.StartsWith(status.LinkStatusText, file);
+            MoveMouseTo(page.IndexOf("Result 1 of 1") + 3);         // text that is no link
+            Assert.Equal("", status.LinkStatusText);
+        }
+
+        void MoveMouseTo(int charIndex)
+        {
+            Point p = panel.rtfArea.GetPositionFromCharIndex(charIndex);
+            typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(panel.rtfArea, new object[] { new MouseEventArgs(MouseButtons.None, 0, p.X + 2, p.Y + 2, 0) });
+        }
+    }
+
+    public class MainWindowRuleTests
+    {
+        [Fact]
+        public void PreferencesAreWrittenAndReadBackAndMoveWithTheIndex()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "midador-prefs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "moved"));
+            string file = Path.Combine(dir, "fhprefs.dat");
+            try
+            {
+                FHUserPrefs prefs = new FHUserPrefs(file);
+                Assert.Equal(10, prefs.ResultsPerPage);
+                prefs.FontSize = FHFontSize.Larger;
+                prefs.DefaultExtractSize = 400;
+                prefs.ApplicationSize = new Size(700, 500);
+                prefs.ApplicationLocation = new Point(30, 40);
+                File.WriteAllText(file, File.ReadAllText(file).Replace("ResultsPerPage=10", "ResultsPerPage=25"));
+
+                prefs = new FHUserPrefs(file);
+                Assert.Equal(FHFontSize.Larger, prefs.FontSize);
+                Assert.Equal(400, prefs.DefaultExtractSize);
+                Assert.Equal(new Size(700, 500), prefs.ApplicationSize);
+                Assert.Equal(new Point(30, 40), prefs.ApplicationLocation);
+                Assert.Equal(25, prefs.ResultsPerPage);
+
+                string moved = Path.Combine(dir, "moved", "fhprefs.dat");
+                prefs.SetFile(moved);
+                Assert.False(File.Exists(file));
+                Assert.Equal(25, new FHUserPrefs(moved).ResultsPerPage);
+                Assert.Equal(FHFontSize.Larger, new FHUserPrefs(moved).FontSize);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void AValueThatCannotBeReadKeepsItsDefault()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "FontSize=Huge\nApplicationSize=700\nno equals sign\nDefaultExtractSize=300\n");
+            FHUserPrefs prefs = new FHUserPrefs(file);
+            File.Delete(file);
+            Assert.Equal(FHFontSize.Normal, prefs.FontSize);
+            Assert.Equal(new Size(800, 600), prefs.ApplicationSize);
+            Assert.Equal(300, prefs.DefaultExtractSize);
+        }
+
+        [Fact]
+        public void HistoryStopsAtItsEndsAndForgetsTheOldest()
+        {
+            History history = new History(3);
+            Assert.False(history.HasCurrent());
+            history.Add(new HistoryEntry("a", HistoryEntryType.Args));
+            Assert.True(history.HasCurrent());
+            Assert.False(history.HasBack());
+            Assert.False(history.HasForward());
+
+            history.Add(new HistoryEntry("b", HistoryEntryType.Args));
+            history.Add(new HistoryEntry("c", HistoryEntryType.Args));
+            history.Add(new HistoryEntry("d", HistoryEntryType.Args));   // "a" is dropped
+            Assert.Equal("c", history.Back().Value);
+            Assert.Equal("b", history.Back().Value);
+            Assert.False(history.HasBack());
+            Assert.Equal("c", history.Forward().Value);
+
+            history.Add(new HistoryEntry("e", HistoryEntryType.Args));   // "d" is dropped
+            Assert.False(history.HasForward());
+            Assert.Equal("c", history.Back().Value);
+        }
+
+        [Fact]
+        public void ALinkCoversItsCharactersFromItsStartToBeforeItsEnd()
+        {
+            HyperlinkList links = new HyperlinkList();
+            links.Add(5, "first", LinkType.Open);
+            links.End(9);
+            links.Add(12, "second", LinkType.ShowDir);
+            links.End(20);
+
+            Assert.Null(links.Lookup(4));
+            Assert.Equal("first", links.Lookup(5).Link);
+            Assert.Equal("first", links.Lookup(8).Link);
+            Assert.Null(links.Lookup(9));
+            Hyperlink second = links.Lookup(19);
+            Assert.Equal("second", second.Link);
+            Assert.Equal(1, second.Index);
+            Assert.Null(links.Lookup(20));
+            Assert.Equal(12, links.GetLinkLocation(1));
+            Assert.Null(links.GetNextLink(second));
+        }
+    }
+}
