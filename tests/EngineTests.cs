@@ -228,5 +228,16 @@ namespace MidaDorSearch.Tests
             Assert.Throws<FormatException>(() => Notes.cursoryNameCodeTest("Ann Lee", "22222-22222-22222-22222-22222-22229"));
             Assert.True(Notes.isBigEndian);
         }
+
+        [Fact]
+        public void TheFolderScanFindsAFolderOnTheRootDriveOnLineAndCountsItsFiles()
+        {
+            Assert.True(new LogicalDrives().OnLine(engine.Docs));
+            Assert.False(new LogicalDrives().OnLine(@"Q:\docs"));
+
+            FHMain.EBS.scan_folders();
+            Assert.True(FHMain.EBS.Builder.Folders[0].OnLine);
+            Assert.Equal(Directory.GetFiles(engine.Docs).Length, FHMain.EBS.Builder.Folders[0].TotalFiles);
+        }
     }
 }

@@ -171,7 +171,7 @@ namespace MidaDorSearch.Tests
             bool ok;
             string title;
             string text = Extract(OnePage(Helvetica, Stream(filters,
-                "BT /F1 12 Tf 72 700 Td (Harbour lights) Tj 0 -14 Td (guide the ferry home) Tj ET")), out ok, out title);
+                "BT /F1 12 Tf 72 700 Td (Harbour lights) Tj 0 -14 Td (guide the ferry home) Tj ET\n")), out ok, out title);
 
             Assert.True(ok);
             Assert.Contains("Harbour lights guide the ferry home", text);

@@ -357,6 +357,7 @@ using System.Security.Principal;
                     }
                     return false;
                 }
+                DBW.CloseDatabaseReader();
             }
             return true;
         }
