@@ -11,63 +11,23 @@ using Xunit;
 
 namespace MidaDorSearch.Tests
 {
-    /// <summary>
-    /// The main window as FHMain makes it, over folders of its own. The copy is unregistered;
-    /// the registry values it changes are put back afterwards.
-    /// </summary>
-    public class MainWindowFixture : IDisposable
+    /// <summary>The main window over two folders of its own, the first of them chosen.</summary>
+    public class MainWindowFixture : ProgramFixture
     {
-        public const string Key = @"Software\MidaDor\MidaDorSearch";
-        static readonly string[] Names = { "ApplicationData", "Folders", "Extensions", "AllowBuild", "MainWindowHandle",
-            "IndexTimeLimit", "IndexTimeStart", "IndexTimeEnd", "IndexSleepTime", "RegName", "RegCode" };
-        readonly object[] saved = new object[Names.Length];
-        readonly string root;
-        public readonly string App;
         public readonly string Letters;
         public readonly string Photos;
-        public readonly MainForm Window;
 
-        public MainWindowFixture()
+        public MainWindowFixture() : base(Path.Combine("docs", "letters"), ".txt .pdf")
         {
-            root = Path.Combine(Path.GetTempPath(), "midador-dialogs-" + Guid.NewGuid().ToString("N"));
-            App = Path.Combine(root, "app");
-            Letters = Path.Combine(root, "docs", "letters");
-            Photos = Path.Combine(root, "docs", "photos");
-            Directory.CreateDirectory(App);
-            Directory.CreateDirectory(Letters);
+            Letters = Path.Combine(Root, "docs", "letters");
+            Photos = Path.Combine(Root, "docs", "photos");
             Directory.CreateDirectory(Photos);
-
-            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
-            for (int i = 0; i < Names.Length; i++)
-                saved[i] = rk.GetValue(Names[i]);
-            rk.SetValue("ApplicationData", App);
-            rk.SetValue("Folders", Letters);
-            rk.SetValue("Extensions", ".txt .pdf");
-            rk.SetValue("AllowBuild", "True");
-            rk.Close();
-
-            // as FHMain.Main and the FHMain constructor do
-            Notes.Check();
-            Constants.sApplicationData = App;
-            FHMain.EBS = new Class1();
-            Window = new MainForm(Notes.isBigEndian);
-            FHMain.EBS.G = Window;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Window.Dispose();
             FHMain.IndexTimeLimit = false;
-            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
-            for (int i = 0; i < Names.Length; i++)
-            {
-                if (saved[i] == null)
-                    rk.DeleteValue(Names[i], false);
-                else
-                    rk.SetValue(Names[i], saved[i]);
-            }
-            rk.Close();
-            Directory.Delete(root, true);
+            base.Dispose();
         }
     }
 
@@ -114,7 +74,7 @@ namespace MidaDorSearch.Tests
 
         static object Value(string name)
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(MainWindowFixture.Key);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(ProgramFixture.Key);
             object value = rk.GetValue(name);
             rk.Close();
             return value;

@@ -3,50 +3,23 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CalreVik;
 using Evbedex;
 using Evbedex.GUI;
 using Evbedex.GUI.Panels;
-using Microsoft.Win32;
 using Xunit;
 
 namespace MidaDorSearch.Tests
 {
     /// <summary>
-    /// The engine as FHMain sets it up, over a folder of its own, indexed by the builder on its own
-    /// thread as FHMain.DoBuild runs it. The copy is unregistered: the registry values it writes are
-    /// the installer's and the user's choices, never a registration or an evaluation date.
+    /// The engine over a folder of its own, indexed by the builder on its own thread as FHMain.DoBuild runs it.
     /// </summary>
-    public class EngineFixture : IDisposable
+    public class EngineFixture : ProgramFixture
     {
-        const string Key = @"Software\MidaDor\MidaDorSearch";
-        static readonly string[] Names = { "ApplicationData", "Folders", "Extensions", "AllowBuild", "MainWindowHandle" };
-        readonly object[] saved = new object[Names.Length];
-        readonly string root;
         public readonly string Docs;
 
-        public EngineFixture()
+        public EngineFixture() : base("docs", ".txt .htm .html .pdf")
         {
-            root = Path.Combine(Path.GetTempPath(), "midador-engine-" + Guid.NewGuid().ToString("N"));
-            Docs = Path.Combine(root, "docs");
-            string app = Path.Combine(root, "app");
-            Directory.CreateDirectory(Docs);
-            Directory.CreateDirectory(app);
-
-            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
-            for (int i = 0; i < Names.Length; i++)
-                saved[i] = rk.GetValue(Names[i]);
-            rk.SetValue("ApplicationData", app);
-            rk.SetValue("Folders", Docs);
-            rk.SetValue("Extensions", ".txt .htm .html .pdf");
-            rk.SetValue("AllowBuild", "True");
-            rk.Close();
-
-            // as FHMain.Main and the FHMain constructor do
-            Notes.Check();
-            Constants.sApplicationData = app;
-            FHMain.EBS = new Class1();
-            FHMain.EBS.G = new MainForm(Notes.isBigEndian);
+            Docs = Path.Combine(Root, "docs");
             FHMain.EBS.start_server(null);
 
             // an unregistered copy's builder stops after a batch of more than one file (Builder.build_index_batch),
@@ -54,6 +27,9 @@ namespace MidaDorSearch.Tests
             Add("harbour.txt", "The lighthouse keeper rowed across the harbour at dawn.");
             Add("orchard.txt", "Apple trees in the orchard need pruning before the lighthouse festival.");
             Add("recipe.html", "<html><head><title>Soup</title></head><body><p>Simmer the pumpkin soup slowly.</p></body></html>");
+            File.WriteAllBytes(Path.Combine(Docs, "tides.pdf"), PdfExtractorTests.OnePage(PdfExtractorTests.Helvetica,
+                PdfExtractorTests.Stream("/FlateDecode", "BT /F1 12 Tf 72 700 Td (Spring tides flood the estuary) Tj ET\n")));
+            Build();
             Add("draft.txt", "A quince draft that is thrown away.");
 
             // the next run finds draft.txt deleted: its index records go (read them with the reader open)
@@ -107,21 +83,11 @@ namespace MidaDorSearch.Tests
             get { return FHMain.EBS.G.Controls.OfType<FHMainPanel>().First().rtfArea.Text; }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             FHMain.EBS.finish_server();
             FHMain.EBS.Efs.Close();
-            FHMain.EBS.G.Dispose();
-            RegistryKey rk = Registry.CurrentUser.CreateSubKey(Key);
-            for (int i = 0; i < Names.Length; i++)
-            {
-                if (saved[i] == null)
-                    rk.DeleteValue(Names[i], false);
-                else
-                    rk.SetValue(Names[i], saved[i]);
-            }
-            rk.Close();
-            Directory.Delete(root, true);
+            base.Dispose();
         }
     }
 
@@ -143,6 +109,11 @@ namespace MidaDorSearch.Tests
             Assert.Contains("recipe.html", page);
             Assert.Contains("Simmer the pumpkin soup", page);
             Assert.DoesNotContain("harbour.txt", page);
+
+            page = engine.Search(EngineFixture.Query(all: "estuary"));
+            Assert.Contains("Result 1 of 1", page);
+            Assert.Contains("tides.pdf", page);
+            Assert.Contains("Spring tides flood the estuary", page);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace MidaDorSearch.Tests
     /// </summary>
     public class PdfExtractorTests : IDisposable
     {
-        const string Helvetica = "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>";
+        internal const string Helvetica = "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>";
         static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "midador-pdf-" + Guid.NewGuid().ToString("N"));
@@ -72,7 +72,7 @@ namespace MidaDorSearch.Tests
 
         /// <summary>A one page PDF: the font is F1 (object 5), the content stream is object 6,
         /// and the other objects follow.</summary>
-        static byte[] OnePage(string font, string content, params string[] more)
+        internal static byte[] OnePage(string font, string content, params string[] more)
         {
             List<string> objs = new List<string> { "<< /Type /Catalog /Pages 3 0 R >>", "<< /Title (Caf\\351 report) >>",
                 "<< /Type /Pages /Kids [4 0 R] /Count 1 >>",
@@ -83,7 +83,7 @@ namespace MidaDorSearch.Tests
         }
 
         /// <summary>A stream object holding the data encoded by the filters, listed in decoding order.</summary>
-        static string Stream(string filters, string text)
+        internal static string Stream(string filters, string text)
         {
             byte[] data = Latin1.GetBytes(text);
             string[] names = filters.Split(' ');
