@@ -6,7 +6,7 @@
 set -e
 data="${1:-$HOME/.config/MidaDor/MidaDorSearch}"
 key="$HOME/.mono/registry/CurrentUser/software/midador/midadorsearch"
-[ -e "$key/values.xml" ] && exit 0
+grep -qs 'name="ApplicationData"' "$key/values.xml" && exit 0
 mkdir -p "$data" "$key"
 cat > "$key/values.xml" <<XML
 <values>

@@ -109,6 +109,8 @@ namespace MidaDorSearch.Tests
             Assert.Contains("recipe.html", page);
             Assert.Contains("Simmer the pumpkin soup", page);
             Assert.DoesNotContain("harbour.txt", page);
+            // an expired copy is told how many results it cannot see: here none
+            Assert.DoesNotContain("The remaining 1 results", page);
 
             page = engine.Search(EngineFixture.Query(all: "estuary"));
             Assert.Contains("Result 1 of 1", page);

@@ -1460,7 +1460,7 @@ namespace CalreVik {
       if (Evbedex.Constants.DEFAULT_DEPTH <= 11) {
         G.BeginEm();
         G.Linebreak();
-        int iRemaining = iFoundCount - iHi + 1;
+        int iRemaining = iFoundCount - iHi;
         G.Write("The remaining " + iRemaining + " results cannot be shown because your evaluation period has expired.");
         G.EndEm();
       }
