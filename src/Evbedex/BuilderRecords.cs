@@ -17,7 +17,7 @@ namespace Evbedex
 			for (int num = Math.Max(last_num + 1, 1); num <= Info.iLast; num++)
 			{
 				s_InfoE = Info.Get(num);
-				if (s_InfoE == null || !s_InfoE.bSrcExists || !s_InfoE.bSupportedContent || s_InfoE.Abandoned)
+				if (!indexable(s_InfoE))
 				{
 					continue;
 				}
@@ -36,7 +36,7 @@ namespace Evbedex
 			{
 				lastFileFiltered = num;
 				s_InfoE = Info.Get(num);
-				if (s_InfoE == null || !s_InfoE.bSrcExists || !s_InfoE.bSupportedContent || s_InfoE.Abandoned)
+				if (!indexable(s_InfoE))
 				{
 					continue;
 				}
@@ -46,6 +46,11 @@ namespace Evbedex
 				}
 			}
 			return 0;
+		}
+
+		static bool indexable(InfoEntry s_InfoE)
+		{
+			return s_InfoE != null && s_InfoE.bSrcExists && s_InfoE.bSupportedContent && !s_InfoE.Abandoned;
 		}
 
 		bool index_file(DatabaseWrapper DBW, FileInfoDB Info, InfoEntry s_InfoE, int count, out int termcount)
