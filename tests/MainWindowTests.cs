@@ -116,6 +116,29 @@ namespace MidaDorSearch.Tests
         }
     }
 
+    [Collection("registry")]
+    public class MainWindowExitTests
+    {
+        [Fact]
+        public void ExitEndsTheRunWhileClosingTheWindowHidesItToTheTray()
+        {
+            using (ProgramFixture program = new ProgramFixture("docs", ".txt"))
+            {
+                MainForm window = program.Window;
+                window.Show();
+
+                window.Close();                                 // the title bar's close box, Ctrl+W
+                Assert.False(window.IsDisposed);
+                Assert.False(window.Visible);
+
+                window.Show();
+                MenuItem file = window.Menu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&File");
+                file.MenuItems.Cast<MenuItem>().First(m => m.Text.StartsWith("E&xit")).PerformClick();
+                Assert.True(window.IsDisposed);
+            }
+        }
+    }
+
     public class MainWindowRuleTests
     {
         [Fact]

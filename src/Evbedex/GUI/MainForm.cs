@@ -69,6 +69,7 @@ namespace Evbedex.GUI {
         private int fhMainPanelTop;
         private int keyboardScrollMax;
         private bool systemShuttingDown;
+        private bool applicationExiting;
         private DebugForm debugWindow;
         private MiniQueryForm miniQuery;
         private LinkNavigation linkNav;
@@ -950,6 +951,11 @@ namespace Evbedex.GUI {
 
         private void ApplicationExit()
         {
+            // Application.Exit raises Closing, which must take its shutdown branch once and not come back here
+            if (this.applicationExiting) {
+                return;
+            }
+            this.applicationExiting = this.systemShuttingDown = true;
             try
             {
                 if (Thread.CurrentThread.Name != null)
