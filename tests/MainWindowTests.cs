@@ -108,6 +108,23 @@ namespace MidaDorSearch.Tests
             Assert.Equal("", status.LinkStatusText);
         }
 
+        [Fact]
+        public void AQuickQueryFromTheTrayShowsItsHitsInTheMainWindow()
+        {
+            MainForm window = FHMain.EBS.G;
+            window.Hide();
+            NotifyIcon tray = (NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+            tray.ContextMenu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&Quick Query").PerformClick();
+            MiniQueryForm quick = Application.OpenForms.OfType<MiniQueryForm>().Single(f => f.Visible);
+            quick.Controls.OfType<TextBox>().First().Text = "pumpkin";
+            quick.Controls.OfType<Button>().First(b => b.Text == "Search").PerformClick();
+
+            Assert.False(quick.Visible);
+            Assert.True(window.Visible);
+            Assert.Contains("recipe.html", engine.Page);
+            Assert.DoesNotContain("harbour.txt", engine.Page);
+        }
+
         void MoveMouseTo(int charIndex)
         {
             Point p = panel.rtfArea.GetPositionFromCharIndex(charIndex);

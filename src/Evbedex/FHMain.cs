@@ -379,7 +379,7 @@ using System.Security.Principal;
             fhMutex = new System.Threading.Mutex(true, 
                 System.Reflection.Assembly.GetExecutingAssembly().GetName().Name);
             new Constants();
-            if (fhMutex.WaitOne(0, false)) {
+            if (fhMutex.WaitOne(0, false) && Single_LockInstance()) {
                 // Only want to have one instance or FH old/new installations messing up.
                 mutexOwned = true;
 		commandLineArgs = args;
@@ -397,6 +397,21 @@ using System.Security.Principal;
             return;
         }
         
+        // Under Mono a named mutex is seen by its own process alone: there a lock on a file
+        // of the user's in the temporary folder, held until the process ends, stands in for it.
+        static FileStream instanceLock;
+        static bool Single_LockInstance() {
+            if (Environment.OSVersion.Platform != PlatformID.Unix)
+                return true;
+            try {
+                instanceLock = new FileStream(Path.Combine(Path.GetTempPath(), "MidaDorSearch-" + Environment.UserName + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                instanceLock.Lock(0, 1);
+                return true;
+            } catch (IOException) {
+                return false;
+            }
+        }
+
         static Process Single_RunningInstance() {
             Process current = Process.GetCurrentProcess();
             Process[] processes = Process.GetProcessesByName(current.ProcessName);
