@@ -125,6 +125,40 @@ namespace MidaDorSearch.Tests
             Assert.DoesNotContain("harbour.txt", engine.Page);
         }
 
+        [Fact]
+        public void TheTitleAndPathLinksHandTheOpenerTheFileAndItsFolder()
+        {
+            // an opener of the test's own, first on PATH, writes down what it is handed
+            string bin = Path.Combine(engine.Docs, "..", "bin");
+            string got = Path.Combine(bin, "got");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + got + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                panel.ShowSearchSimple();
+                panel.SimpleQuery = "keeper";
+                Click("Search");
+                object linkNav = typeof(MainForm).GetField("linkNav", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(FHMain.EBS.G);
+                HyperlinkList links = (HyperlinkList)linkNav.GetType().GetField("links", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(linkNav);
+                // the requests that a click on the title and on the path makes (LinkNavigation)
+                foreach (LinkType type in new[] { LinkType.Open, LinkType.ShowDir })
+                {
+                    Hyperlink link = links.links.Cast<Hyperlink>().Single(l => l.Type == type);
+                    FHMain.EBS.service_request(new string[] { "GET", link.Link }, "", 0, 200, false);
+                }
+                for (int i = 0; i < 100 && !(File.Exists(got) && File.ReadAllLines(got).Length == 2); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Equal(new[] { engine.Docs + "/harbour.txt", engine.Docs + "/" }, File.ReadAllLines(got));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
         void MoveMouseTo(int charIndex)
         {
             Point p = panel.rtfArea.GetPositionFromCharIndex(charIndex);

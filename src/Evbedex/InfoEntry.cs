@@ -119,7 +119,7 @@ namespace Evbedex
         public string   Directory
         {
             get {
-                if (Regex.IsMatch(sPath, @"/[^/]+$"))
+                if (Regex.IsMatch(sPath, @"/[^/\\]+$"))
                     return Regex.Replace(sPath, @"[^/]+$", "");
                 else
                     return Regex.Replace(sPath, @"[^\\]+$", "");

@@ -1337,6 +1337,9 @@ namespace Evbedex.GUI {
         }
 
         private void Run(String sFilename) {
+            if (Path.DirectorySeparatorChar == '/') {
+                sFilename = sFilename.Replace('\\', '/');
+            }
             FileInfo info = new FileInfo(sFilename);
             FileAttributes attributes = info.Attributes;
             bool flag;
@@ -1353,7 +1356,8 @@ namespace Evbedex.GUI {
             if (flag2) {
                 if ((info.Exists || flag)) {
                     try {
-                        if (sel.IsMatch(info.Name)) {
+                        // under Mono only the opener (xdg-open) opens documents and folders
+                        if (sel.IsMatch(info.Name) || Path.DirectorySeparatorChar == '/') {
                             Process.Start(sel.applicationPath, "\"" + sFilename + "\"");
                         } else {
                             Process.Start(sFilename);
