@@ -1337,7 +1337,8 @@ namespace Evbedex.GUI {
         }
 
         private void Run(String sFilename) {
-            if (Path.DirectorySeparatorChar == '/') {
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
+            if (unix) {
                 sFilename = sFilename.Replace('\\', '/');
             }
             FileInfo info = new FileInfo(sFilename);
@@ -1357,7 +1358,7 @@ namespace Evbedex.GUI {
                 if ((info.Exists || flag)) {
                     try {
                         // under Mono only the opener (xdg-open) opens documents and folders
-                        if (sel.IsMatch(info.Name) || Path.DirectorySeparatorChar == '/') {
+                        if (sel.IsMatch(info.Name) || unix) {
                             Process.Start(sel.applicationPath, "\"" + sFilename + "\"");
                         } else {
                             Process.Start(sFilename);
