@@ -42,7 +42,7 @@ namespace MidaDorSearch.Tests
         }
 
         /// <summary>Acts on the dialog of type T once it is shown, as its user would.</summary>
-        static void Answer<T>(Action<T> act) where T : Form
+        internal static void Answer<T>(Action<T> act) where T : Form
         {
             Timer timer = new Timer();
             timer.Interval = 100;

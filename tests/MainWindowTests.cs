@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Evbedex;
 using Evbedex.GUI;
 using Evbedex.GUI.Panels;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MidaDorSearch.Tests
@@ -151,7 +152,8 @@ namespace MidaDorSearch.Tests
                 }
                 for (int i = 0; i < 100 && !(File.Exists(got) && File.ReadAllLines(got).Length == 2); i++)
                     System.Threading.Thread.Sleep(100);
-                Assert.Equal(new[] { engine.Docs + "/harbour.txt", engine.Docs + "/" }, File.ReadAllLines(got));
+                // the two openers run side by side, so either may write first
+                Assert.Equal(new[] { engine.Docs + "/", engine.Docs + "/harbour.txt" }, File.ReadAllLines(got).OrderBy(l => l, StringComparer.Ordinal));
             }
             finally
             {
@@ -186,6 +188,39 @@ namespace MidaDorSearch.Tests
                 MenuItem file = window.Menu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&File");
                 file.MenuItems.Cast<MenuItem>().First(m => m.Text.StartsWith("E&xit")).PerformClick();
                 Assert.True(window.IsDisposed);
+                Application.Run(new ApplicationContext());      // the program's run, which ends on Exit's quit message
+            }
+        }
+    }
+
+    [Collection("registry")]
+    public class MoveIndexTests
+    {
+        [Fact]
+        public void AnExpiredCopyMovesItsIndexWhereTheUserChoosesAndSearchesItThere()
+        {
+            using (EngineFixture engine = new EngineFixture())
+            {
+                MenuItem indexing = engine.Window.Menu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&Indexing");
+                // the waiting box is for the builder thread, which an expired copy doesn't run: shown, it is closed and the move fails
+                DialogTests.Answer<MoveIndexInfoForm>(f => f.Close());
+                foreach (string name in new[] { "moved", "moved again" })
+                {
+                    string from = Constants.sApplicationData;
+                    string to = Path.GetFullPath(Path.Combine(engine.Docs, "..", name));
+                    Directory.CreateDirectory(to);
+                    DialogTests.Answer<MoveIndexForm>(f => {
+                        f.Controls.OfType<TextBox>().Single(t => !t.ReadOnly).Text = to;
+                        f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+                    });
+                    indexing.MenuItems.Cast<MenuItem>().First(m => m.Text == "&Move Index...").PerformClick();
+
+                    Assert.True(File.Exists(Path.Combine(to, "midador.efs")));
+                    Assert.NotEmpty(Directory.GetFiles(to, "*.il"));
+                    Assert.Empty(Directory.Exists(from) ? Directory.GetFiles(from, "*.il") : new string[0]);
+                    Assert.Equal(to, Registry.CurrentUser.OpenSubKey(ProgramFixture.Key).GetValue("ApplicationData"));
+                    Assert.Contains("harbour.txt", engine.Search(EngineFixture.Query(all: "keeper")));
+                }
             }
         }
     }

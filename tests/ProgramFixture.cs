@@ -39,6 +39,7 @@ namespace MidaDorSearch.Tests
             rk.Close();
 
             Notes.Check();
+            Constants.CancelBuild = false;                  // as in a new process: an earlier window's exit set it
             Constants.sApplicationData = App;
             FHMain.EBS = new Class1();
             Window = new MainForm(Notes.isBigEndian);

@@ -828,11 +828,15 @@ namespace Evbedex.GUI {
                     FHMain.EBS.Builder.PauseBuild = false;
                     this.userPrefs.SetFile(form2.DirectoryPath + @"\fhprefs.dat");
                     FHMain.MoveLocation = form2.DirectoryPath;
-                    FHMain.MoveIndex = true;
-                    this.Menu_SetIndexingMode(IndexingMode.Busy);
-                    if (FHMain.MoveIndex) {
-                        this.moveInfoForm.SetText("Please wait while we stop the indexer...");
-                        this.moveInfoForm.ShowDialog();
+                    if (Notes.isBigEndian) {
+                        FHMain.DoMoveIndex();
+                    } else {
+                        FHMain.MoveIndex = true;
+                        this.Menu_SetIndexingMode(IndexingMode.Busy);
+                        if (FHMain.MoveIndex) {
+                            this.moveInfoForm.SetText("Please wait while we stop the indexer...");
+                            this.moveInfoForm.ShowDialog();
+                        }
                     }
                 }
             } else if (sender == this.mainMenu_Help_Contents) {
@@ -1877,7 +1881,7 @@ namespace Evbedex.GUI {
         }
 
         public void StatusBar_UpdateDiskUsage(object nothing) {
-            if (Thread.CurrentThread.Name != null) {
+            if (Thread.CurrentThread.Name == null) {
                 Thread.CurrentThread.Name = "disk_usage";
             }
             ulong applicationDataUsage = Utilities.GetApplicationDataUsage();
