@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -159,6 +161,44 @@ namespace MidaDorSearch.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
+        }
+
+        [Fact]
+        public void PrintingTheResultsDrawsThemPageByPageUntilTheyEnd()
+        {
+            panel.ShowSearchSimple();
+            panel.SimpleQuery = "lighthouse";
+            Click("Search");
+            // the print job as printDocument runs it, on pages (bitmaps, a pixel to a hundredth of an inch) whose margins hold a few lines
+            PrintDocument document = (PrintDocument)typeof(MainForm)
+                .GetField("printDocument", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(FHMain.EBS.G);
+            Action<string, EventArgs> raise = (name, args) => typeof(PrintDocument)
+                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(document, new object[] { args });
+            Rectangle margins = new Rectangle(100, 100, 627, 60);
+            raise("OnBeginPrint", new PrintEventArgs());
+            List<bool> more = new List<bool>();
+            do
+            {
+                Bitmap page = new Bitmap(827, 1169);
+                page.SetResolution(100, 100);
+                using (page)
+                using (Graphics graphics = Graphics.FromImage(page))
+                {
+                    graphics.Clear(System.Drawing.Color.White);
+                    PrintPageEventArgs args = new PrintPageEventArgs(graphics,
+                        margins, new Rectangle(0, 0, 827, 1169), document.DefaultPageSettings);
+                    raise("OnPrintPage", args);
+                    more.Add(args.HasMorePages);
+                    bool drawn = false;
+                    for (int y = margins.Top; y < margins.Bottom && !drawn; y++)
+                        for (int x = margins.Left; x < margins.Right && !drawn; x++)
+                            drawn = page.GetPixel(x, y).R < 128;
+                    Assert.True(drawn, "page " + more.Count + " has no text");
+                }
+            } while (more[more.Count - 1] && more.Count < 20);
+            raise("OnEndPrint", new PrintEventArgs());
+            Assert.True(more.Count > 1);
+            Assert.False(more[more.Count - 1]);
         }
 
         void MoveMouseTo(int charIndex)

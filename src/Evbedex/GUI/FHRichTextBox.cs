@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -6,7 +7,8 @@ using System.Windows.Forms;
 namespace Evbedex.GUI {
 	/// <summary>
 	/// The RichTextBox of the results area and of printing. The user32 calls
-	/// (FormatRange, SuspendUpdate) exist only on Windows; elsewhere they do nothing.
+	/// (SuspendUpdate, FormatRangeDone) exist only on Windows; elsewhere they do nothing.
+	/// FormatRange prints through RichEdit on Windows; elsewhere it lays the text out itself.
 	/// </summary>
 	public class FHRichTextBox : RichTextBox {
 		private const int WM_SETREDRAW = 0x000B;
@@ -98,6 +100,40 @@ namespace Evbedex.GUI {
 		/// the printer's unprintable margins in hundredths of an inch.
 		/// </summary>
 		public int FormatRange(bool measureOnly, PrintPageEventArgs e, int hardLeft, int hardTop, int charFrom, int charTo) {
+			// Mono's RichTextBox is no RichEdit and has no EM_FORMATRANGE: the plain text, in the control's
+			// font, wrapped at words within the margins, whole lines as far as they fit;
+			// blank lines at its end print nothing
+			if (Environment.OSVersion.Platform == PlatformID.Unix) {
+				string text = Text.Substring(charFrom, charTo - charFrom).TrimEnd();
+				// Mono draws the text of a printer's page (the page with no visible bounds) in points, whatever
+				// its page unit, so there the text is laid out in points rather than hundredths of an inch
+				GraphicsUnit unit = e.Graphics.PageUnit;
+				float scale = 1f;
+				if (e.Graphics.IsVisibleClipEmpty) {
+					e.Graphics.PageUnit = GraphicsUnit.Point;
+					scale = 0.72f;
+				}
+				RectangleF area = new RectangleF((e.MarginBounds.Left - hardLeft) * scale, (e.MarginBounds.Top - hardTop) * scale, e.MarginBounds.Width * scale, e.MarginBounds.Height * scale);
+				StringFormat format = new StringFormat(StringFormatFlags.LineLimit);
+				int fitted, lines;
+				e.Graphics.MeasureString(text, Font, area.Size, format, out fitted, out lines);
+				if (!measureOnly) {
+					using (Brush brush = new SolidBrush(ForeColor)) {
+						e.Graphics.DrawString(text.Substring(0, fitted), Font, brush, area, format);
+					}
+				}
+				format.Dispose();
+				e.Graphics.PageUnit = unit;
+				if (fitted == text.Length) {
+					return charTo;
+				}
+				// the next page goes on with the next line: past the spaces and the line end where this one broke
+				int lineStart = charFrom + fitted;
+				while (Text[lineStart] == ' ') {
+					lineStart++;
+				}
+				return (Text[lineStart] == '\n') ? lineStart + 1 : lineStart;
+			}
 			FORMATRANGE range = new FORMATRANGE();
 			range.chrg.cpMin = charFrom;
 			range.chrg.cpMax = charTo;

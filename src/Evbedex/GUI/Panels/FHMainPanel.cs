@@ -188,6 +188,8 @@ namespace Evbedex.GUI.Panels {
 			FocusSearchForm();
 		}
 
+		private string fittedFor;
+
 		private void OnResults_Changed(object sender, EventArgs e) {
 			FitResults();
 		}
@@ -209,6 +211,13 @@ namespace Evbedex.GUI.Panels {
 			if (rtfArea.TextLength > 0) {
 				height += rtfArea.GetPositionFromCharIndex(rtfArea.TextLength - 1).Y - rtfArea.GetPositionFromCharIndex(0).Y;
 			}
+			// Mono lays the same text out shorter once the area is taller than it: the area only grows
+			// until the text or its width changes, or the two heights would take turns for ever
+			string fitFor = rtfArea.Width + rtfArea.Text;
+			if (height < rtfArea.Height && fitFor == fittedFor) {
+				height = rtfArea.Height;
+			}
+			fittedFor = fitFor;
 			if (rtfArea.Height != height) {
 				rtfArea.Height = height;
 			}
