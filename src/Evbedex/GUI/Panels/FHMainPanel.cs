@@ -213,12 +213,11 @@ namespace Evbedex.GUI.Panels {
 			}
 			// Mono lays the same text out shorter once the area is taller than it: the area only grows
 			// until the text or its width changes, or the two heights would take turns for ever
-			string fitFor = rtfArea.Width + rtfArea.Text;
-			if (height < rtfArea.Height && fitFor == fittedFor) {
+			if (height < rtfArea.Height && rtfArea.Width + rtfArea.Text == fittedFor) {
 				height = rtfArea.Height;
 			}
-			fittedFor = fitFor;
 			if (rtfArea.Height != height) {
+				fittedFor = rtfArea.Width + rtfArea.Text;
 				rtfArea.Height = height;
 			}
 			if (Height != rtfArea.Bottom + DockPadding.Bottom) {
