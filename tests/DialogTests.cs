@@ -72,9 +72,13 @@ namespace MidaDorSearch.Tests
             }
         }
 
-        static object Value(string name)
+        /// <summary>
+        /// A value of the program's key, read through a writable handle: under Mono, closing a read-only key
+        /// (as the window's disk usage thread does) blanks every other read-only key of that name that is open.
+        /// </summary>
+        internal static object Value(string name)
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(ProgramFixture.Key);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(ProgramFixture.Key, true);
             object value = rk.GetValue(name);
             rk.Close();
             return value;

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Evbedex;
 using Evbedex.GUI;
 using Evbedex.GUI.Panels;
-using Microsoft.Win32;
 using Xunit;
 
 namespace MidaDorSearch.Tests
@@ -258,7 +257,7 @@ namespace MidaDorSearch.Tests
                     Assert.True(File.Exists(Path.Combine(to, "midador.efs")));
                     Assert.NotEmpty(Directory.GetFiles(to, "*.il"));
                     Assert.Empty(Directory.Exists(from) ? Directory.GetFiles(from, "*.il") : new string[0]);
-                    Assert.Equal(to, Registry.CurrentUser.OpenSubKey(ProgramFixture.Key).GetValue("ApplicationData"));
+                    Assert.Equal(to, DialogTests.Value("ApplicationData"));
                     Assert.Contains("harbour.txt", engine.Search(EngineFixture.Query(all: "keeper")));
                 }
             }
