@@ -104,7 +104,8 @@ namespace Evbedex.GUI {
 			// font, wrapped at words within the margins, whole lines as far as they fit;
 			// blank lines at its end print nothing
 			if (Environment.OSVersion.Platform == PlatformID.Unix) {
-				string text = Text.Substring(charFrom, charTo - charFrom).TrimEnd();
+				string all = Text;			// Mono builds the text afresh from its lines at each read
+				string text = all.Substring(charFrom, charTo - charFrom).TrimEnd();
 				// Mono draws the text of a printer's page (the page with no visible bounds) in points, whatever
 				// its page unit, so there the text is laid out in points rather than hundredths of an inch
 				GraphicsUnit unit = e.Graphics.PageUnit;
@@ -129,10 +130,10 @@ namespace Evbedex.GUI {
 				}
 				// the next page goes on with the next line: past the spaces and the line end where this one broke
 				int lineStart = charFrom + fitted;
-				while (Text[lineStart] == ' ') {
+				while (all[lineStart] == ' ') {
 					lineStart++;
 				}
-				return (Text[lineStart] == '\n') ? lineStart + 1 : lineStart;
+				return (all[lineStart] == '\n') ? lineStart + 1 : lineStart;
 			}
 			FORMATRANGE range = new FORMATRANGE();
 			range.chrg.cpMin = charFrom;
