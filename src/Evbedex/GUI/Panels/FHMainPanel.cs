@@ -211,14 +211,14 @@ namespace Evbedex.GUI.Panels {
 			if (rtfArea.TextLength > 0) {
 				height += rtfArea.GetPositionFromCharIndex(rtfArea.TextLength - 1).Y - rtfArea.GetPositionFromCharIndex(0).Y;
 			}
-			// Mono lays the same text out shorter once the area is taller than it: the area only grows
-			// until the text or its width changes, or the two heights would take turns for ever
-			if (height < rtfArea.Height && rtfArea.Width + rtfArea.Text == fittedFor) {
-				height = rtfArea.Height;
-			}
 			if (rtfArea.Height != height) {
-				fittedFor = rtfArea.Width + rtfArea.Text;
-				rtfArea.Height = height;
+				// Mono lays the same text out shorter once the area is taller than it: the area only grows
+				// until the text or its width changes, or the two heights would take turns for ever
+				string layout = rtfArea.Width + rtfArea.Text;
+				if (height > rtfArea.Height || layout != fittedFor) {
+					fittedFor = layout;
+					rtfArea.Height = height;
+				}
 			}
 			if (Height != rtfArea.Bottom + DockPadding.Bottom) {
 				Height = rtfArea.Bottom + DockPadding.Bottom;
