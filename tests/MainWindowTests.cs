@@ -115,7 +115,7 @@ namespace MidaDorSearch.Tests
         {
             MainForm window = FHMain.EBS.G;
             window.Hide();
-            NotifyIcon tray = (NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+            NotifyIcon tray = (NotifyIcon)Field(window, "notifyIcon");
             tray.ContextMenu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&Quick Query").PerformClick();
             MiniQueryForm quick = Application.OpenForms.OfType<MiniQueryForm>().Single(f => f.Visible);
             quick.Controls.OfType<TextBox>().First().Text = "pumpkin";
@@ -143,8 +143,8 @@ namespace MidaDorSearch.Tests
                 panel.ShowSearchSimple();
                 panel.SimpleQuery = "keeper";
                 Click("Search");
-                object linkNav = typeof(MainForm).GetField("linkNav", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(FHMain.EBS.G);
-                HyperlinkList links = (HyperlinkList)linkNav.GetType().GetField("links", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(linkNav);
+                object linkNav = Field(FHMain.EBS.G, "linkNav");
+                HyperlinkList links = (HyperlinkList)Field(linkNav, "links");
                 // the requests that a click on the title and on the path makes (LinkNavigation)
                 foreach (LinkType type in new[] { LinkType.Open, LinkType.ShowDir })
                 {
@@ -169,8 +169,7 @@ namespace MidaDorSearch.Tests
             panel.SimpleQuery = "lighthouse";
             Click("Search");
             // the print job as printDocument runs it, on pages (bitmaps, a pixel to a hundredth of an inch) whose margins hold a few lines
-            PrintDocument document = (PrintDocument)typeof(MainForm)
-                .GetField("printDocument", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(FHMain.EBS.G);
+            PrintDocument document = (PrintDocument)Field(FHMain.EBS.G, "printDocument");
             Action<string, EventArgs> raise = (name, args) => typeof(PrintDocument)
                 .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(document, new object[] { args });
             Rectangle margins = new Rectangle(100, 100, 627, 60);
@@ -198,6 +197,12 @@ namespace MidaDorSearch.Tests
             raise("OnEndPrint", new PrintEventArgs());
             Assert.True(more.Count > 1);
             Assert.False(more[more.Count - 1]);
+        }
+
+        /// <summary>A private field of one of the program's objects.</summary>
+        static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         void MoveMouseTo(int charIndex)
