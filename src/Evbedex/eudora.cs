@@ -157,7 +157,7 @@ namespace Evbedex
             // the contents of the header can be strapped on to the results of the query
             mbx.Seek (offset, SeekOrigin.Begin);
             int count = Math.Min (4096, length);
-            mbx.Read (buff, 0, count);
+            count = mbx.Read (buff, 0, count);
             string linefrom = Encoding.ASCII.GetString (buff, 0, header.Length);
             if (!linefrom.Equals (header))
                 return false;
@@ -229,7 +229,9 @@ namespace Evbedex
 
             while (mbx.Position < endmsg) {
                 int l = Convert.ToInt32 (Math.Min (BuffSize, endmsg - mbx.Position));
-                mbx.Read (buff, 0, l);
+                l = mbx.Read (buff, 0, l);
+                if (l == 0)
+                    break; // the mailbox ends before the table of contents says the message does
                 txt2.Write (buff, 0, l);
             }
             return true;

@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Evbedex;
+using Xunit;
+
+namespace MidaDorSearch.Tests
+{
+    /// <summary>
+    /// The mail readers the builder scans mailboxes with and the filter extracts messages with,
+    /// and the MP3 tag reader, over files written in a folder of the test's own.
+    /// </summary>
+    public class MailAndTagTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "midador-mail-" + Guid.NewGuid().ToString("N"));
+
+        const string Ferry = "From ???@??? Tue Mar 04 10:15:00 2008\r\nMessage-ID: <ferry@harbour.example>\r\n\r\nThe ferry leaves at noon.\r\n";
+        const string Tide = "From ???@??? Wed Mar 05 09:00:00 2008\r\nMessage-ID: <tide@harbour.example>\r\n\r\nHigh tide at six.\r\n";
+        static readonly DateTime FerrySent = new DateTime(2008, 3, 4, 10, 15, 0, DateTimeKind.Utc);
+
+        public MailAndTagTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// An Eudora mailbox of the two messages: the .mbx and its table of contents (.toc), which gives each
+        /// message's offset, length and the time it was sent in seconds since 1970 (GMT).
+        /// </summary>
+        string Eudora(int tideLength)
+        {
+            File.WriteAllText(Path.Combine(dir, "In.mbx"), Ferry + Tide, Encoding.ASCII);
+            byte[] toc = new byte[104 + 2 * 218];
+            toc[102] = 2;
+            int[][] msgs = { new[] { 0, Ferry.Length, 1204625700 }, new[] { Ferry.Length, tideLength, 1204625700 + 81900 } };
+            for (int i = 0; i < 2; i++)
+                for (int j = 0; j < 3; j++)
+                    BitConverter.GetBytes(msgs[i][j]).CopyTo(toc, 104 + 218 * i + 4 * j);
+            File.WriteAllBytes(Path.Combine(dir, "In.toc"), toc);
+            return Path.Combine(dir, "In.mbx");
+        }
+
+        [Fact]
+        public void AnEudoraMessageWhoseTableOfContentsRunsPastTheMailboxIsFilteredToTheMailboxEnd()
+        {
+            string mbx = Eudora(Tide.Length + 100);
+            string txt = Path.Combine(dir, "tide.txt");
+            bool filtered = false;
+            Thread filter = new Thread(() => {
+                MailFile mailbox = MailFile.Open(mbx);
+                filtered = mailbox.Filter("tide@harbour.example", Ferry.Length + ":" + (Tide.Length + 100), txt);
+                mailbox.Close();
+            });
+            filter.IsBackground = true;
+            filter.Start();
+            Assert.True(filter.Join(20000), "the filter did not return");
+            Assert.True(filtered);
+            Assert.Equal(Tide, File.ReadAllText(txt));
+        }
+    }
+}
