@@ -65,5 +65,21 @@ namespace MidaDorSearch.Tests
             Assert.True(filtered);
             Assert.Equal(Tide, File.ReadAllText(txt));
         }
+
+        [Fact]
+        public void TheMailScanKeepsTheUntitledTitleOfAMessageWithoutASubject()
+        {
+            string mbx = Eudora(Tide.Length);
+            FileInfoDB info = new FileInfoDB();
+            typeof(Builder).GetMethod("GetMail", BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new[] { typeof(DatabaseWrapper), typeof(FileInfoDB), typeof(string), typeof(int), typeof(int) }, null)
+                .Invoke(new Builder(), new object[] { null, info, mbx, 0, 0 });
+
+            InfoEntry ferry = info.Get("ferry@harbour.example");
+            Assert.Equal("Untitled", ferry.sTitle);
+            // as add_index does once the message is indexed
+            Builder.FixTitle(ferry);
+            Assert.Equal("[" + mbx + "]", ferry.sTitle);
+        }
     }
 }

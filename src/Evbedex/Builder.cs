@@ -736,7 +736,6 @@ namespace Evbedex
 					s_InfoE.sTitle = message.Subject;
 				}
 
-				s_InfoE.sTitle = message.Subject;
 				s_InfoE.dtWhen = message.Date;
 			}
 		}
