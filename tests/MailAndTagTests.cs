@@ -49,6 +49,17 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void AnEudoraMailboxGivesEachMessageTheDateItWasSent()
+        {
+            MailFile mailbox = MailFile.Open(Eudora(Tide.Length));
+            MailDescriptor ferry = mailbox.NextMailDescriptor(), tide = mailbox.NextMailDescriptor();
+            mailbox.Close();
+            Assert.Equal("ferry@harbour.example", ferry.ID);
+            Assert.Equal(FerrySent.ToLocalTime(), ferry.Date);
+            Assert.Equal(FerrySent.AddSeconds(81900).ToLocalTime(), tide.Date);
+        }
+
+        [Fact]
         public void AnEudoraMessageWhoseTableOfContentsRunsPastTheMailboxIsFilteredToTheMailboxEnd()
         {
             string mbx = Eudora(Tide.Length + 100);
@@ -77,6 +88,7 @@ namespace MidaDorSearch.Tests
 
             InfoEntry ferry = info.Get("ferry@harbour.example");
             Assert.Equal("Untitled", ferry.sTitle);
+            Assert.Equal(FerrySent.ToLocalTime(), ferry.dtWhen);
             // as add_index does once the message is indexed
             Builder.FixTitle(ferry);
             Assert.Equal("[" + mbx + "]", ferry.sTitle);

@@ -199,8 +199,9 @@ namespace Evbedex
         {
             get
             {
+                // the table of contents gives the time sent in seconds since 1970, GMT
                 try {
-                    return DateTime.Parse (date);
+                    return new DateTime (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds (gmt).ToLocalTime ();
                 }
                 catch {
                     return DateTime.Today;
