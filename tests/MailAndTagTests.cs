@@ -93,5 +93,31 @@ namespace MidaDorSearch.Tests
             Builder.FixTitle(ferry);
             Assert.Equal("[" + mbx + "]", ferry.sTitle);
         }
+
+        static byte[] Frame(string id, byte[] body)
+        {
+            return Encoding.ASCII.GetBytes(id).Concat(new byte[] { 0, 0, (byte)(body.Length >> 8), (byte)body.Length, 0, 0 })
+                .Concat(body).ToArray();
+        }
+
+        [Fact]
+        public void AnId3CommentInUtf16IsReadAsItsText()
+        {
+            // an ID3v2.3 tag: the title in ISO-8859-1, a comment in UTF-16 with byte order marks and an empty description,
+            // and one in ISO-8859-1 with a description
+            byte[] frames = Frame("TIT2", new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes("Harbour Shanty")).ToArray())
+                .Concat(Frame("COMM", new byte[] { 1 }.Concat(Encoding.ASCII.GetBytes("eng")).Concat(new byte[] { 0xFF, 0xFE, 0, 0, 0xFF, 0xFE })
+                    .Concat(Encoding.Unicode.GetBytes("Recorded live beside the lighthouse")).ToArray()))
+                .Concat(Frame("COMM", new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes("engNote\0Sung by the crew")).ToArray()))
+                .Concat(new byte[64]).ToArray();
+            string mp3 = Path.Combine(dir, "shanty.mp3"), txt = Path.Combine(dir, "shanty.txt");
+            File.WriteAllBytes(mp3, Encoding.ASCII.GetBytes("ID3").Concat(new byte[] { 3, 0, 0, 0, 0, (byte)(frames.Length >> 7), (byte)(frames.Length & 0x7F) })
+                .Concat(frames).Concat(new byte[512]).ToArray());
+
+            string title;
+            new ID3Info(mp3, txt, out title);
+            Assert.Contains("Recorded live beside the lighthouse", File.ReadAllText(txt));
+            Assert.Contains("Note Sung by the crew", File.ReadAllText(txt));
+        }
     }
 }

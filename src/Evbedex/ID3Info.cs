@@ -761,8 +761,6 @@ namespace Evbedex
             // Need to detect whether the comment was a comment header stuff, OR whether the comment deserves some cleansing
             // The original way of determining this packed the 3 bytes of language code lookup into Frame encoding byte, was incorrectly assuming it was a 
             // 4 byte int.  proper solution nees more investigation
-            if (frameIsComment == true)
-                IDBuffer = this.CleanByteArray(IDBuffer);
 
             // Seek til the end of the frame if it's larger, should be padding here
             if (siz > len)
@@ -784,6 +782,10 @@ namespace Evbedex
                 Data = Encoding.UTF8.GetString(IDBuffer, 0, len);
             else
                 Data = Encoding.Default.GetString(IDBuffer, 0, len);
+
+            // the comment's nulls are cleaned once it is text: in UTF-16 a null byte is half of a character
+            if (frameIsComment == true)
+                Data = Data.Replace('\0', ' ');
 
             //Music takes genres in different types, so send all through parsegenre
             if (ID3V24_FRAMEIDS[FrameIDIndex] == "TCON")
