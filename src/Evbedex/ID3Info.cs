@@ -100,7 +100,7 @@ namespace Evbedex
                         return 0;
 
                     if (this.Layer == MP3_LAYER.Layer1)
-                        return (((12 * bit) / (this.SamplingRate + pad))) * 4;
+                        return (((12 * bit) / this.SamplingRate)) * 4 + pad;
                     else
                     {
                         int coef = 144;
@@ -813,7 +813,7 @@ namespace Evbedex
             }
             catch
             {
-                return GenreData.Replace(@"RX", @" Remix ").Replace(@"CR", @" Cover ").Replace(@"\0", ", ");
+                return GenreData.Replace(@"RX", @" Remix ").Replace(@"CR", @" Cover ").Replace("\0", ", ");
             }
             if (genreIdx >= 0 && genreIdx < ID3_GENRES.Length)
             {
@@ -868,10 +868,10 @@ namespace Evbedex
 
                 v2Size = V2DecodeSynchSafeInt(buffer);
 
-                if ((v2Flags & (byte)ID3V2_HEADER_FLAGS.ExtHeader) == 1)
+                if ((v2Flags & (byte)ID3V2_HEADER_FLAGS.ExtHeader) != 0)
                     V2SkipExtendedHeader(fi);
 
-                if ((v2Flags & (byte)ID3V2_HEADER_FLAGS.Unsync) == 1)
+                if ((v2Flags & (byte)ID3V2_HEADER_FLAGS.Unsync) != 0)
                     return;
 
                 while (fi.Position < v2Size + v2Offset && !v2BadFrame)
