@@ -65,41 +65,39 @@ namespace Evbedex
             // Buffer to store message data as they are read from the mailbox file
             byte [] buff = new byte [bufSize];
             // Mailbox file to use when reading message data
-            FileStream mbox = new FileStream (fileName, FileMode.Open, FileAccess.Read);
+            using (FileStream mbox = new FileStream (fileName, FileMode.Open, FileAccess.Read))
             // Stream to use when writing the message to output file
-            StreamWriter outputStream = new StreamWriter (txt2Name, false, System.Text.Encoding.Default);
+            using (StreamWriter outputStream = new StreamWriter (txt2Name, false, System.Text.Encoding.Default)) {
 			
-            // Every message data in the mailbox file contains a 16 bytes header marker
-            // followed by a 16 bytes message header, each of them can span several read iterations
-            // sequence: header marker, actual message length, message id are the first 16 bytes of data
-            // sequence: message header of length GetUint(4) (security?), Actual Msg Start Offset, Msg Content are the 16 bytes after the first sequence
+                // Every message data in the mailbox file contains a 16 bytes header marker
+                // followed by a 16 bytes message header, each of them can span several read iterations
+                // sequence: header marker, actual message length, message id are the first 16 bytes of data
+                // sequence: message header of length GetUint(4) (security?), Actual Msg Start Offset, Msg Content are the 16 bytes after the first sequence
 
-            if (msgPosition > mbox.Length)
-                return false;
+                if (msgPosition > mbox.Length)
+                    return false;
 
-            while (msgPosition > 0) {
-                // move to the position on the mail box file to read the next set bytes
-                mbox.Seek (msgPosition, SeekOrigin.Begin);
+                while (msgPosition > 0) {
+                    // move to the position on the mail box file to read the next set bytes
+                    mbox.Seek (msgPosition, SeekOrigin.Begin);
 				
-                lenRead = mbox.Read (buff, 0, bufSize);
+                    lenRead = mbox.Read (buff, 0, bufSize);
 
-                if (msgPosition != OutlookExpressMailFile.GetUint (buff, 0))
-                    return false; // Not sure why this will ever happen !?
+                    if (msgPosition != OutlookExpressMailFile.GetUint (buff, 0))
+                        return false; // Not sure why this will ever happen !?
 
-                if (lenRead <= 0)
-                    return false; // No message data to process!?
+                    if (lenRead <= 0)
+                        return false; // No message data to process!?
 
-                // length of the message to be extracted (GetUint(8))
-                actualMsgLength = (int)OutlookExpressMailFile.GetUint (buff, 8);
-                // write msg info to outputstream as string
-                outputStream.Write (System.Text.Encoding.Default.GetString (buff, 16, actualMsgLength));
+                    // length of the message to be extracted (GetUint(8))
+                    actualMsgLength = (int)OutlookExpressMailFile.GetUint (buff, 8);
+                    // write msg info to outputstream as string
+                    outputStream.Write (System.Text.Encoding.Default.GetString (buff, 16, actualMsgLength));
 
-                // if the next 4 bytes contains a value > 0 the actual message has to be read along several read iterations till end of message
-                msgPosition = OutlookExpressMailFile.GetUint (buff, 12);
+                    // if the next 4 bytes contains a value > 0 the actual message has to be read along several read iterations till end of message
+                    msgPosition = OutlookExpressMailFile.GetUint (buff, 12);
+                }
             }
-
-            mbox.Close ();
-            outputStream.Close ();
 
             return true;
         }
@@ -137,15 +135,15 @@ namespace Evbedex
 
                 FileStream fs = new FileStream (fileName, FileMode.Open, FileAccess.Read);
 				
-                // read the message id list into a tree
-                this.tree = new DbxTree (fs, treePointer, treeEntries);
-                // extract folders from the tree created above
                 try {
+                    // read the message id list into a tree
+                    this.tree = new DbxTree (fs, treePointer, treeEntries);
+                    // extract folders from the tree created above
                     this.ReadFolders (fs);
                 }
-                catch (Exception) {
+                finally {
+                    fs.Close ();
                 }
-                fs.Close ();
             }
 
             // find out if we have any folders

@@ -18,10 +18,8 @@ namespace Evbedex
         public override bool Filter (string ID, string hint, string txt2Name)
         {
             eudoraMailDescriptor emd = new eudoraMailDescriptor (toc, mbx, hint);
-            FileStream outputStream = new FileStream (txt2Name, FileMode.Create);
-            bool rv = emd.Filter (ID, outputStream);
-            outputStream.Close ();
-            return rv;
+            using (FileStream outputStream = new FileStream (txt2Name, FileMode.Create))
+                return emd.Filter (ID, outputStream);
         }
 		
         private void open ()
