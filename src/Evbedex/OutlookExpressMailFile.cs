@@ -172,16 +172,16 @@ namespace Evbedex
 
                 FileStream fs = new FileStream (fileName, FileMode.Open, FileAccess.Read);
 				
-                // read the message id list into a tree
-                this.tree = new DbxTree (fs, treePointer, treeEntries);
-
-                // extract mail descriptors from the tree created above
                 try {
+                    // read the message id list into a tree
+                    this.tree = new DbxTree (fs, treePointer, treeEntries);
+
+                    // extract mail descriptors from the tree created above
                     this.ReadMailDescriptors (fs);
                 }
-                catch (Exception) {
+                finally {
+                    fs.Close ();
                 }
-                fs.Close ();
             }
 
             if (mailDescIndex < mailDescriptors.Count)
