@@ -765,9 +765,10 @@ namespace Evbedex
 		{
 			int newf=0;
 
+			MailFile mfile = null;
 			try
 			{
-				MailFile mfile = MailFile.Open(mailpath);
+				mfile = MailFile.Open(mailpath);
 				MailFolder mfolder;
 
 				MailDescriptor scan;
@@ -783,11 +784,13 @@ namespace Evbedex
 				{
 					newf += GetMail(DBW,Info, mailpath, mfolder, level+1,foldernum);
 				}
-
-				mfile.Close();
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				if (mfile != null) mfile.Close();
 			}
 
 			return newf;
@@ -1317,7 +1320,11 @@ namespace Evbedex
 			wide = 1;
 			pos = 0;
 
-			if ((int)s_InfoE.Mode >= (int)mode) return 0;
+			if ((int)s_InfoE.Mode >= (int)mode)
+			{
+				src_stream.Close();
+				return 0;
+			}
 
 			IndexMode newmode;
 
