@@ -368,9 +368,10 @@ namespace Evbedex
 							abPathCode[1] = (byte)((iTruePathLen>>8) & 0xFF);
 							esw.WriteResource( abPathCode, 0, iTruePathLen+2, 0 );
 							if ( s_InfoE.sMailID != null )
+							{
+								MailFile mf = null;
 								try
 								{
-									MailFile mf;
 									mf = MailFile.Open( s_InfoE.sPath );
 									if ( mf.Filter( s_InfoE.sMailID, s_InfoE.sMailHint, t2FI.FullName ) )
 									{
@@ -378,11 +379,16 @@ namespace Evbedex
 										t2FI.Delete();
 										outready = true;
 									}
-									mf.Close();
 								}
 								catch
 								{
 								}
+								finally
+								{
+									if ( mf != null )
+										mf.Close();
+								}
+							}
 							else if ( Constants.regPdfFile.IsMatch( fi.Name ) )
 							{
 								try
@@ -417,10 +423,16 @@ namespace Evbedex
 							}
 							else if ( Constants.regHTMLFile.IsMatch( fi.Name ) )
 							{
-								htmlFilter( s_InfoE.sPath, t2FI.FullName );
-								convert_txt_to_txt2(t2FI,esw);
-								t2FI.Delete();
-								outready = true;
+								try
+								{
+									htmlFilter( s_InfoE.sPath, t2FI.FullName );
+									convert_txt_to_txt2(t2FI,esw);
+									t2FI.Delete();
+									outready = true;
+								}
+								catch
+								{
+								}
 							}
 							else // must be other type: use i-filter
 							{
