@@ -556,6 +556,8 @@ namespace Evbedex
 			}
 			catch
 			{
+				if ( iFilter != null )
+					Marshal.ReleaseComObject( iFilter );
 				return false;
 			}
 			IntPtr stat_mem;
@@ -590,6 +592,7 @@ namespace Evbedex
 				Marshal.FreeHGlobal( stat_mem );
 			}
 			sw.Close();
+			Marshal.ReleaseComObject( iFilter );
 			return true;
 		}
 	}
