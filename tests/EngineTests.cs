@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Evbedex;
 using Evbedex.GUI;
@@ -211,6 +212,65 @@ namespace MidaDorSearch.Tests
             FHMain.EBS.scan_folders();
             Assert.True(FHMain.EBS.Builder.Folders[0].OnLine);
             Assert.Equal(Directory.GetFiles(engine.Docs).Length, FHMain.EBS.Builder.Folders[0].TotalFiles);
+        }
+    }
+
+    /// <summary>The builder thread as FHMain starts it, over a folder of its own.</summary>
+    [Collection("registry")]
+    public class BuilderThreadTests
+    {
+        [Fact]
+        public void AnAutoStartIndexesAtOnceAndAgainEachTimeTheSleepRunsOut()
+        {
+            using (ProgramFixture program = new ProgramFixture("docs", ".txt"))
+            {
+                string docs = FHMain.EBS.sFolders;
+                FHMain.EBS.start_server(null);
+                File.WriteAllText(Path.Combine(docs, "heron.txt"), "A heron waits in the reeds.");
+                FHMain.IndexTimeLimit = false;
+                FHMain.IndexSleepTime = 0;                  // the sleep between runs ends at once
+                FHMain.AutoRunFirstTime = true;             // started with -auto, the user clicks nothing
+                FHMain.EBS.bStartBuild = false;
+                FHMain main = (FHMain)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(FHMain));
+                GC.SuppressFinalize(main);
+                Thread builder = new Thread((ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart), main,
+                    typeof(FHMain).GetMethod("DoBuild", BindingFlags.NonPublic | BindingFlags.Instance)));
+                builder.Start();
+                try
+                {
+                    Assert.True(Found(program, "heron"), "the auto-start run did not index the folder");
+                    File.WriteAllText(Path.Combine(docs, "egret.txt"), "An egret wades.");
+                    Assert.True(Found(program, "egret"), "no run after the sleep indexed the new file");
+                }
+                finally
+                {
+                    // hold the thread in its wait for the hours to index, then end it there
+                    FHMain.IndexTimeStart = DateTime.Now.AddDays(1).ToString();
+                    FHMain.IndexTimeEnd = DateTime.Now.AddDays(2).ToString();
+                    FHMain.IndexTimeLimit = true;
+                    FHStatusBar status = program.Window.Controls.OfType<FHStatusBar>().First();
+                    for (int i = 0; i < 600 && status.IndexStartTime != FHMain.IndexTimeStart; i++)
+                        Thread.Sleep(100);
+                    builder.Abort();
+                    builder.Join();
+                    FHMain.IndexTimeLimit = false;
+                    FHMain.AutoRunFirstTime = false;
+                    FHMain.EBS.finish_server();
+                    FHMain.EBS.Efs.Close();
+                }
+            }
+        }
+
+        static bool Found(ProgramFixture program, string word)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                FHMain.EBS.service_request(new string[] { "GET", "search-1-10?" + EngineFixture.Query(all: word) }, "", 0, 200, true);
+                if (program.Window.Controls.OfType<FHMainPanel>().First().rtfArea.Text.Contains("Result 1 of 1"))
+                    return true;
+                Thread.Sleep(100);
+            }
+            return false;
         }
     }
 }

@@ -572,6 +572,7 @@ using System.Security.Principal;
 			
             int sleepTime = IndexSleepTime;
             int cnt1, cnt2;
+            bool sleptOut = false;      // the last pass ended in the sleep, not stopped
             
             bBuilderRunning = true;
             
@@ -601,18 +602,19 @@ using System.Security.Principal;
                 // Don't do time check on the first pass of an auto-start
                 if (!AutoRunFirstTime) {
                     TimeCheck();
-
-                    if (Constants.CancelBuild == false && EBS.bStartBuild) {
-                        EBS.bStartBuild = false;
-                        EBS.G.Menu_SetIndexingMode(IndexingMode.Indexing);
-                        EBS.G.StatusBar_Refresh(FHStatusBarMode.Blank);
-                        startPhase = EBS.do_builder(TraceWindow, 0, IndexMode.Sample, false);
-                        EBS.do_builder(TraceWindow, startPhase, IndexMode.IncrCut, false);
-                    }
                 }
                 else
                 {
                     Constants.CancelBuild = false;
+                }
+
+                // Build when the user says start, on an auto-start and when the sleep runs out
+                if (Constants.CancelBuild == false && (EBS.bStartBuild || AutoRunFirstTime || sleptOut)) {
+                    EBS.bStartBuild = false;
+                    EBS.G.Menu_SetIndexingMode(IndexingMode.Indexing);
+                    EBS.G.StatusBar_Refresh(FHStatusBarMode.Blank);
+                    startPhase = EBS.do_builder(TraceWindow, 0, IndexMode.Sample, false);
+                    EBS.do_builder(TraceWindow, startPhase, IndexMode.IncrCut, false);
                 }
 
                 // Tell interested parties the maximum file count was reached
@@ -647,6 +649,7 @@ using System.Security.Principal;
                     EBS.G.Menu_SetIndexingMode(IndexingMode.Stopped);
                     Constants.CancelBuild = false;
                     Constants.ScanFolders = false;
+                    sleptOut = false;
                     while (!EBS.bStartBuild && !DeleteIndex && !MoveIndex && !Constants.ScanFolders) {
                         Thread.Sleep(1000);
                     }
@@ -654,6 +657,7 @@ using System.Security.Principal;
                 else {
                     EBS.G.Menu_SetIndexingMode(IndexingMode.Timeout);
                     sleepTime = IndexSleepTime;
+                    sleptOut = true;
 
                     // Start sleeping until next time to run or until user
                     // says to start work
