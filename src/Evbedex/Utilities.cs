@@ -60,7 +60,7 @@ namespace Evbedex
         public static bool SufficientDiskSpace(char drive, UInt64 totalSize)
         {
             UInt64 freespace = GetFreeDiskSpace(drive);
-            if (freespace < totalSize * 1.5 && freespace >= 50 * 1000 * 1000) // 50 MB number pulled out of thin air
+            if (freespace < totalSize * 1.5 || freespace < 50 * 1000 * 1000) // 50 MB number pulled out of thin air
             {
                 return false;
             }
