@@ -113,7 +113,7 @@ namespace Evbedex
             lock (this)
             {
                 count += i;
-                return i;
+                return count;
             }
         }
 
@@ -127,7 +127,7 @@ namespace Evbedex
             lock (this)
             {
                 count -= i;
-                return i;
+                return count;
             }
         }
     }
