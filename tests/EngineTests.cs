@@ -28,6 +28,7 @@ namespace MidaDorSearch.Tests
             Add("harbour.txt", "The lighthouse keeper rowed across the harbour at dawn.");
             Add("orchard.txt", "Apple trees in the orchard need pruning before the lighthouse festival.");
             Add("recipe.html", "<html><head><title>Soup</title></head><body><p>Simmer the pumpkin soup slowly.</p></body></html>");
+            Add("plan {draft}.txt", "A plan of the marigold bed by the garden wall.");
             File.WriteAllBytes(Path.Combine(Docs, "tides.pdf"), PdfExtractorTests.OnePage(PdfExtractorTests.Helvetica,
                 PdfExtractorTests.Stream("/FlateDecode", "BT /F1 12 Tf 72 700 Td (Spring tides flood the estuary) Tj ET\n")));
             Build();
@@ -171,6 +172,14 @@ namespace MidaDorSearch.Tests
             Assert.Equal("keeper rowed across", search.SimpleQuery);
             Assert.Contains("Errors in your search request have been corrected.", engine.Page);
             Assert.Contains("harbour.txt", engine.Page);
+        }
+
+        [Fact]
+        public void BracesInAFileNameAreShownAsWritten()
+        {
+            string page = engine.Search(EngineFixture.Query(all: "marigold"));
+            Assert.Contains("plan {draft}.txt", page);
+            Assert.Contains("A plan of the marigold bed by the garden wall", page);
         }
 
         [Fact]

@@ -1458,6 +1458,9 @@ namespace Evbedex.GUI {
                 str2 = str2.Replace("\r", " ");
                 if (!allow_rtf) {
                     str2 = str2.Replace(@"\", "/");
+                    // braces are RTF's groups: written as text they are escaped, and their escapes take no place on the page
+                    adjust += this.CountOf(str2, "{") + this.CountOf(str2, "}");
+                    str2 = str2.Replace("{", @"\{").Replace("}", @"\}");
                 }
                 str2 = Regex.Replace(str2, @" +", " ");
                 str2 = str2.Replace("<b>", @"\b ");
