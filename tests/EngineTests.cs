@@ -183,6 +183,22 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void ASearchFromALinkOrTheHistoryKeepsTheTextAfterAHyphen()
+        {
+            // as a results page link or a history entry hands it over
+            string[] args = { "GET", "search-1-10?" + EngineFixture.Query(all: "lighthouse", none: "sea-shanty", name: "harb") };
+            SearchEventArgs search = FHMain.EBS.G.PerformSearch_ConvertSearchArgs(args);
+            Assert.Equal(1, search.SearchStart);
+            Assert.Equal(10, search.SearchEnd);
+            Assert.Equal("lighthouse", search.AdvancedAll);
+            Assert.Equal("sea-shanty", search.AdvancedWithout);
+            Assert.Equal("harb", search.AdvancedFilename);
+            FHMain.EBS.G.PerformSearch(search, false, false);
+            Assert.Contains("harbour.txt", engine.Page);
+            Assert.DoesNotContain("orchard.txt", engine.Page);
+        }
+
+        [Fact]
         public void TheRecordsOfADeletedFileAreRemovedFromTheIndex()
         {
             Assert.NotNull(engine.KeptFileRecords);

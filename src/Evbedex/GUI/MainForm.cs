@@ -1087,7 +1087,7 @@ namespace Evbedex.GUI {
             Regex regex = new Regex("&");
             Regex regex2 = new Regex("[-?]");
             Regex regex3 = new Regex("=");
-            string[] strArray = regex2.Split(SearchArgs[1]);
+            string[] strArray = regex2.Split(SearchArgs[1], 4);     // search, LO, HI and the query, whose terms may hold hyphens
             args.SearchStart = int.Parse(strArray[1]);
             args.SearchEnd = int.Parse(strArray[2]);
             string[] strArray2 = regex.Split(strArray[3]);
