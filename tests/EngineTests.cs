@@ -238,6 +238,17 @@ namespace MidaDorSearch.Tests
             Assert.True(FHMain.EBS.Builder.Folders[0].OnLine);
             Assert.Equal(Directory.GetFiles(engine.Docs).Length, FHMain.EBS.Builder.Folders[0].TotalFiles);
         }
+
+        [Fact]
+        public void AFileBelongsToItsFolderAndNotToASiblingWhoseNameBeginsTheSame()
+        {
+            FHMain.EBS.scan_folders();
+            FolderData docs = FHMain.EBS.Builder.Folders[0];
+            Assert.True(docs.Contains(engine.Docs + @"\harbour.txt"));
+            Assert.True(docs.Contains(engine.Docs + @"\letters\draft.txt"));
+            Assert.False(docs.Contains(engine.Docs + @"2\harbour.txt"));
+            Assert.False(docs.Contains(engine.Docs + @"-old\harbour.txt"));
+        }
     }
 
     /// <summary>The builder thread as FHMain starts it, over a folder of its own.</summary>

@@ -20,8 +20,10 @@ namespace Evbedex
 			
 			public bool Contains(string s)
 			{
-				// Chcek if indexed file belongs to the folder.
-				return s.ToLower().StartsWith(this.Pathname.ToLower());
+				// Chcek if indexed file belongs to the folder: its path goes on from the folder's at a separator.
+				string folder = this.Pathname.ToLower().TrimEnd('\\', '/');
+				s = s.ToLower();
+				return s.StartsWith(folder) && (s.Length == folder.Length || s[folder.Length] == '\\' || s[folder.Length] == '/');
 			}
 		}
 		
