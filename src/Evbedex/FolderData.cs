@@ -84,7 +84,7 @@ namespace Evbedex
 				for(int i=0; i < this.Count; i++)
 				{
 					// Check the file.
-					if (path.ToLower().StartsWith(this.folderData[i].Pathname.ToLower()))
+					if (this.folderData[i].Contains(path))
 						return true;
 				}
 				
@@ -95,7 +95,7 @@ namespace Evbedex
 			{
 				for(int i=0; i < this.Count; i++)
 				{
-					if (path.ToLower().StartsWith(this.folderData[i].Pathname.ToLower()))
+					if (this.folderData[i].Contains(path))
 						return this.folderData[i];
 				}
 				
