@@ -233,6 +233,12 @@ namespace MidaDorSearch.Tests
         {
             Assert.True(new LogicalDrives().OnLine(engine.Docs));
             Assert.False(new LogicalDrives().OnLine(@"Q:\docs"));
+            // a drive letter is found whichever its case (this machine has none: one is listed as WMI lists it)
+            LogicalDrives drives = new LogicalDrives();
+            ((Hashtable)typeof(LogicalDrives).GetField("table", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(drives))
+                .Add("C:", new LogicalDriveInfo("C:", (uint)LogicalDriveType.LocalDisk, 0));
+            Assert.True(drives.OnLine(@"C:\docs"));
+            Assert.True(drives.OnLine(@"c:\docs"));
 
             FHMain.EBS.scan_folders();
             Assert.True(FHMain.EBS.Builder.Folders[0].OnLine);

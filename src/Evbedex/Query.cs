@@ -33,7 +33,7 @@ namespace Evbedex
         public LogicalDriveInfo Lookup (string path) {
             if (System.Text.RegularExpressions.Regex.IsMatch (path, "^[A-Za-z]:")){
                 // nonUNC path here
-                string deviceID = path.Substring (0, 2);
+                string deviceID = path.Substring (0, 2).ToUpper ();     // WMI names drives in capitals: C:
                 if (table.Contains (deviceID)) {
                     return (LogicalDriveInfo) table [deviceID];
                 }
