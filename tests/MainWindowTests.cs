@@ -235,6 +235,22 @@ namespace MidaDorSearch.Tests
                 Application.Run(new ApplicationContext());      // the program's run, which ends on Exit's quit message
             }
         }
+
+        [Fact]
+        public void TheProgramEndsWithTheSessionAndLetsItEnd()
+        {
+            using (ProgramFixture program = new ProgramFixture("docs", ".txt"))
+            {
+                MainForm window = program.Window;
+                window.Show();
+                // the system asks each window before it logs off or shuts down (WM_QUERYENDSESSION)
+                object[] args = { Message.Create(window.Handle, 0x11, IntPtr.Zero, IntPtr.Zero) };
+                typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, args);
+                Application.Run(new ApplicationContext());      // the program's run, which ends on the quit message
+                Assert.Equal(new IntPtr(1), ((Message)args[0]).Result);   // not zero, which would refuse the end
+                Assert.True(window.IsDisposed);
+            }
+        }
     }
 
     [Collection("registry")]

@@ -2018,6 +2018,7 @@ namespace Evbedex.GUI {
         protected override void WndProc(ref Message m) {
             if (m.Msg == WM_QUERYENDSESSION) {
                 this.Shutdown();
+                m.Result = (IntPtr)1;       // the session may end: zero would refuse it
                 return;
             }
             base.WndProc(ref m);
