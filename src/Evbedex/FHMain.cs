@@ -845,6 +845,7 @@ using System.Security.Principal;
         protected override void WndProc(ref Message m) {
             if (m.Msg == WM_QUERYENDSESSION) {
                 EBS.G.Shutdown();
+                m.Result = (IntPtr)1;       // the session may end: zero would refuse it
             } else {
                 base.WndProc(ref m);
             }
