@@ -857,6 +857,7 @@ using System.Security.Principal;
                 if (mutexOwned)
                     fhMutex.ReleaseMutex();
             }
+            base.Dispose(disposing);
         }
 
         public new void Dispose() {
