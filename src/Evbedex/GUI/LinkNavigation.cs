@@ -611,7 +611,7 @@ namespace Evbedex.GUI
 				}
 			}
 
-			return L;
+			return null;
 		}
 
 		private string GetNavigationArgs(Hyperlink l)
