@@ -1055,8 +1055,9 @@ namespace Evbedex.GUI {
                     num2 = 0x10;
                     break;
             }
-            this.fhMainPanel.rtfArea.Rtf = this.fhMainPanel.rtfArea.Rtf.Replace(@"\fs" + num, @"\fs" + this.fontSize);
-            this.fhMainPanel.rtfArea.Rtf = this.fhMainPanel.rtfArea.Rtf.Replace(@"\fs" + num2, @"\fs" + this.fontSizeSmall);
+            // both sizes in one pass: a size just set is not taken for an old one (Normal's small 18 is Smaller's large)
+            this.fhMainPanel.rtfArea.Rtf = Regex.Replace(this.fhMainPanel.rtfArea.Rtf, @"\\fs(" + num + "|" + num2 + ")",
+                m => @"\fs" + (m.Groups[1].Value == num.ToString() ? this.fontSize : this.fontSizeSmall));
             if ((this.fhMainPanelTop - this.fhMainPanel.Top) > this.keyboardScrollMax) {
                 this.fhMainPanel.Top = (this.DisplayRectangle.Height - this.statusBar.Height) - this.fhMainPanel.Height;
                 this.scrollBar.Value = this.keyboardScrollMax;
