@@ -561,7 +561,11 @@ using System.Security.Principal;
         }
 
         private void HideAboutWindow(Object about) {
-            ((AboutForm)about).Close();
+            // the timer calls back on a pool thread: the box is closed on its own thread, unless the user closed it first
+            try {
+                ((AboutForm)about).BeginInvoke(new MethodInvoker(((AboutForm)about).Close));
+            } catch (InvalidOperationException) {
+            }
             if (aboutCloseTimer != null)
                 aboutCloseTimer.Dispose();
         }
