@@ -262,6 +262,8 @@ namespace Evbedex.GUI {
                 InformationForm form = new InformationForm("You will be shown a form to select the folders that you would like MidaDor to search.  \"My Documents\" will be  selected by default.  If you are not sure what to do, leave it selected and click OK.  You can change the folders later through Options in the main menu.");
                 key.Close();
                 this.ShowFolderChooser(true);
+            } else {
+                key.Close();
             }
             if (!this.systemShuttingDown) {
                 key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
@@ -269,6 +271,8 @@ namespace Evbedex.GUI {
                     InformationForm form2 = new InformationForm("You will be shown a form to select the file types that you would like MidaDor to search.  If you are not sure what to do, leave all items selected and click OK.  You can change the file types later through Options in the main menu.");
                     key.Close();
                     this.ShowExtChooser(true);
+                } else {
+                    key.Close();
                 }
             }
         }
