@@ -55,11 +55,11 @@ namespace Evbedex.GUI
 			string path = this.newPathBox.Text;
 			if (!Directory.Exists(path))
 			{
-				new InformationForm("The folder \"" + path + "\" does not exist.  Choose an existing folder for the index.", "Move Index");
+				new InformationForm("The folder \"" + path + "\" does not exist.  Choose an existing folder for the index.", "Move Index").Dispose();
 			}
 			else if (String.Compare(Path.GetFullPath(path).TrimEnd('\\', '/'), Path.GetFullPath(this.currentPath).TrimEnd('\\', '/'), true) == 0)
 			{
-				new InformationForm("The index is already in \"" + path + "\".  Choose another folder.", "Move Index");
+				new InformationForm("The index is already in \"" + path + "\".  Choose another folder.", "Move Index").Dispose();
 			}
 			else
 			{
