@@ -27,6 +27,7 @@ namespace Evbedex.GUI.Panels {
 		private LinkLabel simpleLink;
 		private Button backButton;
 		private Button fwdButton;
+		private Font largeFont;			// the search forms' large font, made once and kept for each time it is chosen
 
 		public event SearchEventHandler SearchClicked;
 		public event BackEventHandler BackClicked;
@@ -126,7 +127,9 @@ namespace Evbedex.GUI.Panels {
 
 		// The search forms' font; the results keep the sizes of their RTF
 		public void EnableLargeFont() {
-			SetFormFont(new Font(Control.DefaultFont.FontFamily, 10f));
+			if (largeFont == null)
+				largeFont = new Font(Control.DefaultFont.FontFamily, 10f);
+			SetFormFont(largeFont);
 		}
 
 		public void DisableLargeFont() {
