@@ -243,6 +243,7 @@ namespace Evbedex
 
 		public void WriteByte(byte b)
 		{
+			Writing = true;
 			byte[] ch = new byte[1];
 			ch[0] = b;
 			WriteToPage(ch, 0, 1, Position);
@@ -336,6 +337,7 @@ namespace Evbedex
 				b = (Buffer)Buffs.LRU[Buffs.MaxBuffers-1];
 				if (b.Dirty) WriteBuffer(b);
 				Buffs.Lookup.Remove(b.PageNumber);
+				Buffs.Lookup.Add(pagenum, b);
 				Buffs.LRU.RemoveAt(Buffs.MaxBuffers-1);
 				Buffs.LRU.Insert(0, b);
 			}

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Text;
+using Evbedex;
+using Xunit;
+
+namespace MidaDorSearch.Tests
+{
+    /// <summary>
+    /// The index's store on disk: the block file under the databases and the Efs, the Efs container
+    /// of the filtered texts, and the info database of the indexed files, in a folder of the class's own.
+    /// </summary>
+    [Collection("registry")]
+    public class StorageTests : IDisposable
+    {
+        const int Page = 2048, Table = 25 * 8192;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "midador-store-" + Guid.NewGuid().ToString("N"));
+
+        public StorageTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ABlockFileKeepsWhatWasWrittenOnceClosed()
+        {
+            // nine pages through its eight buffers, then the ninth page again after another page was read
+            string path = Path.Combine(dir, "pages.il");
+            ClearFileBlock file = new ClearFileBlock(path, FileMode.Create);
+            for (int p = 0; p < 9; p++)
+            {
+                byte[] page = new byte[Page];
+                for (int i = 0; i < Page; i++)
+                    page[i] = (byte)(p + 1);
+                file.Write(page, 0, Page);
+            }
+            file.Position = Page;
+            file.ReadByte();
+            file.Position = 8 * Page;
+            file.Write(new byte[] { 0xAA }, 0, 1);
+            file.Close();
+
+            file = new ClearFileBlock(path, FileMode.Open);
+            Assert.Equal(9 * Page, file.Length);
+            for (int p = 0; p < 9; p++)
+            {
+                file.Position = p * Page;
+                Assert.Equal(p == 8 ? 0xAA : p + 1, file.ReadByte());
+                Assert.Equal(p + 1, file.ReadByte());
+            }
+            file.Close();
+
+            // written a byte at a time only
+            path = Path.Combine(dir, "bytes.il");
+            file = new ClearFileBlock(path, FileMode.Create);
+            foreach (char c in "tide")
+                file.WriteByte((byte)c);
+            file.Close();
+            file = new ClearFileBlock(path, FileMode.Open);
+            Assert.Equal(4, file.Length);
+            foreach (char c in "tide")
+                Assert.Equal(c, file.ReadByte());
+            file.Close();
+        }
+
+    }
+}
