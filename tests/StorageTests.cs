@@ -68,5 +68,49 @@ namespace MidaDorSearch.Tests
             file.Close();
         }
 
+        Efs Container(out string path)
+        {
+            path = Path.Combine(dir, "test.efs");
+            Efs efs = new Efs();
+            efs.Create(path);
+            return efs;
+        }
+
+        static void WriteFile(Efs efs, int num, string text)
+        {
+            EfsStreamWriter writer = new EfsStreamWriter(efs);
+            Assert.True(writer.Open(num));
+            writer.Write(text);
+            writer.Close();
+        }
+
+        static string ReadFile(Efs efs, int num)
+        {
+            EfsStreamReader reader = new EfsStreamReader(efs);
+            Assert.True(reader.Open(num));
+            byte[] buff = new byte[reader.Length];
+            reader.Read(buff, 0, buff.Length);
+            reader.Close();
+            return Encoding.ASCII.GetString(buff);
+        }
+
+        [Fact]
+        public void AnEfsFileWrittenAsBytesKeepsItsLengthWhenClosed()
+        {
+            string path;
+            Efs efs = Container(out path);
+            EfsStreamWriter writer = new EfsStreamWriter(efs);
+            Assert.True(writer.Open(1));
+            byte[] text = Encoding.ASCII.GetBytes("Spring tides flood the estuary.");
+            writer.Write(text, 0, text.Length);
+            writer.Close();
+            efs.Close();
+
+            efs = new Efs();
+            efs.Open(path);
+            Assert.Equal("Spring tides flood the estuary.", ReadFile(efs, 1));
+            efs.Close();
+        }
+
     }
 }

@@ -417,6 +417,15 @@ namespace Evbedex
                         fs.Flush();
                     }
                 }
+                if (writingFileDescriptor != null) // the descriptor of writes that did not flush it
+                {
+                    lock(fs)
+                    {
+                        fs.Seek(writingFDLocation, SeekOrigin.Begin);
+                        fs.Write(writingFileDescriptor.GetBytes(), 0, FILE_DESCRIPTOR_SIZE);
+                        fs.Flush();
+                    }
+                }
                 
                 writingFileDescriptor = null;
                 writingFDLocation = -1;
