@@ -112,5 +112,32 @@ namespace MidaDorSearch.Tests
             efs.Close();
         }
 
+        [Fact]
+        public void CompressKeepsTheFilesAndTheTableAfterALastFileWhoseNextFileWasDeleted()
+        {
+            string path;
+            Efs efs = Container(out path);
+            WriteFile(efs, 1, "first");
+            WriteFile(efs, 2, "second");
+            WriteFile(efs, 8193, "in the second table");
+            efs.DeleteFile(8193);
+            efs.Compress();                 // file 2 is last now, with the emptied second table after it
+            long length = new FileInfo(path).Length;
+
+            efs.DeleteFile(1);
+            efs.Compress();
+            Assert.Equal(2, efs.LastFile);
+            Assert.Equal("second", ReadFile(efs, 2));
+            WriteFile(efs, 8194, "in the second table again");
+            efs.Close();
+            Assert.Equal(length, new FileInfo(path).Length);    // file 1's two blocks went, file 8194's came
+
+            efs = new Efs();
+            efs.Open(path);
+            Assert.Equal("second", ReadFile(efs, 2));
+            Assert.Equal("in the second table again", ReadFile(efs, 8194));
+            efs.Close();
+        }
+
     }
 }

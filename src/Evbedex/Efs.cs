@@ -293,6 +293,10 @@ namespace Evbedex
                 if ((curFD.Number == lastFile) && (fs.Length > (curFD.Position + curFD.AllocatedSize)))
                 {
                     compressBytesMoved += fs.Length - (curFD.Position + curFD.AllocatedSize);
+                    if (curFD.NextIsTable)
+                    {
+                        compressBytesMoved -= FILE_DESCRIPTOR_SIZE * TABLE_SIZE; // the table after it is no gap
+                    }
                 }
 
                 if (curFD.Deleted)
@@ -366,13 +370,13 @@ namespace Evbedex
                             MoveTable(i, gapStart);
                             gapStart += FILE_DESCRIPTOR_SIZE * TABLE_SIZE;  // size of a table
                         }
+                        Lookup(nextFD.Number, out nextFDLocation);
                     }
                     else  // it must be at the end
                     {
-                        MoveTable(curFD.Number >> 13, gapStart);
+                        MoveTable((curFD.Number >> 13) + 1, gapStart);
                         gapStart += FILE_DESCRIPTOR_SIZE * TABLE_SIZE;  // size of a table
                     }
-                    Lookup(nextFD.Number, out nextFDLocation);
                 }
 
                 curFD = nextFD;
