@@ -139,5 +139,47 @@ namespace MidaDorSearch.Tests
             efs.Close();
         }
 
+        /// <summary>Changes the container's header as a run that stopped midway leaves it.</summary>
+        static void EditHeader(string path, Action<byte[]> edit)
+        {
+            ClearFileBlock file = new ClearFileBlock(path, FileMode.Open);
+            byte[] header = new byte[42];
+            file.Read(header, 0, 42);
+            edit(header);
+            file.Position = 0;
+            file.Write(header, 0, 42);
+            file.Close();
+        }
+
+        [Fact]
+        public void AContainerLeftByAStoppedRunOpensForWritingWithItsLastFile()
+        {
+            string path;
+            Efs efs = Container(out path);
+            WriteFile(efs, 1, "first");
+            WriteFile(efs, 2, "second");
+            efs.Close();
+
+            // a compress stopped between two moves: the compressing flag alone is set
+            EditHeader(path, h => h[5] |= 0x02);
+            efs = new Efs();
+            efs.Open(path);
+            WriteFile(efs, 3, "third");
+            efs.Close();
+
+            // a header with a first file but no last file: the last is found, and a new file follows it
+            EditHeader(path, h => EfsUtil.ITBA(-1, h, 10));
+            efs = new Efs();
+            efs.Open(path);
+            Assert.Equal(3, efs.LastFile);
+            WriteFile(efs, 4, "fourth");
+            efs.Close();
+            EditHeader(path, h => EfsUtil.ITBA(-1, h, 10));
+            efs = new Efs();
+            efs.Open(path);
+            Assert.Equal(4, efs.LastFile);
+            Assert.Equal("third", ReadFile(efs, 3));
+            efs.Close();
+        }
     }
 }

@@ -190,6 +190,8 @@ namespace Evbedex
                 {
                     RecoverMoveTable();
                 }
+                compressing = false;  // a compress stopped between moves leaves every file where it is
+                WriteHeader();
             }
         }
         
@@ -1190,6 +1192,9 @@ namespace Evbedex
             if ((firstFile >= 0) && (lastFile < 0))
             {
                 opened = true;                
+                fs.Seek(tableLocation, SeekOrigin.Begin);
+                fs.Read(Buff, 0, 4);
+                tableLength = EfsUtil.BATI(Buff, 0);  // the lookups need the number of tables
                 lastFile = GetLastFile();
                 opened = false;
             }
