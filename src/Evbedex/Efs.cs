@@ -151,7 +151,7 @@ namespace Evbedex
             {
                 // in case it does not exist.
             }
-            Open(pathName);
+            Create(pathName);
         }
 
         /// <summary> Open the file system.
