@@ -139,6 +139,36 @@ namespace MidaDorSearch.Tests
             efs.Close();
         }
 
+        [Fact]
+        public void TheInfoDatabaseReadsBackAFileOver2GB()
+        {
+            string saved = Constants.sApplicationData;
+            Constants.sApplicationData = dir;
+            try
+            {
+                string path;
+                Efs efs = Container(out path);
+                FileInfoDB info = new FileInfoDB();
+                InfoEntry film = new InfoEntry(1, dir + "\\holiday.mpg", "Holiday");
+                film.lLength = 3L << 30;
+                film.dtWhen = new DateTime(2024, 5, 1, 10, 30, 0);
+                film.bSrcExists = true;
+                info.Add(film);
+                info.WriteInfo("izd", "izz", efs);              // as the builder writes it, then puts it in place
+                Index.Rename("izd", "infd");
+                efs.Close();
+
+                info = new FileInfoDB();
+                info.ReadInfo();
+                Assert.Equal(3L << 30, info.Get(1).lLength);
+                Assert.Equal(film.dtWhen, info.Get(1).dtWhen);
+            }
+            finally
+            {
+                Constants.sApplicationData = saved;
+            }
+        }
+
         /// <summary>Changes the container's header as a run that stopped midway leaves it.</summary>
         static void EditHeader(string path, Action<byte[]> edit)
         {

@@ -176,8 +176,8 @@ namespace Evbedex
             sPath = f[1];
             sTitle = f[2];
             dtWhen = System.Convert.ToDateTime(f[3]);
-            lLength = System.Convert.ToInt32(f[4]);
-            lWordCount = System.Convert.ToInt32(f[5]);
+            lLength = System.Convert.ToInt64(f[4]);
+            lWordCount = System.Convert.ToInt64(f[5]);
             bSrcExists = f[6] == "1" ? true : false;
             bSupportedContent = f[7] == "1" ? true : false;
             bIndexed = f[8] == "1" ? true : false;
