@@ -199,6 +199,42 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void TheInfoDatabaseSectionsReadTheSameAfterAnyOtherRead()
+        {
+            engine.Search(EngineFixture.Query(all: "keeper"));
+            DatabaseWrapper dbw = FHMain.EBS.DBW;
+            InfoEntry harbour = null;
+            for (int i = 1; i <= dbw.InfoCount; i++)
+                if (dbw.GetInfo(i) != null && dbw.GetInfo(i).sPath.EndsWith("harbour.txt"))
+                    harbour = dbw.GetInfo(i);
+            DatabaseReader reader = new DatabaseReader();
+            string version;
+            Assert.True(reader.Open(dbw.InfoDb, out version));
+            try
+            {
+                reader.GetInfo(harbour.iNum);
+                Assert.Contains(harbour.Filename + "<" + harbour.iNum + ">", reader.ReadGrepString());
+                reader.GetInfo(harbour.iNum);
+                Assert.Contains(reader.ReadFileDatesArray(),
+                    d => d.Filenum == harbour.iNum && Math.Abs((d.Modified - harbour.dtWhen).TotalSeconds) < 1);
+                reader.GetInfo(harbour.iNum);
+                Virtual.VirtualByteArray flags = reader.ReadFileValidFlags();
+                for (int i = 0; i < flags.Length * 8; i++)
+                    Assert.Equal(dbw.GetFileValidFlag(i), ((flags[i >> 3] >> (i & 7)) & 1) == 1);
+                reader.GetInfo(harbour.iNum);
+                flags = reader.ReadNumUsedFlags();
+                Assert.Equal(0, flags[0] & 1);                  // number 0 is never used
+                for (int i = 1; i <= dbw.InfoCount; i++)
+                    if (dbw.GetInfo(i) != null && dbw.GetInfo(i).bSrcExists)
+                        Assert.Equal(1, (flags[i >> 3] >> (i & 7)) & 1);
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
+
+        [Fact]
         public void TheRecordsOfADeletedFileAreRemovedFromTheIndex()
         {
             Assert.NotNull(engine.KeptFileRecords);

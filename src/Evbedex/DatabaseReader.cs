@@ -247,7 +247,7 @@ namespace Evbedex
             string      s;
             int         n;
             lock (Db) {
-                Position = Db.FileGrepOffset;
+                Db.Position = Db.FileGrepOffset;
                 n = Db.Read(bb, 0, Db.FileGrepLength);
                 s = StandardFonts.GetWinString(bb, 0, Db.FileGrepLength);
                 Position = Db.Position;
@@ -264,7 +264,7 @@ namespace Evbedex
             long  m;
             int   f;
             lock (Db) {
-                Position = Db.FileDatesOffset;
+                Db.Position = Db.FileDatesOffset;
                 for (i = 0; i < Db.InfoCount; i++) {
                     m = Db.ReadLong();
                     f = Db.ReadInteger();
@@ -281,7 +281,7 @@ namespace Evbedex
             Virtual.VirtualByteArray  a = new Virtual.VirtualByteArray();
             int   i;
             lock (Db) {
-                Position = Db.FileValidOffset;
+                Db.Position = Db.FileValidOffset;
                 for (i = 0; i < Db.FileValidLength; i++)
                     a[i] = (byte)(Db.ReadByte() ^ i);
             }
@@ -294,7 +294,7 @@ namespace Evbedex
             Virtual.VirtualByteArray  a = new Virtual.VirtualByteArray();
             int   i;
             lock (Db) {
-                Position = Db.NumUsedOffset;
+                Db.Position = Db.NumUsedOffset;
                 for (i = 0; i < Db.NumUsedLength; i++)
                     a[i] = (byte)(Db.ReadByte() ^ i);
             }
