@@ -199,6 +199,18 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void TheFileNameSearchTakesPlainTextAndPatternsWithoutAnEndAnchor()
+        {
+            engine.Search(EngineFixture.Query(all: "keeper"));   // the reader open
+            DatabaseWrapper dbw = FHMain.EBS.DBW;
+            Assert.EndsWith("orchard.txt", dbw.GetInfoFirst("orch", false).sPath);
+            Assert.EndsWith("orchard.txt", dbw.GetInfoFirst("^[^<>]*orchard", true).sPath);
+            // plain text is taken as it is, not as a pattern
+            Assert.Null(dbw.GetInfoFirst("h.rbour", false));
+            Assert.Null(dbw.GetInfoFirst("recipe(", false));
+        }
+
+        [Fact]
         public void TheInfoDatabaseSectionsReadTheSameAfterAnyOtherRead()
         {
             engine.Search(EngineFixture.Query(all: "keeper"));

@@ -252,6 +252,7 @@ namespace Evbedex
             Regex       rx_caret = new Regex(@"(?<![\[\\])\^");
             Regex       rx_dollar = new Regex(@"(?<!\\)\$");
             Regex       rx_union = new Regex(@"(?<!\\)\|");
+            Regex       rx_number = new Regex(@"<(?<index>[0-9]+)>");
 
             if (use_regex) {
                 pattern = filename_fragment;
@@ -259,7 +260,7 @@ namespace Evbedex
                 pattern = rx_dollar.Replace(pattern, @"<(?<index>[0-9]+)>");
             }
             else {
-                pattern = Regex.Replace(filename_fragment, @"[<>]", "");
+                pattern = Regex.Escape(Regex.Replace(filename_fragment, @"[<>]", ""));
                 pattern = ">[^<>]*" + pattern + "[^<>]*<";
             }
 
@@ -270,7 +271,10 @@ namespace Evbedex
                 FilenameGrepMatch = FilenameGrepRegex.Match(FilenameGrepString, start_offset);
                 if (!FilenameGrepMatch.Success)
                     break;
-                num = Convert.ToInt32(FilenameGrepMatch.Groups["index"].Value);
+                Group g = FilenameGrepMatch.Groups["index"];
+                if (!g.Success)     // a pattern not anchored at the end: the number ending the name the match starts in
+                    g = rx_number.Match(FilenameGrepString, FilenameGrepMatch.Index).Groups["index"];
+                num = Convert.ToInt32(g.Value);
                 e = GetInfo(num);
                 start_offset = FilenameGrepMatch.Index + FilenameGrepMatch.Length - 1;
             }
