@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -208,6 +209,19 @@ namespace MidaDorSearch.Tests
             // plain text is taken as it is, not as a pattern
             Assert.Null(dbw.GetInfoFirst("h.rbour", false));
             Assert.Null(dbw.GetInfoFirst("recipe(", false));
+        }
+
+        [Fact]
+        public void ADateSearchFindsTheFilesOfTheStartDayAndNeedsAnOpenDatabase()
+        {
+            engine.Search(EngineFixture.Query(all: "keeper"));
+            DatabaseWrapper dbw = FHMain.EBS.DBW;
+            DateTime lastTick = File.GetLastWriteTime(Path.Combine(engine.Docs, "harbour.txt")).Date.AddDays(1).AddTicks(-1);
+            List<string> found = new List<string>();
+            for (InfoEntry e = dbw.GetInfoFirst(lastTick, lastTick); e != null; e = dbw.GetInfoNext(lastTick))
+                found.Add(Path.GetFileName(e.sPath));
+            Assert.Contains("harbour.txt", found);
+            Assert.Null(new DatabaseWrapper().GetInfoFirst(lastTick, lastTick));
         }
 
         [Fact]

@@ -288,9 +288,9 @@ namespace Evbedex
             ModifiedFilenumAssoc    a, b;
             int          i;
 
-            if (FileDates.Length == 0)
+            if (FileDates == null || FileDates.Length == 0)
                 return null;
-            a = new ModifiedFilenumAssoc(mod1, 0);
+            a = new ModifiedFilenumAssoc(mod1.Date, 0);
             i = Array.BinarySearch(FileDates, a);
             if (i < 0)
                 i = ~i;
