@@ -261,6 +261,25 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void TheIndexFilesCleanupAndRenameLeaveOtherFilesAlone()
+        {
+            string[] others = { "backup-izz.il.txt", "d1.il.bak", "newsecondary.il.old" };
+            foreach (string name in others)
+                File.WriteAllText(Path.Combine(engine.App, name), "keep");
+            File.WriteAllText(Path.Combine(engine.App, "t7.il"), "a filtered text left by a stopped run");
+            Database.CleanupAppDir();
+            foreach (string name in others)
+                Assert.True(File.Exists(Path.Combine(engine.App, name)), name);
+            Assert.False(File.Exists(Path.Combine(engine.App, "t7.il")));
+
+            // an index file that a stopped merge never wrote is not there to rename
+            Index.Rename("izd", "izd-renamed");
+            Assert.False(File.Exists(Path.Combine(engine.App, "izd-renamed.il")));
+            foreach (string name in others)
+                File.Delete(Path.Combine(engine.App, name));
+        }
+
+        [Fact]
         public void TheRecordsOfADeletedFileAreRemovedFromTheIndex()
         {
             Assert.NotNull(engine.KeptFileRecords);

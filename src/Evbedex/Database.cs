@@ -16,7 +16,7 @@ namespace Evbedex
 	{
 		// 1: encodedIndex
 		// 3: mailinfo
-		static Regex regCleanupFiles = new Regex(@"^([dt]?\d+\.il)|(izz\.il)|(izd\.il)|(dzz\.il)|(dzd\.il)|(newsecondary\.il)$");
+		static Regex regCleanupFiles = new Regex(@"^(([dt]?\d+\.il)|(izz\.il)|(izd\.il)|(dzz\.il)|(dzd\.il)|(newsecondary\.il))$");
 		Regex regNewline = new Regex(@"\n");
 		const int EncodedIndexPos = 0;
 		const int HashFormatPos = 1;   // 2 bits

@@ -28,7 +28,8 @@ namespace Evbedex
         public static void Rename(string s1, string s2)
         {
             FileInfo f = new FileInfo(Constants.sApplicationData + "\\" + s1 + Constants.sDbExt);
-            f.MoveTo(Constants.sApplicationData + "\\" + s2 + Constants.sDbExt);
+            if (f.Exists)
+                f.MoveTo(Constants.sApplicationData + "\\" + s2 + Constants.sDbExt);
         }
 
         /// <summary>
