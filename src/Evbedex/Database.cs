@@ -620,7 +620,7 @@ namespace Evbedex
 
 		public void CloseIndexTextWriter()
 		{
-			IndexTextLength = (int)fsDB.Position - IndexTextOffset;
+			IndexTextLength = fsDB.Position - IndexTextOffset;
 		}
 
 		void DeleteTxt2File(int i)
@@ -1042,14 +1042,14 @@ namespace Evbedex
 
 			if (HashFormat == 0)
 			{
-				p.lIndexOffset = ((long)m[4]<<32) + (m[3]<<24) + (m[2]<<16) + (m[1]<<8) + m[0];
+				p.lIndexOffset = ((long)m[4]<<32) + ((long)m[3]<<24) + (m[2]<<16) + (m[1]<<8) + m[0];
 				p.iOvflOffset = (m[7]<<17) + (m[6]<<9) + (m[5]<<1) + ((m[4] >> 7) & 1);
 				p.iValid = (int)(((p.lIndexOffset >> 38)) & 1);
 				p.lIndexOffset &= 0x3fffffffff;
 			}
 			else if (HashFormat == 1)
 			{
-				p.lIndexOffset = ((long)m[5]<<40) + ((long)m[4]<<32) + (m[3]<<24) + (m[2]<<16) + (m[1]<<8) + m[0];
+				p.lIndexOffset = ((long)m[5]<<40) + ((long)m[4]<<32) + ((long)m[3]<<24) + (m[2]<<16) + (m[1]<<8) + m[0];
 				p.iOvflOffset = (m[9]<<25) + (m[8]<<17) + (m[7]<<9) + (m[6]<<1) + ((m[5] >> 7) & 1);
 				p.iValid = (int)(((p.lIndexOffset >> 46)) & 1);
 				p.lIndexOffset &= 0x3fffffffffff;
