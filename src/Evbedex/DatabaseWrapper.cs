@@ -134,24 +134,30 @@ namespace Evbedex
                 PrimaryDb = new Database("primary", w_tw);
                 Primary = new DatabaseReader();
                 b = Primary.Open(PrimaryDb, out sCreatorVersion);
-                if (!b)
+                if (!b) {
+                    CloseDatabaseReader();
                     return false;
+                }
                 infoCount = PrimaryDb.InfoCount;
             }
             if (SecondaryDbAvailable) {
                 SecondaryDb = new Database("secondary", w_tw);
                 Secondary = new DatabaseReader();
                 b = Secondary.Open(SecondaryDb, out sCreatorVersion);
-                if (!b)
+                if (!b) {
+                    CloseDatabaseReader();
                     return false;
+                }
                 infoCount = SecondaryDb.InfoCount;
             }
             if (InfoDbAvailable) {
                 InfoDb = new Database("info", null);
                 Info = new DatabaseReader();
                 b = Info.Open(InfoDb, out sCreatorVersion);
-                if (!b)
+                if (!b) {
+                    CloseDatabaseReader();
                     return false;
+                }
                 infoCount = InfoDb.InfoCount;
                 FilenameGrepString = Info.ReadGrepString();
                 FileDates = Info.ReadFileDatesArray();

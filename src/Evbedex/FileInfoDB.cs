@@ -104,21 +104,27 @@ namespace Evbedex
             if (t_InfoFI.Exists)
             {
                 ClearStreamReader rSR = new ClearStreamReader(t_InfoFI.FullName, FileMode.Open);
-                long lRecordStart = rSR.Position;
-                sInfoLine = rSR.ReadLine();
-                while (sInfoLine != null)
+                try
                 {
-                    // New Info Entry
-                    tE = new InfoEntry(sInfoLine);
-                    tE.bSrcExists = false;
-                    tE.lInfoFilePos = lRecordStart;
-                    Add(tE);
-                    iRecordsRead += 1;
-
-                    lRecordStart = rSR.Position;
+                    long lRecordStart = rSR.Position;
                     sInfoLine = rSR.ReadLine();
+                    while (sInfoLine != null)
+                    {
+                        // New Info Entry
+                        tE = new InfoEntry(sInfoLine);
+                        tE.bSrcExists = false;
+                        tE.lInfoFilePos = lRecordStart;
+                        Add(tE);
+                        iRecordsRead += 1;
+
+                        lRecordStart = rSR.Position;
+                        sInfoLine = rSR.ReadLine();
+                    }
                 }
-                rSR.Close();
+                finally
+                {
+                    rSR.Close();
+                }
                 Valid = true;
             }
         }
@@ -138,36 +144,40 @@ namespace Evbedex
             }
             ClearStreamWriter cSW_New = new ClearStreamWriter(info_new.FullName, FileMode.Create);
 
-
-            for (int i = 1; i <= iLast; i++)
+            try
             {
-                if (Contains(i))
+                for (int i = 1; i <= iLast; i++)
                 {
-                    infoUnit = Get(i);
-                    if (infoUnit.bSrcExists)
+                    if (Contains(i))
                     {
-                        sInfoLine = infoUnit.ToString();
-                        cSW_New.WriteLine(sInfoLine);
-                        iRecordsWritten += 1;
+                        infoUnit = Get(i);
+                        if (infoUnit.bSrcExists)
+                        {
+                            sInfoLine = infoUnit.ToString();
+                            cSW_New.WriteLine(sInfoLine);
+                            iRecordsWritten += 1;
+                        }
+                    }
+                }
+
+                for (int i = -1; i >= iLastN; i--)
+                {
+                    if (Contains(i))
+                    {
+                        infoUnit = Get(i);
+                        if (infoUnit.bSrcExists)
+                        {
+                            sInfoLine = infoUnit.ToString();
+                            cSW_New.WriteLine(sInfoLine);
+                            iRecordsWritten += 1;
+                        }
                     }
                 }
             }
-
-            for (int i = -1; i >= iLastN; i--)
+            finally
             {
-                if (Contains(i))
-                {
-                    infoUnit = Get(i);
-                    if (infoUnit.bSrcExists)
-                    {
-                        sInfoLine = infoUnit.ToString();
-                        cSW_New.WriteLine(sInfoLine);
-                        iRecordsWritten += 1;
-                    }
-                }
+                cSW_New.Close();
             }
-
-            cSW_New.Close();
             Database db = new Database(dinfoname, null);
             db.OpenDatabaseWriter(this, Constants.sApplicationData, dinfoname);
             db.StartHashWriter(0);
