@@ -150,6 +150,20 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void EncodedCharactersInTheQueryAreDecoded()
+        {
+            // %22 is a double quote, so the two words are searched as a phrase
+            string page = engine.Search("all=%22lighthouse+keeper%22&phrase=&any=&none=&date=&name=");
+            Assert.Contains("harbour.txt", page);
+            Assert.DoesNotContain("orchard.txt", page);
+
+            // %2F is a slash, so the date is read as a date
+            page = engine.Search("all=&phrase=&any=&none=&date=3%2F4%2F2005&name=");
+            Assert.Contains("Date: " + DateTime.Parse("3/4/2005").ToShortDateString(), page);
+            Assert.DoesNotContain("Bad date format", page);
+        }
+
+        [Fact]
         public void AWordInNoFileGivesTheEmptyResultMessage()
         {
             Assert.Contains("There are no files that match the search terms.", engine.Search(EngineFixture.Query(all: "zeppelin")));

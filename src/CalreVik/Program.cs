@@ -153,34 +153,34 @@ namespace CalreVik {
       string Query = Src;
 
       // Hex-code Single and Multi-character codes
-      Query.Replace("+", " ");
-      Query.Replace("%21", "!");
-      Query.Replace("%22", "\"");
-      Query.Replace("%23", "#");
-      Query.Replace("%24", "$");
-      Query.Replace("%26", "&");
-      Query.Replace("%27", "'");
-      Query.Replace("%2b", "+");
-      Query.Replace("%2c", ",");
-      Query.Replace("%2f", "/");
-      Query.Replace("%3a", ":");
-      Query.Replace("%3b", ";");
-      Query.Replace("%3c", "<");
-      Query.Replace("%3d", "=");
-      Query.Replace("%3e", ">");
-      Query.Replace("%28", "(");
-      Query.Replace("%29", ")");
-      Query.Replace("%40", "@");
-      Query.Replace("%5b", "[");
-      Query.Replace("%5c", "\\");
-      Query.Replace("%5d", "]");
-      Query.Replace("%5e", "^");
-      Query.Replace("%60", "`");
-      Query.Replace("%7b", "{");
-      Query.Replace("%7c", "|");
-      Query.Replace("%7d", "}");
-      Query.Replace("%7e", "~");
-      Query.Replace("%25", "%");
+      Query = Query.Replace("+", " ");
+      Query = Query.Replace("%21", "!");
+      Query = Query.Replace("%22", "\"");
+      Query = Query.Replace("%23", "#");
+      Query = Query.Replace("%24", "$");
+      Query = Query.Replace("%26", "&");
+      Query = Query.Replace("%27", "'");
+      Query = Query.Replace("%2b", "+");
+      Query = Query.Replace("%2c", ",");
+      Query = Query.Replace("%2f", "/");
+      Query = Query.Replace("%3a", ":");
+      Query = Query.Replace("%3b", ";");
+      Query = Query.Replace("%3c", "<");
+      Query = Query.Replace("%3d", "=");
+      Query = Query.Replace("%3e", ">");
+      Query = Query.Replace("%28", "(");
+      Query = Query.Replace("%29", ")");
+      Query = Query.Replace("%40", "@");
+      Query = Query.Replace("%5b", "[");
+      Query = Query.Replace("%5c", "\\");
+      Query = Query.Replace("%5d", "]");
+      Query = Query.Replace("%5e", "^");
+      Query = Query.Replace("%60", "`");
+      Query = Query.Replace("%7b", "{");
+      Query = Query.Replace("%7c", "|");
+      Query = Query.Replace("%7d", "}");
+      Query = Query.Replace("%7e", "~");
+      Query = Query.Replace("%25", "%");
 
 
       // Reduce spaces
@@ -204,7 +204,7 @@ namespace CalreVik {
         Pair[1] = regSpaces.Replace(Pair[1], " ");
         if (Terms[0].Equals("")) Terms = new String[0];
         haSearchTerms.Add(Pair[0], Terms);
-        if (Pair[0] == "date") Pair[1] = Pair[1].Replace("%2F", "/");
+        if (Pair[0] == "date") Pair[1] = Pair[1].Replace("%2f", "/");
         hsSearchTerms[Pair[0]] = Pair[1];
         SearchTermCount += Terms.Length;
       }
