@@ -164,6 +164,27 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void ATermWithRegexCharactersIsHighlightedAndNavigatedAsPlainText()
+        {
+            string page = engine.Search("all=&phrase=&any=(soup pumpkin&none=&date=&name=");
+            Assert.Contains("recipe.html", page);
+            Assert.Contains("Simmer the pumpkin soup", page);
+
+            // the extract's navigation links look for the same terms in the file
+            int num = 0;
+            for (int i = 1; i <= FHMain.EBS.DBW.InfoCount; i++)
+            {
+                InfoEntry info = FHMain.EBS.DBW.GetInfo(i);
+                if (info != null && info.sPath.EndsWith("recipe.html"))
+                    num = i;
+            }
+            Assert.NotEqual(0, num);
+            FHMain.EBS.insert_extract_alt("nav?<<-" + num + "-0-400-0-200");
+            FHMain.EBS.insert_extract_alt("nav?>>-" + num + "-0-400-0-200");
+            Assert.Contains("Simmer the pumpkin soup", engine.Page);
+        }
+
+        [Fact]
         public void AWordInNoFileGivesTheEmptyResultMessage()
         {
             Assert.Contains("There are no files that match the search terms.", engine.Search(EngineFixture.Query(all: "zeppelin")));

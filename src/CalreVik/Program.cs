@@ -278,7 +278,7 @@ namespace CalreVik {
         if (line.Length > 0) {
           foreach (string the_term in terms) {
             if (backwards) {
-              string szQuery = "\\W" + the_term + "\\W";
+              string szQuery = "\\W" + Regex.Escape(the_term) + "\\W";
               Match mqs = Regex.Match(line, szQuery, RegexOptions.RightToLeft);
               if (mqs.Length > 0) {
                 int ind = mqs.Index; 
@@ -289,7 +289,7 @@ namespace CalreVik {
               }
             }
             else {
-              string szQuery = "\\W" + the_term + "\\W";
+              string szQuery = "\\W" + Regex.Escape(the_term) + "\\W";
               Match mqs = Regex.Match(line, szQuery);
               if (mqs.Length > 0) {
                 int ind = mqs.Index; 
@@ -483,7 +483,7 @@ namespace CalreVik {
       string szQ1 = "";
       string szQ2 = "";
       foreach (String s_Word in lsLastHilite) {
-        szQ1 = szQ1 + szQ2 + "\\W" + Regex.Replace(s_Word, " ", " +") + "\\W";
+        szQ1 = szQ1 + szQ2 + "\\W" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\W";
         szQ2 = "|";
       }
 
@@ -585,7 +585,7 @@ namespace CalreVik {
               stWordTest = regW.Replace(stWordTest, " ");
               string stLine = line.ToLower();
               if (stWordTest != "") {
-                string szQuery = "\\W" + stWordTest + "\\W";
+                string szQuery = "\\W" + Regex.Escape(stWordTest) + "\\W";
                 Match mqs = Regex.Match(stLine, szQuery);
                 if (mqs.Success) {
                   int iTest = mqs.Index; 
@@ -687,7 +687,7 @@ namespace CalreVik {
         string szQ1 = "";
         string szQ2 = "";
         foreach (String s_Word in lsHilite) {
-          szQ1 = szQ1 + szQ2 + "\\b" + Regex.Replace(s_Word, " ", " +") + "\\b";
+          szQ1 = szQ1 + szQ2 + "\\b" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\b";
           szQ2 = "|";
         }
 
