@@ -164,6 +164,20 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void LastWeekRunsFromSundayToSaturdayOfThePreviousWeek()
+        {
+            string page = engine.Search("all=&phrase=&any=&none=&date=last week&name=");
+            System.Text.RegularExpressions.Match range =
+                System.Text.RegularExpressions.Regex.Match(page, "Date range: (\\S+) to (\\S+)");
+            Assert.True(range.Success, page);
+            DateTime first = DateTime.Parse(range.Groups[1].Value), last = DateTime.Parse(range.Groups[2].Value);
+            Assert.Equal(DayOfWeek.Sunday, first.DayOfWeek);
+            Assert.Equal(first.AddDays(6), last);
+            Assert.True(last < DateTime.Today);
+            Assert.True(first >= DateTime.Today.AddDays(-14));
+        }
+
+        [Fact]
         public void ATermWithRegexCharactersIsHighlightedAndNavigatedAsPlainText()
         {
             string page = engine.Search("all=&phrase=&any=(soup pumpkin&none=&date=&name=");

@@ -785,7 +785,7 @@ namespace CalreVik {
         }
 
         else if (Regex.IsMatch(spec, "last +weeks?$")) {
-          dr.t1 = dtToday.AddDays(-((int)dtToday.DayOfWeek-7));
+          dr.t1 = dtToday.AddDays(-((int)dtToday.DayOfWeek+7));
           dr.t2 = dtToday.AddDays(6 - (int)dtToday.DayOfWeek - 7);
         }
 
