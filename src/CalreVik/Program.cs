@@ -256,8 +256,10 @@ namespace CalreVik {
       b_Done = false;
       EfsStreamReader reader = new EfsStreamReader(Efs);
       reader.Open(finfo);
-      if (lSeekLoc > reader.Length)
+      if (lSeekLoc > reader.Length) {
+        reader.Close();
         return -1;
+      }
       reader.Position = lSeekLoc;
 
       while (b_Found == false) {
