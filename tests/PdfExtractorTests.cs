@@ -213,6 +213,20 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void StringsShownWithNoFontOrAFontThatFailedToLoadAreRead()
+        {
+            bool ok;
+            string title;
+            // F1 lists widths but not the codes they start from, so it does not load
+            string text = Extract(OnePage("<< /Type /Font /Subtype /TrueType /BaseFont /Odd /Widths [500 500] >>", Stream("",
+                "BT 72 700 Td (puffin) Tj 0 -20 Td <676f6f7365> Tj 0 -20 Td (tern\\163 \\62nd) Tj"
+                + " /F1 12 Tf 0 -20 Td (wren) Tj ET")), out ok, out title);
+
+            Assert.True(ok);
+            Assert.Contains("puffin goose terns 2nd wren", text);
+        }
+
+        [Fact]
         public void Ascii85DecodesZGroupsWhiteSpaceAndAShortLastGroup()
         {
             FilterStream a85 = new Ascii85FilterStream(new FilterStream(new MemoryStream(Latin1.GetBytes("z 9jqo^\n9jqo~>"))));

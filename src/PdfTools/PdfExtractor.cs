@@ -481,7 +481,7 @@ namespace PdfTools
 					escaped = false;
 					if (octal != 0)
 					{
-						pstr = pstr + m_Font.GetChar(octal);
+						pstr = pstr + ((m_Font != null) ? m_Font.GetChar(octal) : Convert.ToChar(octal));
 					}
 				}
 				else if (escaped)
@@ -559,7 +559,7 @@ namespace PdfTools
 
 				if (i != 0)
 				{
-					c = m_Font.GetChar(i);
+					c = (m_Font != null) ? m_Font.GetChar(i) : Convert.ToChar(i);
 					if (c == '\\' || c == '(' || c == ')')
 					{
 						pstr = pstr + '\\';
@@ -3024,7 +3024,11 @@ namespace PdfTools
 					ca = "";
 					ca += s[i];
 					s2 += ca[0];
-					if (fi.UseUnencodedWidths)
+					if (fi == null)
+					{
+						wid = 0;
+					}
+					else if (fi.UseUnencodedWidths)
 					{
 						wid = fi.Width(ca[0]);
 					}
@@ -3284,7 +3288,7 @@ namespace PdfTools
 								}
 								if (nval != 0)
 								{
-									ch = this.m_Font.GetChar(nval);
+									ch = (this.m_Font != null) ? this.m_Font.GetChar(nval) : Convert.ToChar(nval);
 									ss += ch;
 								}
 								nhi = true;
