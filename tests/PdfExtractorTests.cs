@@ -213,6 +213,21 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void NestedParenthesesAndShowArraysThatBeginWithAHexStringAreReadWhole()
+        {
+            bool ok;
+            string title;
+            string text = Extract(OnePage(Helvetica, Stream("",
+                "BT /F1 12 Tf 72 700 Td (a (nested) bracket) Tj 0 -14 Td (marigold) Tj"
+                + " 0 -14 Td [<48656c6c6f> -250 (walrus) 120 (tusk)] TJ ET")), out ok, out title);
+
+            Assert.Contains("a (nested) bracket marigold", text);
+            Assert.Contains("Hello", text);
+            Assert.Contains("walrus", text);
+            Assert.Contains("tusk", text);
+        }
+
+        [Fact]
         public void StringsShownWithNoFontOrAFontThatFailedToLoadAreRead()
         {
             bool ok;

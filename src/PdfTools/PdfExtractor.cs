@@ -554,6 +554,10 @@ namespace PdfTools
 								parens--;
 							}
 						}
+						if (c == '(')
+						{
+							parens++;
+						}
 					}
 				}
 
@@ -592,7 +596,7 @@ namespace PdfTools
 					throw new Exception("stream failure while hex string");
 				}
 			}
-			this.ReadChar();
+			pstr = pstr + this.ReadChar();
 			return pstr;
 		}
 
@@ -3246,6 +3250,7 @@ namespace PdfTools
 					ss = "";
 					nhi = true;
 					nval = 0;
+					last = s.Length;
 					for (int c = first + 1; c < s.Length; c++)
 					{
 						ch = s[c];
@@ -3295,7 +3300,6 @@ namespace PdfTools
 							}
 						}
 					}
-					last = s.Length;
 				}
 				else
 				{
