@@ -34,15 +34,17 @@ namespace MidaDorSearch.Tests
             Directory.Delete(dir, true);
         }
 
-        /// <summary>The text ExtractPdf stores for the PDF, with its white space made single spaces.</summary>
-        string Extract(byte[] pdf, out bool ok, out string title)
+        /// <summary>The text ExtractPdf stores for the PDF, with its white space made single spaces;
+        /// with heldOpen, another reader holds the file open meanwhile.</summary>
+        string Extract(byte[] pdf, out bool ok, out string title, bool heldOpen = false)
         {
             string path = Path.Combine(dir, "doc.pdf");
             File.WriteAllBytes(path, pdf);
             EfsFileInfo info = new EfsFileInfo(efs);
             EfsStreamWriter esw = new EfsStreamWriter(efs);
             esw.Open(info);
-            ok = new PdfExtractor().ExtractPdf(path, esw, out title);
+            using (FileStream other = heldOpen ? File.OpenRead(path) : null)
+                ok = new PdfExtractor().ExtractPdf(path, esw, out title);
             esw.Close();
 
             EfsStreamReader reader = new EfsStreamReader(efs);
@@ -239,6 +241,17 @@ namespace MidaDorSearch.Tests
 
             Assert.True(ok);
             Assert.Contains("puffin goose terns 2nd wren", text);
+        }
+
+        [Fact]
+        public void AFileThatAnotherProgramHasOpenIsRead()
+        {
+            bool ok;
+            string title;
+            string text = Extract(OnePage(Helvetica, Stream("", "BT /F1 12 Tf 72 700 Td (shared) Tj ET")), out ok, out title, true);
+
+            Assert.True(ok);
+            Assert.Contains("shared", text);
         }
 
         [Fact]

@@ -879,7 +879,7 @@ namespace PdfTools
 			try
 			{
 				m_SourceStream = null;
-				m_SourceStream = m_SourceFileInfo.Open(FileMode.Open);
+				m_SourceStream = m_SourceFileInfo.OpenRead();
 			}
 			catch
 			{
