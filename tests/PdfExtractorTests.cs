@@ -255,6 +255,36 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void AnEmptyStreamInAContentsArrayDoesNotEndThePage()
+        {
+            bool ok;
+            string title;
+            byte[] pdf = MakePdf("<< /Type /Catalog /Pages 3 0 R >>", "<<>>",
+                "<< /Type /Pages /Kids [4 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 3 0 R /Resources << /Font << /F1 5 0 R >> >> /Contents [6 0 R 7 0 R 8 0 R] >>",
+                Helvetica,
+                Stream("", "BT /F1 12 Tf 72 700 Td (kingfisher) Tj ET\n"),
+                Stream("", ""),
+                Stream("/FlateDecode", "BT /F1 12 Tf 72 680 Td (heron) Tj ET\n"));
+            string text = Extract(pdf, out ok, out title);
+            Assert.Contains("kingfisher heron", text);
+
+            // the contents read as one stream, which keeps giving end of data once it is read
+            string path = Path.Combine(dir, "doc.pdf");
+            PdfExtractor extractor = new PdfExtractor();
+            Assert.True(extractor.Open(path, null, out title));
+            extractor.Position = Latin1.GetString(pdf).IndexOf("[6 0 R") + 1;
+            PdfContentsStream contents = new PdfContentsStream(extractor);
+            List<byte> bytes = new List<byte>();
+            for (int b; (b = contents.ReadByte()) >= 0; )
+                bytes.Add((byte)b);
+            Assert.Equal("BT /F1 12 Tf 72 700 Td (kingfisher) Tj ET\nBT /F1 12 Tf 72 680 Td (heron) Tj ET\n",
+                Latin1.GetString(bytes.ToArray()));
+            Assert.Equal(-1, contents.ReadByte());
+            Assert.Equal(-1, contents.PeekByte());
+        }
+
+        [Fact]
         public void Ascii85DecodesZGroupsWhiteSpaceAndAShortLastGroup()
         {
             FilterStream a85 = new Ascii85FilterStream(new FilterStream(new MemoryStream(Latin1.GetBytes("z 9jqo^\n9jqo~>"))));

@@ -65,10 +65,12 @@ namespace PdfTools
 						Pdf.Streaming = true;
 
 						if (Input == null) {
+							EndOfStream = true;
 							ret = -1;
 						}
 						else {
-							ret = Input.ReadByte();
+							// an empty stream moves on to the next one
+							ret = ReadByte();
 						}
 					}
 				}
