@@ -285,6 +285,18 @@ namespace MidaDorSearch.Tests
         }
 
         [Fact]
+        public void LzwDecodesZeroBytesAndAPeekedByteIsReadAgain()
+        {
+            byte[] data = Latin1.GetBytes("BT\0(a\0b)\0(a\0b)\0(a\0b) Tj");
+            FilterStream lzw = new LZWFilterStream(new FilterStream(new MemoryStream(Lzw(data))));
+
+            Assert.Equal('B', lzw.PeekByte());
+            byte[] bytes = new byte[100];
+            Assert.Equal(data.Length, lzw.Read(bytes, 0, 100));
+            Assert.Equal(Latin1.GetString(data), Latin1.GetString(bytes, 0, data.Length));
+        }
+
+        [Fact]
         public void Ascii85DecodesZGroupsWhiteSpaceAndAShortLastGroup()
         {
             FilterStream a85 = new Ascii85FilterStream(new FilterStream(new MemoryStream(Latin1.GetBytes("z 9jqo^\n9jqo~>"))));

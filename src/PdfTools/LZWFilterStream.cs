@@ -167,7 +167,7 @@ namespace PdfTools
 				if (input == EOD)
 					return -1;
 
-				if (input <= 0)
+				if (input < 0)
 					return -1;
 
 				// a code not yet in the table is only valid when it is
@@ -192,7 +192,7 @@ namespace PdfTools
 
 				character = decodedBuff[0];
 
-				if (oldCode > 0 && nextCode < MAX_CODES)
+				if (oldCode >= 0 && nextCode < MAX_CODES)
 				{
 					oldEntry = (LZWTableEntry)translation[oldCode];
 					translation.Insert(nextCode++, new LZWTableEntry(character, oldEntry));
@@ -309,7 +309,7 @@ namespace PdfTools
 
 		public override int Read(byte[] buff, int offset, int count)
 		{
-			return Input.Read(buff, offset, count);
+			return base.Read(buff, offset, count);
 		}
     }
 }
