@@ -484,7 +484,9 @@ namespace PdfTools
 						pstr = pstr + ((m_Font != null) ? m_Font.GetChar(octal) : Convert.ToChar(octal));
 					}
 				}
-				else if (escaped)
+
+				// the character after a short octal escape is read as any other
+				if (escaped)
 				{
 					if (c == 'n')
 					{
@@ -2200,7 +2202,7 @@ namespace PdfTools
 						if (m_Args.Count > 2)
 						{
 							tmfs = Convert.ToSingle((string)m_Args[0]);
-							trecs.Tc(tmfs);
+							trecs.Tw(tmfs);
 							tmfs = Convert.ToSingle((string)m_Args[1]);
 							trecs.Tc(tmfs);
 							trecs.T();
