@@ -176,7 +176,9 @@ namespace Virtual {
 			if (pageList.Count > currentGetPage) {
 				BytePage bp = (BytePage) pageList[currentGetPage];
 				DeletePage(bp);
-				pageList[currentGetPage] = null;
+				// the next page moves into this place
+				pageList.RemoveAt(currentGetPage--);
+				allocatedPages--;
 				return bp;
 			}
 			else
