@@ -139,7 +139,7 @@ namespace Virtual {
 				ptab[pind] = newpage;
 				if (maxPages > 0) {
 					if (allocatedPages >= maxPages) {
-						int randindex = rand.Next(allocatedPages - 1);
+						int randindex = rand.Next(allocatedPages);
 						oldpage = (BytePage) pageList[randindex];
 						pageList.RemoveAt(randindex);
 
