@@ -147,6 +147,10 @@ namespace MidaDorSearch.Tests
             Assert.DoesNotContain("harbour.txt", page);
             Assert.DoesNotContain("orchard.txt", engine.Search(EngineFixture.Query(name: "*.html")));
             Assert.Contains("Bad filename specification", engine.Search(EngineFixture.Query(name: "a<b")));
+
+            // an & or = in the name is part of the name, not the start of another field
+            Assert.Contains("There are no files that match", engine.Search(EngineFixture.Query(name: "q&a")));
+            Assert.Contains("There are no files that match", engine.Search(EngineFixture.Query(name: "a=b")));
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace CalreVik {
     Regex regSearch = new Regex("^search-");
     Regex regDashOrHook = new Regex("[-?]");
     Regex regNotHook = new Regex("^[^?]+\\?");
-    Regex regAmpersand = new Regex("&");
+    Regex regAmpersand = new Regex("&(?=[a-z]+=)");
     Regex regEquals = new Regex("=");
     Regex regPlus = new Regex("\\+");
     Regex regRootHtml = new Regex("^/[^/]+\\.html");
@@ -198,7 +198,7 @@ namespace CalreVik {
       string[] Args = regAmpersand.Split(Search);
       foreach (String arg in Args) {
 
-        string[] Pair = regEquals.Split(arg);
+        string[] Pair = regEquals.Split(arg, 2);
         string[] Terms = regPlus.Split(Pair[1]);
         Pair[1] = regPlus.Replace(Pair[1], " ");
         Pair[1] = regSpaces.Replace(Pair[1], " ");
