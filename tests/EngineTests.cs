@@ -247,6 +247,7 @@ namespace MidaDorSearch.Tests
             Assert.Equal("lighthouse", search.AdvancedAll);
             Assert.Equal("sea-shanty", search.AdvancedWithout);
             Assert.Equal("harb", search.AdvancedFilename);
+            Assert.Equal("q&a", FHMain.EBS.G.PerformSearch_ConvertSearchArgs(new[] { "GET", "search-1-10?" + EngineFixture.Query(name: "q&a") }).AdvancedFilename);
             FHMain.EBS.G.PerformSearch(search, false, false);
             Assert.Contains("harbour.txt", engine.Page);
             Assert.DoesNotContain("orchard.txt", engine.Page);

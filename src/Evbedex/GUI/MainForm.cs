@@ -1089,7 +1089,7 @@ namespace Evbedex.GUI {
             if (SearchArgs.Length < 2) {
                 return args;
             }
-            Regex regex = new Regex("&");
+            Regex regex = new Regex("&(?=[a-z]+=)");      // an & inside a value, as in a file name, stays in it
             Regex regex2 = new Regex("[-?]");
             Regex regex3 = new Regex("=");
             string[] strArray = regex2.Split(SearchArgs[1], 4);     // search, LO, HI and the query, whose terms may hold hyphens
