@@ -2539,7 +2539,7 @@ namespace PdfTools
 
 					font = (string)htFont["/BaseFont"];
 					font = font.Substring(1, font.Length - 1);
-					fi = m_Fab14.FontInfo(symname, font.Substring(1, font.Length - 1));
+					fi = m_Fab14.FontInfo(symname, font);
 					if (fi != null)
 					{
 						m_Fonts.Add(refnorm, fi);

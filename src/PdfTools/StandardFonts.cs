@@ -83,12 +83,12 @@ namespace PdfTools
 		}
 
 		// A standard Latin font by its /BaseFont name, which the extractor hands on
-		// without its first letter ("elvetica-Bold"); null for other fonts.
+		// without its slash ("Helvetica-Bold"); null for other fonts.
 		public FontInfo FontInfo(string name, string baseFont)
 		{
 			foreach (string font in LatinFonts.Split(' '))
 			{
-				if (font.Substring(1) == baseFont)
+				if (font == baseFont)
 				{
 					if (font.StartsWith("Courier"))
 					{
