@@ -263,6 +263,8 @@ namespace MidaDorSearch.Tests
             // plain text is taken as it is, not as a pattern
             Assert.Null(dbw.GetInfoFirst("h.rbour", false));
             Assert.Null(dbw.GetInfoFirst("recipe(", false));
+            // a pattern matches in the names, not in the numbers that end them: no name here holds a digit
+            Assert.Null(dbw.GetInfoFirst("[0-9]", true));
         }
 
         [Fact]

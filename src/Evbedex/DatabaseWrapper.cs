@@ -264,6 +264,7 @@ namespace Evbedex
                 pattern = filename_fragment;
                 pattern = rx_caret.Replace(pattern, @"(?<=\>)");
                 pattern = rx_dollar.Replace(pattern, @"<(?<index>[0-9]+)>");
+                pattern = @"(?<!<[0-9]*)(?:" + pattern + ")";     // a match begins in a name, not in the number ending it
             }
             else {
                 pattern = Regex.Escape(Regex.Replace(filename_fragment, @"[<>]", ""));
