@@ -29,7 +29,7 @@ namespace Virtual {
 
         public VirtualByteArray() {
 			Levels = 1;
-			TotalSize = 1024*2048;
+			TotalSize = Constants.PageTableSize * Constants.PageSize;
 			TopPageTable = new BytePageTable();	 
 			allocatedPages = 0;
 
@@ -42,7 +42,7 @@ namespace Virtual {
 
 		public VirtualByteArray(int maxpages) {
 			Levels = 1;
-			TotalSize = 1024*2048;
+			TotalSize = Constants.PageTableSize * Constants.PageSize;
 			TopPageTable = new BytePageTable();	 
 			allocatedPages = 0;
 
@@ -62,13 +62,13 @@ namespace Virtual {
 				BytePage newbuff;
 				BytePage oldbuff;
 				BytePage tpage = get_page(i,out newbuff,out oldbuff);
-				return (tpage[i & 0x7FF]);
+				return (tpage[i & Constants.PageMask]);
 			}
             set {
 				BytePage newbuff;
 				BytePage oldbuff;
 				BytePage tpage = get_page(i,out newbuff,out oldbuff);
-				tpage[i & 0x7FF] = value;
+				tpage[i & Constants.PageMask] = value;
 				if (i >= Size)
 					Size = i + 1;				
 			}
@@ -76,18 +76,18 @@ namespace Virtual {
 
 		public byte GetByte(long i, out BytePage newbuff, out BytePage oldbuff) {
 			BytePage tpage = get_page(i,out newbuff,out oldbuff);
-			return (tpage[i & 0x7FF]);
+			return (tpage[i & Constants.PageMask]);
 		}
 		 
 		public void SetByte(long i, byte b, out BytePage newbuff, out BytePage oldbuff) {
 			BytePage tpage = get_page(i,out newbuff,out oldbuff);
-			tpage[i & 0x7FF] = b;
+			tpage[i & Constants.PageMask] = b;
 			if (i >= Size)
 				Size = i + 1;				
 		}
 		 
 		public long PageSize {
-			get { return 2048; }
+			get { return Constants.PageSize; }
 		}
 
 		public long Length {
@@ -105,10 +105,10 @@ namespace Virtual {
 			long addr = target.Addr;
 			BytePageTable ptab = TopPageTable;			
 			for (int iter = Levels; iter > 1; iter--) {
-				long index = (addr >> (10*(iter - 1) + 11)) & 0x3FF;
+				long index = (addr >> (Constants.PageTableBits*(iter - 1) + Constants.PageBits)) & Constants.PageTableMask;
 				ptab = (BytePageTable) ptab[index];
 			}
-			long ind = (addr >> 11) & 0x3FF; 
+			long ind = (addr >> Constants.PageBits) & Constants.PageTableMask; 
 			BytePage tmp = (BytePage) ptab[ind];	
 			ptab[ind] = null;
 			
@@ -128,14 +128,14 @@ namespace Virtual {
 			int iter;
 			BytePageTable ptab = TopPageTable;
 			for (iter = Levels; iter > 1; iter--) {
-				long ind = (index >> (10*(iter - 1) + 11)) & 0x3FF;
+				long ind = (index >> (Constants.PageTableBits*(iter - 1) + Constants.PageBits)) & Constants.PageTableMask;
 				if (ptab[ind] == null)
 					ptab[ind] = new BytePageTable();
 				ptab = (BytePageTable) ptab[ind];
 			}
-			long pind = (index >> 11) & 0x3FF; 
+			long pind = (index >> Constants.PageBits) & Constants.PageTableMask; 
 			if (ptab[pind] == null) {
-				newpage = new BytePage(index & (~0x7FF));
+				newpage = new BytePage(index & (~Constants.PageMask));
 				ptab[pind] = newpage;
 				if (maxPages > 0) {
 					if (allocatedPages >= maxPages) {
@@ -162,7 +162,7 @@ namespace Virtual {
 			TopPageTable = new BytePageTable();
 			TopPageTable[0] = tmp;
 
-			long multfactor = 1024;
+			long multfactor = Constants.PageTableSize;
 			TotalSize *= multfactor;
 			Levels++;
 		}	
@@ -189,7 +189,7 @@ namespace Virtual {
 		private Object[] PageTable;
 
 		public BytePageTable() {
-			PageTable = new Object[1024];
+			PageTable = new Object[Constants.PageTableSize];
 		}
 		
 		public Object this[long i] {
@@ -205,8 +205,8 @@ namespace Virtual {
 		public byte[] Page;
 		public long Addr;	    			
 		public BytePage(long addr) {		
-			Addr = addr & (~0x7FF);
-			Page = new byte[2048];
+			Addr = addr & (~Constants.PageMask);
+			Page = new byte[Constants.PageSize];
 		}
 		public byte this[long i] {
 			get {
