@@ -109,10 +109,7 @@ namespace Virtual {
 				ptab = (BytePageTable) ptab[index];
 			}
 			long ind = (addr >> Constants.PageBits) & Constants.PageTableMask; 
-			BytePage tmp = (BytePage) ptab[ind];	
 			ptab[ind] = null;
-			
-			tmp = null;			
 		}
 		private BytePage get_page(long index, out BytePage newpage, out BytePage oldpage) {
 			/* This method returns the BytePage object associated with a given
@@ -162,8 +159,7 @@ namespace Virtual {
 			TopPageTable = new BytePageTable();
 			TopPageTable[0] = tmp;
 
-			long multfactor = Constants.PageTableSize;
-			TotalSize *= multfactor;
+			TotalSize *= Constants.PageTableSize;
 			Levels++;
 		}	
 
