@@ -29,7 +29,7 @@ namespace PdfTools
 
 		private FontInfo m_Font;
 
-		private Hashtable DCA;
+		private Hashtable m_KeptDictKeys;
 
 		private ArrayList m_Args;
 
@@ -1528,7 +1528,7 @@ namespace PdfTools
 					eval = eval.Trim();
 				}
 				this.ParseWhiteSpace();
-				if (DCA.Contains(ename) || loadall)
+				if (m_KeptDictKeys.Contains(ename) || loadall)
 				{
 					dict.Add(ename, eval);
 				}
@@ -2834,18 +2834,18 @@ namespace PdfTools
 
 		private void Init()
 		{
-			DCA = new Hashtable();
-			DCA.Add("/Length", true);
-			DCA.Add("/Filter", true);
-			DCA.Add("/Encoding", true);
-			DCA.Add("/FirstChar", true);
-			DCA.Add("/LastChar", true);
-			DCA.Add("/Widths", true);
-			DCA.Add("/BaseFont", true);
-			DCA.Add("/Type", true);
-			DCA.Add("/Page", true);
-			DCA.Add("/Pages", true);
-			DCA.Add("/Kids", true);
+			m_KeptDictKeys = new Hashtable();
+			m_KeptDictKeys.Add("/Length", true);
+			m_KeptDictKeys.Add("/Filter", true);
+			m_KeptDictKeys.Add("/Encoding", true);
+			m_KeptDictKeys.Add("/FirstChar", true);
+			m_KeptDictKeys.Add("/LastChar", true);
+			m_KeptDictKeys.Add("/Widths", true);
+			m_KeptDictKeys.Add("/BaseFont", true);
+			m_KeptDictKeys.Add("/Type", true);
+			m_KeptDictKeys.Add("/Page", true);
+			m_KeptDictKeys.Add("/Pages", true);
+			m_KeptDictKeys.Add("/Kids", true);
 			m_Fonts = new Hashtable();
 			m_Fab14 = new StandardFonts();
 			m_CurrentPageNumber = 0;
