@@ -2503,19 +2503,19 @@ namespace PdfTools
 						}
 					}
 
-					ushort[] space2 = new ushort[total];
+					ushort[] widths = new ushort[total];
 					int start = 0;
 					int p = 0;
 					for (int i = 0; i < widtharr.Length; i++)
 					{
 						if (widtharr[i] == ' ')
 						{
-							space2[start] = Convert.ToUInt16(Convert.ToSingle(widtharr.Substring(p, i - p)));
+							widths[start] = Convert.ToUInt16(Convert.ToSingle(widtharr.Substring(p, i - p)));
 							start++;
 							p = i + 1;
 						}
 					}
-					space2[start] = (Convert.ToUInt16(Convert.ToSingle(widtharr.Substring(p, widtharr.Length-p))));
+					widths[start] = (Convert.ToUInt16(Convert.ToSingle(widtharr.Substring(p, widtharr.Length-p))));
 
 					string widthname;
 
@@ -2529,7 +2529,7 @@ namespace PdfTools
 						widthname = null;
 					}
 
-					fi = m_Fab14.FontInfo(symname, widthname, first, last, false, 0, space2);
+					fi = m_Fab14.FontInfo(symname, widthname, first, last, false, 0, widths);
 
 					m_Fonts.Add(refnorm, fi);
 				}
