@@ -2279,16 +2279,16 @@ namespace PdfTools
 		private FilterStream GetStream(long pos)
 		{
 			object f;
-			Hashtable hashtable;
+			Hashtable dict;
 			string[] filter;
 
 			this.ReadLine(pos);
-			hashtable = this.ReadDict(pos, false);
-			if (!hashtable.Contains("/Length"))
+			dict = this.ReadDict(pos, false);
+			if (!dict.Contains("/Length"))
 			{
 				throw (new Exception("Stream dictionary does not contain /Length entry"));
 			}
-			this.ResolveToInt((string)hashtable["/Length"], out this.m_StreamLength);
+			this.ResolveToInt((string)dict["/Length"], out this.m_StreamLength);
 			m_StreamRemaining = m_StreamLength;
 
 			ParseWhiteSpace();
@@ -2298,9 +2298,9 @@ namespace PdfTools
 			f = new UnfilteredStream(m_Buff, m_StreamLength);
 			m_Streaming = true;
 
-			if (hashtable.Contains("/Filter"))
+			if (dict.Contains("/Filter"))
 			{
-				filter = SplitArray((string)hashtable["/Filter"]);
+				filter = SplitArray((string)dict["/Filter"]);
 				foreach(string flt in filter)
 				{
 					if (flt == "/FlateDecode")
