@@ -2709,7 +2709,7 @@ namespace PdfTools
 			long ckpos;
 
 			long cpos = this.Position;
-			long count;
+			long num;
 			int genc;
 			ObjRef oref;
 			long npos;
@@ -2741,7 +2741,7 @@ namespace PdfTools
 					throw new Exception("Pages array is not properly formed: " + kpos);
 				}
 
-				while (this.ParseLong(out count))
+				while (this.ParseLong(out num))
 				{
 					if (! this.ParseInt(out genc))
 					{
@@ -2751,7 +2751,7 @@ namespace PdfTools
 					{
 						throw new Exception("Pages array is not properly formed: " + kpos);
 					}
-					oref = new ObjRef(count, 0, genc);
+					oref = new ObjRef(num, 0, genc);
 
 					npos = this.Position;
 					this.WritePages(oref, PageNum);
