@@ -824,7 +824,6 @@ namespace PdfTools
 		{
 			long num;
 			int gen;
-			ObjRef oref;
 
 			this.ParseWhiteSpace();
 			if (this.ParseLong(out num))
@@ -835,8 +834,7 @@ namespace PdfTools
 					this.ParseWhiteSpace();
 					if (this.Expect('R'))
 					{
-						oref = new ObjRef(num, 0, gen);
-						return oref;
+						return new ObjRef(num, 0, gen);
 					}
 				}
 			}
@@ -1359,7 +1357,6 @@ namespace PdfTools
 		private ObjRef LookupObject(ObjRef oref)
 		{
 			XrefEntry xre;
-			ObjRef ptr;
 
 			if (!m_Xref.Contains(oref.Number))
 			{
@@ -1377,8 +1374,7 @@ namespace PdfTools
 				throw new Exception("Object in cross reference has wrong flag " + oref.Number + " " + oref.Generation + " " + xre.Flag);
 			}
 
-			ptr = new ObjRef(xre.Number, xre.Offset, xre.Generation) ;
-			return ptr;
+			return new ObjRef(xre.Number, xre.Offset, xre.Generation) ;
 		}
 
 		private ObjRef SeekToObject(ObjRef oref)
@@ -1415,14 +1411,12 @@ namespace PdfTools
 
 		private ObjRef GetDictObjectRef(ObjRef dref, string ename)
 		{
-			ObjRef oref;
 			string p;
 
 			SeekToObject(dref);
 			if (GetDictEntry(ename, out p))
 			{
-				oref = ObjRef.FromString(p);
-				return oref;
+				return ObjRef.FromString(p);
 			}
 
 			return null;
@@ -2854,7 +2848,6 @@ namespace PdfTools
 
 		public bool ExtractPdf(string infile, EfsStreamWriter outstream, out string title)
 		{
-			bool rb;
 			title = "";
 			m_Caught = 0;
 			m_View = null;
@@ -2866,8 +2859,7 @@ namespace PdfTools
 					return false;
 				}
 
-				rb = WriteToTextFile(outstream, -1);
-				return rb;
+				return WriteToTextFile(outstream, -1);
 			}
 			catch (Exception)
 			{
