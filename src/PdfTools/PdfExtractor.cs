@@ -444,14 +444,12 @@ namespace PdfTools
 			char c;
 			bool escaped = false;
 			int parens;
-			int count;
 			int octal;
 			int digits;
 			int i;
 
 			c = this.ReadChar();
 			parens = 0;
-			count = 0;
 			pstr = "(";
 
 			octal = 0;
@@ -630,19 +628,16 @@ namespace PdfTools
 		{
 			char c;
 			string op;
-			UInt16 u;
 			int count;
 
 			count = 0;
 			op = "";
 			c = this.PeekChar();
-			u = Convert.ToUInt16(c);
 			while(! regPdfDelim.IsMatch(c.ToString()))
 			{
 				op = op + c;
 				this.ReadChar();
 				c = this.PeekChar();
-				u = Convert.ToUInt16(c);
 				if (count++ > 1000)
 				{
 					throw new Exception("stream failure while parsing operator");
