@@ -2267,7 +2267,7 @@ namespace PdfTools
 
 		private FilterStream GetStream(long pos)
 		{
-			object f;
+			FilterStream f;
 			Hashtable dict;
 			string[] filter;
 
@@ -2294,15 +2294,15 @@ namespace PdfTools
 				{
 					if (flt == "/FlateDecode")
 					{
-						f = new FlateFilterStream((FilterStream)f);
+						f = new FlateFilterStream(f);
 					} 
 					else if (flt == "/ASCII85Decode")
 					{
-						f = new Ascii85FilterStream((FilterStream)f);
+						f = new Ascii85FilterStream(f);
 					}
 					else if (flt == "/LZWDecode")
 					{
-						f = new LZWFilterStream((FilterStream)f);
+						f = new LZWFilterStream(f);
 					}
 					else
 					{
@@ -2311,7 +2311,7 @@ namespace PdfTools
 				}
 			}
 
-			return (FilterStream)f;
+			return f;
 		}
 
 		private void WriteStream(TextRecs trecs, LayoutBoxes boxes)
