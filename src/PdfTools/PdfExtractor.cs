@@ -1594,8 +1594,8 @@ namespace PdfTools
 
 		private bool ResolveToDictString(string sin, out string sout)
 		{
-			ObjRef array;
-			string sarr;
+			ObjRef dict;
+			string sdict;
 
 			sout = "";
 			if (Regex.IsMatch(sin, @"^ *\<"))
@@ -1605,10 +1605,10 @@ namespace PdfTools
 			}
 			else if (Regex.IsMatch(sin, @"^[0-9]+ +[0-9]+ +R$"))
 			{
-				array = ObjRef.FromString(sin);
-				if (GetObjectString(array, out sarr))
+				dict = ObjRef.FromString(sin);
+				if (GetObjectString(dict, out sdict))
 				{
-					return ResolveToDictString(sarr, out sout);
+					return ResolveToDictString(sdict, out sout);
 				}
 				else
 				{
