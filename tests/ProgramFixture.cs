@@ -41,7 +41,7 @@ namespace MidaDorSearch.Tests
             Notes.Check();
             Constants.CancelBuild = false;                  // as in a new process: an earlier window's exit set it
             Constants.sApplicationData = App;
-            FHMain.EBS = new Class1();
+            FHMain.EBS = new SearchEngine();
             Window = new MainForm(Notes.isBigEndian);
             FHMain.EBS.G = Window;
         }

@@ -8,7 +8,7 @@ namespace CalreVik {
   using System.Management;
   using Evbedex;
   using Evbedex.GUI;
-  public class Class1 {
+  public class SearchEngine {
     public string sExtensions;
     public string sFolders;
     public string sApplicationData;
@@ -79,7 +79,7 @@ namespace CalreVik {
     Regex regBackslash = new Regex("\\\\");
     Regex regWordPhraseSplitter = new Regex("(\"[^\"]*\"|[^ \\t\\f\\r\\n]+[ \\t\\f\\r\\n]+)");
 
-    public Class1() {
+    public SearchEngine() {
       Builder = new Builder();
 
       Microsoft.Win32.RegistryKey rk = 

@@ -20,7 +20,7 @@ using System.Security.Principal;
         const int WM_QUERYENDSESSION = 0x0011;
         public static string MoveLocation = "";
 
-        public static CalreVik.Class1 EBS = null;
+        public static CalreVik.SearchEngine EBS = null;
         public static bool DeleteIndex = false;
         public static bool MoveIndex = false;
         private static bool autoRun = false;         // set to False for boot - including for setup
@@ -165,7 +165,7 @@ using System.Security.Principal;
         bBuilderRunning = false;
 	
 	try {
-            EBS = new Class1();
+            EBS = new SearchEngine();
 	} catch {
             MessageBox.Show("ERROR: MidaDor Search could not create the search engine." +
 			"\nFor assistance, please send email to support@deskindex.example.",
