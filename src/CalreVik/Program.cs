@@ -140,7 +140,7 @@ namespace CalreVik {
             else {
               hs[iKey] = ht[iKey];
             }
-            hs[(int)0] = true;
+            hs[0] = true;
             break;
           }
         }
@@ -1387,7 +1387,7 @@ namespace CalreVik {
           }
         }
         foreach (string s_FileNum in alFilesToRemove) {
-          hFiles.Remove(s_FileNum.ToString());
+          hFiles.Remove(s_FileNum);
         }
 
         iFoundCount = hFiles.Count;
@@ -1455,7 +1455,7 @@ namespace CalreVik {
         G.Write(String.Format("Result {0} of {1}  ", iLo, iFoundCount));
       }
       else {
-        G.Write(String.Format("Results {0} through {1} of {2}  ", iLo, iHi, (int)iFoundCount));
+        G.Write(String.Format("Results {0} through {1} of {2}  ", iLo, iHi, iFoundCount));
       }
       G.EndEm();
 
@@ -1478,11 +1478,11 @@ namespace CalreVik {
       int iNotDisplayed = 0;
       for (int i = iLo; i <= iHi; ++i) {
         int j = i - 1;
-        int iScore = (int)aiFileScores[j];
+        int iScore = aiFileScores[j];
         string s_ForDisplay;
-        int iFileNum = (int)(aiFileNums[j]);
+        int iFileNum = aiFileNums[j];
         if (iScoreLast > 0) {
-          s_ForDisplay = "" + (int)((100 * iScore) / (iScoreLast)) + "%";
+          s_ForDisplay = "" + ((100 * iScore) / (iScoreLast)) + "%";
         }
         else s_ForDisplay = "NA";
         InfoEntry info = DBW.GetInfo(iFileNum);
