@@ -130,8 +130,7 @@ namespace CalreVik {
         if (h.Contains(t)) {
           Hashtable hs = (Hashtable)h[s];
           Hashtable ht = (Hashtable)h[t];
-          ICollection keys = ht.Keys;
-          foreach (int iKey in keys) {
+          foreach (int iKey in ht.Keys) {
             if (hs.Contains(iKey)) {
               double sc1 = Convert.ToDouble((string)hs[iKey]);
               double sc2 = Convert.ToDouble((string)ht[iKey]);
@@ -283,8 +282,7 @@ namespace CalreVik {
               string szQuery = "\\W" + Regex.Escape(the_term) + "\\W";
               Match mqs = Regex.Match(line, szQuery, RegexOptions.RightToLeft);
               if (mqs.Length > 0) {
-                int ind = mqs.Index; 
-                result = line.IndexOf(the_term, ind);
+                result = line.IndexOf(the_term, mqs.Index);
               }
               else {
                 result = -1;
@@ -294,8 +292,7 @@ namespace CalreVik {
               string szQuery = "\\W" + Regex.Escape(the_term) + "\\W";
               Match mqs = Regex.Match(line, szQuery);
               if (mqs.Length > 0) {
-                int ind = mqs.Index; 
-                result = line.IndexOf(the_term, ind);
+                result = line.IndexOf(the_term, mqs.Index);
               }
               else {
                 result = -1;
@@ -590,8 +587,7 @@ namespace CalreVik {
                 string szQuery = "\\W" + Regex.Escape(stWordTest) + "\\W";
                 Match mqs = Regex.Match(stLine, szQuery);
                 if (mqs.Success) {
-                  int iTest = mqs.Index; 
-                  ind = stLine.IndexOf(stWordTest, iTest);
+                  ind = stLine.IndexOf(stWordTest, mqs.Index);
                   break;
                 }
               }
@@ -733,8 +729,7 @@ namespace CalreVik {
     }
 
     private string hilite_match(Match m) {
-      string s = m.ToString();
-      return "<b>" + s + "</b>";
+      return "<b>" + m.ToString() + "</b>";
     }
 
     struct dateRange {
