@@ -1391,11 +1391,11 @@ namespace CalreVik {
           G.Linebreak();
         }
 
-        if (iFoundCount <= 0 || LargestPhrase > 4) {
+        if (iFoundCount <= 0 || LargestPhrase > Evbedex.Constants.MAX_PHRASE) {
           G.BeginEm();
-          if (LargestPhrase > 4) {
+          if (LargestPhrase > Evbedex.Constants.MAX_PHRASE) {
             G.Write(
-              "Phrases may not contain more than " + 4 + " words.");
+              "Phrases may not contain more than " + Evbedex.Constants.MAX_PHRASE + " words.");
           }
           else {
             show_searched_count(bContentSearched);
