@@ -351,7 +351,7 @@ namespace CalreVik {
       }
       else if (sNav == "nav?:::") {
         tx.StringLength = tx.StringLength << 1;
-        if (tx.StringLength > 2000) tx.StringLength = 2000;
+        if (tx.StringLength > GUIConstants.MAX_EXTRACT_SIZE) tx.StringLength = GUIConstants.MAX_EXTRACT_SIZE;
       }
       else if (sNav == "nav?<<") {
         if (lsLastHilite.Count == 0) {
