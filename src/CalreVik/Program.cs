@@ -479,14 +479,14 @@ namespace CalreVik {
         G.EndBold();
       }
 
-      string szQ1 = "";
-      string szQ2 = "";
+      string szPattern = "";
+      string szSeparator = "";
       foreach (String s_Word in lsLastHilite) {
-        szQ1 = szQ1 + szQ2 + "\\W" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\W";
-        szQ2 = "|";
+        szPattern = szPattern + szSeparator + "\\W" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\W";
+        szSeparator = "|";
       }
 
-      Regex rr = new Regex(szQ1, RegexOptions.IgnoreCase);
+      Regex rr = new Regex(szPattern, RegexOptions.IgnoreCase);
       int iStart = 0;
       for (Match mm = rr.Match(text, 0); mm.Success && mm.Length > 0; ) {
         G.Write(text.Substring(iStart, mm.Index - iStart));
@@ -682,15 +682,15 @@ namespace CalreVik {
           G.EndBold();
         }
 
-        string szQ1 = "";
-        string szQ2 = "";
+        string szPattern = "";
+        string szSeparator = "";
         foreach (String s_Word in lsHilite) {
-          szQ1 = szQ1 + szQ2 + "\\b" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\b";
-          szQ2 = "|";
+          szPattern = szPattern + szSeparator + "\\b" + Regex.Replace(Regex.Escape(s_Word), " ", " +") + "\\b";
+          szSeparator = "|";
         }
 
         int iStart = 0;
-        foreach (Match mm in Regex.Matches(tx.Text, szQ1, RegexOptions.IgnoreCase)) {
+        foreach (Match mm in Regex.Matches(tx.Text, szPattern, RegexOptions.IgnoreCase)) {
           G.Write(tx.Text.Substring(iStart, mm.Index - iStart));
           iStart = mm.Index;
           G.BeginBold();
