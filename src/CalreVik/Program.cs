@@ -921,16 +921,16 @@ namespace CalreVik {
     private ArrayList get_terms(string s) {
 
       ArrayList als = new ArrayList();
-      string s1 = "";
+      string sSpaced = "";
 
       //	Replace hyphens and the spaces around them with a single space
-      s1 = Regex.Replace(s, " *- *", " ");
+      sSpaced = Regex.Replace(s, " *- *", " ");
 
       //	turn crlf and whitespace to spaces
-      s1 = Regex.Replace(s1, "[\\t\\n\\r ]+", " ");
+      sSpaced = Regex.Replace(sSpaced, "[\\t\\n\\r ]+", " ");
 
       //	split the line into tokens
-      string[] tokens = regWordPhraseSplitter.Split(Regex.Replace(s1, "-", " - "));
+      string[] tokens = regWordPhraseSplitter.Split(Regex.Replace(sSpaced, "-", " - "));
 
       int iPhraseLength;
       foreach (string szWord in tokens) {
