@@ -1298,12 +1298,12 @@ namespace CalreVik {
               bool bRegexError = false;
               bFilenameSearched = true;
               hsFilesSearchTerm = new Hashtable();
-              string s1;
+              string file_name_terms;
               string s = hsSearchTerms["name"].ToString();
               s = s.ToLower();
               string file_name_regex;
               bool bCaseInsensitive = true;
-              if (!Evbedex.FileSel.makeRegex(s, out file_name_regex, out s1, out s, false)) {
+              if (!Evbedex.FileSel.makeRegex(s, out file_name_regex, out file_name_terms, out s, false)) {
                 G.BeginFont(Color.Red);
                 G.BeginEm();
                 G.Write("Bad filename specification: " + s);
