@@ -969,11 +969,11 @@ namespace CalreVik {
 
     void show_result_links(int iLo, int iHi, int iMax) {
       int i;
-      int iLastDecade = (((iLo-1) / 100) * 10) + 1;
+      int iFirstDecade = (((iLo-1) / 100) * 10) + 1;
       int iCurrentDecade = ((iLo-1) / 10) + 1;
-      int iNextDecade = iLastDecade + 10 - 1;
-      if ((iNextDecade * 10) > iMax)
-        iNextDecade = ((iMax-1) / 10) + 1;
+      int iFinalDecade = iFirstDecade + 10 - 1;
+      if ((iFinalDecade * 10) > iMax)
+        iFinalDecade = ((iMax-1) / 10) + 1;
 
       if (iCurrentDecade == 1) {
         G.Write("prev <<");
@@ -986,7 +986,7 @@ namespace CalreVik {
         G.EndLink();
       }
       G.Write("   ");
-      for (i = iLastDecade; i <= iNextDecade; ++i) {
+      for (i = iFirstDecade; i <= iFinalDecade; ++i) {
         if (i == iCurrentDecade) {
           G.BeginBold();
           G.Write("" + i);
