@@ -210,7 +210,6 @@ namespace CalreVik {
     }
 
     string[] GetHiliteTerms(string query) {
-      String[] Terms;
       string q = query.ToLower();
       q = Regex.Replace(q, "^[^=]+=", "");
       q = Regex.Replace(q, "&none.*$", "");
@@ -219,8 +218,7 @@ namespace CalreVik {
       q = Regex.Replace(q, "^ +", "");
       q = Regex.Replace(q, " +$", "");
       q = Regex.Replace(q, " *- *", "");
-      Terms = Regex.Split(q, " +");
-      return Terms;
+      return Regex.Split(q, " +");
     }
 
     private int FindTermsInFile(int iFileNum, long fileoffset, bool backwards, ArrayList terms) {
@@ -1716,8 +1714,7 @@ namespace CalreVik {
               perform_search(LO, HI, SEARCH, Message, Adjust, ExtractSize, ClearExtracts);
             }
             else {
-              string s_Reason = this.GetReason();
-              this.show_empty_response(s_Reason);
+              this.show_empty_response(this.GetReason());
             }
           }
           break;
@@ -2040,8 +2037,7 @@ namespace CalreVik {
           G.Linebreak();
         }
         else {
-          string s_Reason = this.GetReason();
-          G.WriteLine(s_Reason);
+          G.WriteLine(this.GetReason());
         }
       }
       G.WriteResponseTrailer();
@@ -2076,8 +2072,7 @@ namespace CalreVik {
           G.Linebreak();
         }
         else {
-          string s_Reason = this.GetReason();
-          G.WriteLine(s_Reason);
+          G.WriteLine(this.GetReason());
         }
       }
       G.WriteResponseTrailer();
