@@ -92,7 +92,7 @@ namespace Evbedex
             freeNumbers = new ArrayList(FREE_NUMBERS_TO_TRACK);
             freeNumberHint = 0;
             opened = false;
-            tableLocation = 42;
+            tableLocation = EFS_HEADER_SIZE;
         }
         
         /// <summary> Get the number (name) of the last file in the file system. </summary>
@@ -172,7 +172,7 @@ namespace Evbedex
             }
             
             fs.Seek(tableLocation, SeekOrigin.Begin);
-            fs.Read(buff, 0, 4);
+            fs.Read(buff, 0, TABLE_HEADER_SIZE);
             tableLength = EfsUtil.BATI(buff, 0);
             
             opened = true;
@@ -535,7 +535,7 @@ namespace Evbedex
                 throw new IOException("While creating a file, EFS failed getting the top table entry. " + fileNumber);
             }
 
-            d = new EfsFileDescriptor(fileNumber, fs.Length, 0, (byte)1, -1);
+            d = new EfsFileDescriptor(fileNumber, fs.Length, 0, EfsFileDescriptor.EXISTS, -1);
             tableTopLoc = fileTableLocation + (FILE_DESCRIPTOR_SIZE * fileNum);
             fileDescriptorLocation = tableTopLoc;
             lock(fs)
@@ -1052,7 +1052,7 @@ namespace Evbedex
                 if (UpdateDescriptor)
                 {
                     FileSize += numWritten;
-                    EfsFileDescriptor file = new EfsFileDescriptor(FileNumber, Location, FileSize, (byte) 1, -1);
+                    EfsFileDescriptor file = new EfsFileDescriptor(FileNumber, Location, FileSize, EfsFileDescriptor.EXISTS, -1);
                     writingFileDescriptor = file; // So we can update it later...
                     writingFDLocation = FileDescriptorLocation;
                     if (FlushDescriptor)
@@ -1128,7 +1128,7 @@ namespace Evbedex
                 }
                 FileSize += numBytes;
                 
-                EfsFileDescriptor file = new EfsFileDescriptor(FileNumber, Location, FileSize, (byte) 1, -1);
+                EfsFileDescriptor file = new EfsFileDescriptor(FileNumber, Location, FileSize, EfsFileDescriptor.EXISTS, -1);
                 writingFileDescriptor = file; // So we can update it later...
                 writingFDLocation = FileDescriptorLocation;
                 fs.Seek(FileDescriptorLocation, SeekOrigin.Begin);
@@ -1193,7 +1193,7 @@ namespace Evbedex
             {
                 opened = true;                
                 fs.Seek(tableLocation, SeekOrigin.Begin);
-                fs.Read(Buff, 0, 4);
+                fs.Read(Buff, 0, TABLE_HEADER_SIZE);
                 tableLength = EfsUtil.BATI(Buff, 0);  // the lookups need the number of tables
                 lastFile = GetLastFile();
                 opened = false;
@@ -1427,13 +1427,13 @@ namespace Evbedex
 
         private void WriteTableHeader() // this is written to the beginning of the file after EFS_HEADER_SIZE
         {
-            byte[] Buff = new byte[4];
+            byte[] Buff = new byte[TABLE_HEADER_SIZE];
             EfsUtil.ITBA(tableLength, Buff, 0);
 
             lock (fs)
             {
                 fs.Seek(tableLocation, SeekOrigin.Begin);
-                fs.Write(Buff, 0, 4);
+                fs.Write(Buff, 0, TABLE_HEADER_SIZE);
                 fs.Flush();
             }
         }
