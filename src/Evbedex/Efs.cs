@@ -1184,10 +1184,10 @@ namespace Evbedex
             movingNewLocation = EfsUtil.BATL(Buff, 30);
             movingTableNumber = EfsUtil.BATI(Buff, 38);
 
-            writing = ((bitFlags & 0x01) == 0x01);
-            compressing = ((bitFlags & 0x02) == 0x02);
-            movingFile = ((bitFlags & 0x04) == 0x04);
-            movingTable = ((bitFlags & 0x08) == 0x08);
+            writing = ((bitFlags & (byte)EfsHeaderFlags.Writing) == (byte)EfsHeaderFlags.Writing);
+            compressing = ((bitFlags & (byte)EfsHeaderFlags.Compressing) == (byte)EfsHeaderFlags.Compressing);
+            movingFile = ((bitFlags & (byte)EfsHeaderFlags.MovingFile) == (byte)EfsHeaderFlags.MovingFile);
+            movingTable = ((bitFlags & (byte)EfsHeaderFlags.MovingTable) == (byte)EfsHeaderFlags.MovingTable);
 
             if ((firstFile >= 0) && (lastFile < 0))
             {
@@ -1382,19 +1382,19 @@ namespace Evbedex
             Buff[5] = 0x00;
             if (writing)
             {
-                Buff[5] |= 0x01;
+                Buff[5] |= (byte)EfsHeaderFlags.Writing;
             }
             if (compressing)
             {
-                Buff[5] |= 0x02;
+                Buff[5] |= (byte)EfsHeaderFlags.Compressing;
             }
             if (movingFile)
             {
-                Buff[5] |= 0x04;
+                Buff[5] |= (byte)EfsHeaderFlags.MovingFile;
             }
             if (movingTable)
             {
-                Buff[5] |= 0x08;
+                Buff[5] |= (byte)EfsHeaderFlags.MovingTable;
             }
             EfsUtil.ITBA(writingFile, Buff, 6);
             EfsUtil.ITBA(lastFile, Buff, 10);
