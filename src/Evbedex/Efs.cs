@@ -274,9 +274,9 @@ namespace Evbedex
                     gapSize = nextFD.Position - (curFD.Position + curFD.AllocatedSize);
                     if (curFD.NextIsTable)
                     {
-                        curTable = nextFD.Number >> 13;
-                        nextTable = curFD.Number >> 13;
-                        for (i = nextTable + 1; i <= curTable; i++)
+                        nextTable = nextFD.Number >> 13;
+                        curTable = curFD.Number >> 13;
+                        for (i = curTable + 1; i <= nextTable; i++)
                         {
                             gapSize -= FILE_DESCRIPTOR_SIZE * TABLE_SIZE; // size of a table
                         }
@@ -365,9 +365,9 @@ namespace Evbedex
                 {
                     if (nextFD != null)
                     {
-                        curTable = nextFD.Number >> 13;
-                        nextTable = curFD.Number >> 13;
-                        for (i = nextTable + 1; i <= curTable; i++)
+                        nextTable = nextFD.Number >> 13;
+                        curTable = curFD.Number >> 13;
+                        for (i = curTable + 1; i <= nextTable; i++)
                         {
                             MoveTable(i, gapStart);
                             gapStart += FILE_DESCRIPTOR_SIZE * TABLE_SIZE;  // size of a table
@@ -686,9 +686,9 @@ namespace Evbedex
                     gapSize = nextEFD.Position - (curEFD.AllocatedSize + curEFD.Position);
                     if (curEFD.NextIsTable)
                     {
-                        curTable = nextEFD.Number >> 13;
-                        nextTable = curEFD.Number >> 13;
-                        for (i = nextTable + 1; i <= curTable; i++)
+                        nextTable = nextEFD.Number >> 13;
+                        curTable = curEFD.Number >> 13;
+                        for (i = curTable + 1; i <= nextTable; i++)
                         {
                             gapSize -= FILE_DESCRIPTOR_SIZE * TABLE_SIZE; // size of a table
                         }
