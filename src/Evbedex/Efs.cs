@@ -593,21 +593,21 @@ namespace Evbedex
 
                 if (tableNum >= tableLength)
                 {
-                    long rangeLocation;
+                    long rangeEnd;
                     if (freeNumberHint == 0)
                     {
-                        rangeLocation = FREE_NUMBERS_TO_TRACK;
+                        rangeEnd = FREE_NUMBERS_TO_TRACK;
                         freeNumberHint++;
                     }
                     else
                     {
-                        rangeLocation = freeNumberHint + FREE_NUMBERS_TO_TRACK;
+                        rangeEnd = freeNumberHint + FREE_NUMBERS_TO_TRACK;
                     }
-                    for (i = freeNumberHint; i < rangeLocation; i++)
+                    for (i = freeNumberHint; i < rangeEnd; i++)
                     {
                         freeNumbers.Add(i);
                     }
-                    freeNumberHint = (int)rangeLocation;
+                    freeNumberHint = (int)rangeEnd;
                     break; // This is not totally correct, but it can get more memory now...
                 }
 
