@@ -1155,7 +1155,6 @@ namespace Evbedex
         private bool ReadHeader()
         {
             byte[] Buff = new byte[EFS_HEADER_SIZE];
-            bool Result = true;
 
             lock(fs)
             {
@@ -1199,7 +1198,7 @@ namespace Evbedex
                 opened = false;
             }
             
-            return Result;
+            return true;
         }
         
         private bool RecoverMoveFile()
