@@ -161,9 +161,9 @@ namespace Evbedex
 		{
 			get
 			{
-				if(length % 4096 != 0)
-					return length / 4096 + 1;
-				else return length / 4096;
+				if(length % Efs.STORAGE_BLOCK != 0)
+					return length / Efs.STORAGE_BLOCK + 1;
+				else return length / Efs.STORAGE_BLOCK;
 			}
 		}
 
@@ -172,7 +172,7 @@ namespace Evbedex
 		{
 			get
 			{
-				return Blocks * 4096;
+				return Blocks * Efs.STORAGE_BLOCK;
 			}
 		}
 		 

@@ -16,14 +16,14 @@ namespace Evbedex
 
 		public byte[] GetBytes()
 		{
-			byte[] bytes = new byte[8];
+			byte[] bytes = new byte[Efs.TABLE_ENTRY_SIZE];
 			EfsUtil.LTBA(pointer, bytes, 0);
 			return bytes;
 		}
 
 		public static byte[] GetRandBytes()
 		{
-			byte[] Bytes = new byte[8];
+			byte[] Bytes = new byte[Efs.TABLE_ENTRY_SIZE];
 			EfsUtil.LTBA(EfsUtil.RNL(), Bytes, 0);
 			return Bytes;
 		}
