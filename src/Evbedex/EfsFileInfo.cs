@@ -74,7 +74,7 @@ namespace Evbedex
 
 		public long Length
 		{
-			get { return m_Length - 4096; }
+			get { return m_Length - Efs.RESOURCE_FORK_SIZE; }
 		}
 
 		/* Includes the header bytes in the length. */

@@ -32,7 +32,7 @@ namespace Evbedex
 			if((efd.Flags & EfsFileDescriptor.EXISTS) != EfsFileDescriptor.EXISTS)
 				return false;
 
-			currentPos = 4096;
+			currentPos = Efs.RESOURCE_FORK_SIZE;
 			efs.OpenFile(fInfo.Num, FileAccess.Read);
 			streamOpen = true;
 			return true;
@@ -69,7 +69,7 @@ namespace Evbedex
 		public int ReadResource(byte[] buff, int offset, int count, long pos)
 		{
 			long lastCurrentPos = currentPos;
-			int r = efs.Read(buff, offset, count, pos+fInfo.Location, fInfo.Location+4096);
+			int r = efs.Read(buff, offset, count, pos+fInfo.Location, fInfo.Location+Efs.RESOURCE_FORK_SIZE);
 			currentPos = lastCurrentPos;
 			return r;
 		}
@@ -78,13 +78,13 @@ namespace Evbedex
 		{
 			get
 			{
-				return currentPos - 4096;
+				return currentPos - Efs.RESOURCE_FORK_SIZE;
 			}
 
 			set
 			{
 				if(value <= fInfo.Length && value >= 0)
-					currentPos = value + 4096;
+					currentPos = value + Efs.RESOURCE_FORK_SIZE;
 				else
 					throw new System.ArgumentOutOfRangeException("Position", value, "Position value must be between 0 and the length of the file ("
 						+fInfo.Length+")");
@@ -138,12 +138,12 @@ namespace Evbedex
 			efs.OpenFile(fInfo.Num, FileAccess.Write);
 			streamOpen = true;
 
-			byte[] padding = new byte[4096];
+			byte[] padding = new byte[Efs.RESOURCE_FORK_SIZE];
 			
 			Efs.RandomNumbers.NextBytes(padding);
 			if(padding[1] < 0x20)
 				padding[1]+=0x20;
-			Write(padding,0,4096);
+			Write(padding,0,Efs.RESOURCE_FORK_SIZE);
 
 			return true;
 		}

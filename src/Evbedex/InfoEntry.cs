@@ -202,12 +202,12 @@ namespace Evbedex
         {
             int     n;
             string  s;
-            byte[]  buffer = new Byte[4096];
+            byte[]  buffer = new Byte[Efs.RESOURCE_FORK_SIZE];
             EfsFileInfo   info = new EfsFileInfo(efs, iNum);
             if (info.Exists) {
                 EfsStreamReader  stream = new EfsStreamReader(efs);
                 stream.Open(iNum);
-                stream.ReadResource(buffer, 0, 4096, 0);
+                stream.ReadResource(buffer, 0, Efs.RESOURCE_FORK_SIZE, 0);
                 stream.Close();                       
                 n = (buffer[1] << 8) + buffer[0];
                 s = StandardFonts.GetWinString(buffer, 2, n);
