@@ -96,7 +96,7 @@ namespace Evbedex
 			get
 			{
 				int value;
-				long basticPosition;
+				long pagePosition;
 				Virtual.BytePage c;
 				Virtual.BytePage w;
 
@@ -112,9 +112,9 @@ namespace Evbedex
 				
 				if (c != null) // we have picked up a page and need to fill in the buffer
 				{
-					basticPosition = i & -Virtual.Constants.PageSize;
+					pagePosition = i & -Virtual.Constants.PageSize;
 
-					Cfb.Position = VbaBase + basticPosition;
+					Cfb.Position = VbaBase + pagePosition;
 
 					Cfb.Read(c.Page, 0, c.Page.Length);
 
@@ -126,7 +126,7 @@ namespace Evbedex
 
 			set
 			{
-				long basticPosition;
+				long pagePosition;
 
 				Virtual.BytePage sf;
 				Virtual.BytePage w;
@@ -143,9 +143,9 @@ namespace Evbedex
 
 				if (sf != null)
 				{
-					basticPosition = i & -Virtual.Constants.PageSize;
+					pagePosition = i & -Virtual.Constants.PageSize;
 
-					Cfb.Position = VbaBase + basticPosition;
+					Cfb.Position = VbaBase + pagePosition;
 	
 					Cfb.Read(sf.Page, 0, sf.Page.Length);
 					vba.SetByte(i, value, out sf, out w);
