@@ -230,9 +230,6 @@ namespace Evbedex
 
 		private int ReadFromPage(byte[] buff, int buff_offset, int count, long pos)
 		{
-			long PageNum = pos & -Virtual.Constants.PageSize;
-
-			long pagenum = pos & -Virtual.Constants.PageSize;
 			Buffer b = GetBuffer(pos, false);
 
 			int buff_index = (int)(pos & Virtual.Constants.PageMask);
@@ -468,10 +465,9 @@ namespace Evbedex
 					long temp;
 					unchecked
 					{
-						temp = (long)PageNumber ^ 8970948187492975590L;
+						temp = PageNumber ^ 8970948187492975590L;
 					}
-					ulong msb = (ulong)temp;
-					return msb;
+					return (ulong)temp;
 				}
 			}
 		}
