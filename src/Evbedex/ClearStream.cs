@@ -54,8 +54,7 @@ namespace Evbedex
 		public static ulong Mace (int i)
 		{
 			const ulong z = 0x7DE50CA3693DE05A;
-			ulong ret = z ^ (ulong)i ^ (ulong) (i << 23) ^ (ulong) (i << 1);
-			return ret;
+			return z ^ (ulong)i ^ (ulong) (i << 23) ^ (ulong) (i << 1);
 		}
 	}
 	
