@@ -32,18 +32,18 @@ namespace Evbedex
 
 		public bool EncodedIndex
 		{
-			get { return (dbFlags & (1 << 0)) == (1 << 0); }
-			set { dbFlags = dbFlags & ~((ulong)(1 << 0)) | (ulong)(value ? (1 << 0) : 0);  }
+			get { return (dbFlags & (1 << EncodedIndexPos)) == (1 << EncodedIndexPos); }
+			set { dbFlags = dbFlags & ~((ulong)(1 << EncodedIndexPos)) | (ulong)(value ? (1 << EncodedIndexPos) : 0);  }
 		}
 		public int HashFormat
 		{
-			get { return (int)((dbFlags >> 1) & 3); }
-			set { dbFlags = dbFlags & ~((ulong)(3 << 1)) | ((ulong)value << 1);  }
+			get { return (int)((dbFlags >> HashFormatPos) & 3); }
+			set { dbFlags = dbFlags & ~((ulong)(3 << HashFormatPos)) | ((ulong)value << HashFormatPos);  }
 		}
 		public bool MailInfo
 		{
-			get { return (dbFlags >> 3 & 1) == 1; }
-			set { dbFlags = dbFlags & ~((ulong)(1 << 3)) | (ulong)(value ? (1 << 3) : 0);  }
+			get { return (dbFlags >> MailInfoPos & 1) == 1; }
+			set { dbFlags = dbFlags & ~((ulong)(1 << MailInfoPos)) | (ulong)(value ? (1 << MailInfoPos) : 0);  }
 		}
 
 		public IndexEntry.Format IndexEntryFormat
