@@ -228,7 +228,7 @@ namespace Evbedex
 			fsDB = new ClearFileBlock(DirPath + @"\" + FileName+".il",FileMode.Create);
 
 			MagicNumber = magic;
-			DbVersionNumber = 10;
+			DbVersionNumber = Constants.DB_VERSION;
 			CreatorVersion = Constants.VersionBuild;
 			dbFlags = 0;
 
@@ -605,12 +605,12 @@ namespace Evbedex
 			iOvfl = iSize;
 			bOpened = true;
 			// dynamic storage format
-			if (iSize >= 16000000)
+			if (iSize >= Constants.HASH_FORMAT_0_LIMIT)
 				HashFormat = 1;
 			else 
 				HashFormat = 0;
 			
-			vabDictHash = new ClearFileVBA(fsDB,150);
+			vabDictHash = new ClearFileVBA(fsDB,Constants.HASH_RESIDENT_MB);
 			HashTableOffset = vabDictHash.VbaBase;
 		}
 
@@ -1017,7 +1017,7 @@ namespace Evbedex
 			ReadDatabaseDescriptor();
 
 			sCreatorVersion = CreatorVersion;
-			if (DbVersionNumber != 10) return false;
+			if (DbVersionNumber != Constants.DB_VERSION) return false;
 
 			hhIndex = new Hashtable();
 
