@@ -352,8 +352,7 @@ namespace Evbedex
 
 		public int Read(byte[] buff, int off, int len)
 		{
-			int cb = fsDB.Read(buff,off,len);
-			return cb;
+			return fsDB.Read(buff,off,len);
 		}
 
 		public long ReadLong()
@@ -411,8 +410,7 @@ namespace Evbedex
 			int len;
 			for (len = 0; len < 16; len++)
 				if (buff[len]==0) break;
-			string s = StandardFonts.GetWinString(buff,0,len);
-			return s;
+			return StandardFonts.GetWinString(buff,0,len);
 		}
 		
 		void WriteDatabaseDescriptor(FileInfoDB Info)
@@ -840,8 +838,7 @@ namespace Evbedex
 
 			for (i = 1; i < addr.Length; i++)
 			{
-				int offset = addr[i];
-				WriteInteger(offset);
+				WriteInteger(addr[i]);
 				cb += 4;
 			}
 			WriteInteger(end);
@@ -946,7 +943,7 @@ namespace Evbedex
 					b = ie.bSrcExists;
 
 				if (EBit == 0) ids[ESet] = 0;
-				if (b) ids[(int)ESet] |= (byte)(1<<(int)EBit);
+				if (b) ids[ESet] |= (byte)(1<<EBit);
 			}
 
 			for (int i = 0; i < ids.Length; i++)
@@ -979,7 +976,7 @@ namespace Evbedex
 					b = true;
 
 				if (EBit == 0) ids[ESet] = 0;
-				if (b) ids[(int)ESet] |= (byte)(1<<(int)EBit);
+				if (b) ids[ESet] |= (byte)(1<<EBit);
 			}
 			{
 				for (int iEntry = inf.iLast+1; iEntry <= efs.LastFile; iEntry++)
@@ -993,7 +990,7 @@ namespace Evbedex
 						b = false;
 
 					if (EBit == 0) ids[ESet] = 0;
-					if (b) ids[(int)ESet] |= (byte)(1<<(int)EBit);
+					if (b) ids[ESet] |= (byte)(1<<EBit);
 				}
 			}
 			for (int i = 0; i < ids.Length; i++)
@@ -1090,7 +1087,6 @@ namespace Evbedex
 		public string GetIndexString(HashEntryPtrs p)
 		{
 			fsDB.Seek(IndexTextOffset + p.lIndexOffset,SeekOrigin.Begin);
-			string s;
 			int c;
 			int l=0;
 
@@ -1121,9 +1117,8 @@ namespace Evbedex
 			byte[] b = new byte[i];
 			fsDB.Seek(IndexTextOffset + p.lIndexOffset + l,SeekOrigin.Begin);
 			fsDB.Read(b,0,i);
-			s = StandardFonts.GetWinString(b,0,b.Length);
 
-			return s;
+			return StandardFonts.GetWinString(b,0,b.Length);
 		}
 
 		public string GetText(HashEntryPtrs p)
@@ -1132,8 +1127,7 @@ namespace Evbedex
 				fsDB.Seek(IndexTextOffset + p.lIndexOffset,SeekOrigin.Begin);
 			else
 				fsDB.Seek(IndexTextOffset + p.lIndexOffset + 2,SeekOrigin.Begin);
-			string s = ReadLineDb();
-			return s;
+			return ReadLineDb();
 		}
 
 		HashEntry search_hash(string Text, Evbedex.GUI.MainForm G)
