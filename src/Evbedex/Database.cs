@@ -1134,24 +1134,24 @@ namespace Evbedex
 		{
 			HashEntryPtrs p;
 			HashEntry he;
-			string s2;
+			string sBucketText;
 			long q;
 			
 			q = HashEntry.GetHash(Text,0,HashTableCount);
 
 			p = GetHashEntryPtrs(q);
-			s2 = "";
-			bool x = false;
+			sBucketText = "";
+			bool found = false;
 
 			// while this is not a valid bucket && not the last overflow bucket
 			bool bLoopTerm = (p.iValid == 0);
 			while (!bLoopTerm)
 			{
-				s2 = GetText(p);
-				if (s2 == Text)
+				sBucketText = GetText(p);
+				if (sBucketText == Text)
 				{
 					bLoopTerm = true;
-					x = true;
+					found = true;
 				}
 				else if (p.iOvflOffset == 0)
 				{
@@ -1164,10 +1164,10 @@ namespace Evbedex
 			}			
 			
 			he = new HashEntry();
-			if (x)
+			if (found)
 			{
 				he.p = p;
-				he.sText = s2;
+				he.sText = sBucketText;
 				if (EncodedIndex)
 					he.bIndex = GetIndexHex(p);
 				else
