@@ -86,7 +86,7 @@ namespace Evbedex
 
         public bool     Abandoned
         {
-            get { return (iIndexAttempts >= 3); }
+            get { return (iIndexAttempts >= Constants.MAX_INDEX_ATTEMPTS); }
         }
 
 
@@ -110,8 +110,7 @@ namespace Evbedex
         public int      FilenameLength
         {
             get {
-                string s = Filename;
-                return s.Length;
+                return Filename.Length;
             }
         }
 
