@@ -270,8 +270,7 @@ namespace Evbedex
 
         public InfoEntry Add(InfoEntry e)
         {
-            InfoEntry tE = new InfoEntry();
-            tE = e;
+            InfoEntry tE = e;
             iCount++;
             if (tE.sMailID == null)
             {
@@ -346,8 +345,7 @@ namespace Evbedex
 
         public InfoEntry Get(int i_Num)
         {
-            InfoEntry tE = (InfoEntry)hI2E[i_Num];
-            return tE;
+            return (InfoEntry)hI2E[i_Num];
         }
 
 
