@@ -456,12 +456,11 @@ namespace Evbedex
 
         public static long GetHash(string s, int start, long iSize)
         {
-            long nHash, iHash;
+            long nHash;
             string ss_sub = s.Substring(start, s.Length - start);
             nHash = ss_sub.GetHashCode();         // System.String method
             nHash &= (long)(UInt32.MaxValue >> 1);
-            iHash = nHash % iSize;
-            return iHash;
+            return nHash % iSize;
         }
 
         public int CompareTo(HashEntry h)
