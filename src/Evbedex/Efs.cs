@@ -16,7 +16,7 @@ namespace Evbedex
         /// <summary> Size in bytes of an EFS block. </summary>
         public const int STORAGE_BLOCK = 4096;
         
-        /// <summary> Currently not used for anything currently. </summary>
+        /// <summary> Size in bytes of the resource fork at the start of each file. </summary>
         public const int RESOURCE_FORK_SIZE = 4096;
 
         /// <summary> Number of table entries in each table. </summary>
