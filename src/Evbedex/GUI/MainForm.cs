@@ -1089,48 +1089,48 @@ namespace Evbedex.GUI {
             if (SearchArgs.Length < 2) {
                 return args;
             }
-            Regex regex = new Regex("&(?=[a-z]+=)");      // an & inside a value, as in a file name, stays in it
-            Regex regex2 = new Regex("[-?]");
-            Regex regex3 = new Regex("=");
-            string[] strArray = regex2.Split(SearchArgs[1], 4);     // search, LO, HI and the query, whose terms may hold hyphens
-            args.SearchStart = int.Parse(strArray[1]);
-            args.SearchEnd = int.Parse(strArray[2]);
-            string[] strArray2 = regex.Split(strArray[3]);
-            for (int i = 0; i < strArray2.Length; i++) {
-                string[] strArray3 = regex3.Split(strArray2[i]);
-                if (strArray3[0] == "all") {
-                    for (int j = 1; j < strArray3.Length; j++) {
-                        args.AdvancedAll = args.AdvancedAll + strArray3[j] + " ";
+            Regex fieldSplitter = new Regex("&(?=[a-z]+=)");      // an & inside a value, as in a file name, stays in it
+            Regex partSplitter = new Regex("[-?]");
+            Regex valueSplitter = new Regex("=");
+            string[] parts = partSplitter.Split(SearchArgs[1], 4);     // search, LO, HI and the query, whose terms may hold hyphens
+            args.SearchStart = int.Parse(parts[1]);
+            args.SearchEnd = int.Parse(parts[2]);
+            string[] fields = fieldSplitter.Split(parts[3]);
+            for (int i = 0; i < fields.Length; i++) {
+                string[] nameValue = valueSplitter.Split(fields[i]);
+                if (nameValue[0] == "all") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedAll = args.AdvancedAll + nameValue[j] + " ";
                     }
                     continue;
                 }
-                if (strArray3[0] == "any") {
-                    for (int k = 1; k < strArray3.Length; k++) {
-                        args.AdvancedAny = args.AdvancedAny + strArray3[k] + " ";
+                if (nameValue[0] == "any") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedAny = args.AdvancedAny + nameValue[j] + " ";
                     }
                     continue;
                 }
-                if (strArray3[0] == "name") {
-                    for (int m = 1; m < strArray3.Length; m++) {
-                        args.AdvancedFilename = args.AdvancedFilename + strArray3[m] + " ";
+                if (nameValue[0] == "name") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedFilename = args.AdvancedFilename + nameValue[j] + " ";
                     }
                     continue;
                 }
-                if (strArray3[0] == "date") {
-                    for (int n = 1; n < strArray3.Length; n++) {
-                        args.AdvancedModified = args.AdvancedModified + strArray3[n] + " ";
+                if (nameValue[0] == "date") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedModified = args.AdvancedModified + nameValue[j] + " ";
                     }
                     continue;
                 }
-                if (strArray3[0] == "phrase") {
-                    for (int num5 = 1; num5 < strArray3.Length; num5++) {
-                        args.AdvancedPhrase = args.AdvancedPhrase + strArray3[num5] + " ";
+                if (nameValue[0] == "phrase") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedPhrase = args.AdvancedPhrase + nameValue[j] + " ";
                     }
                     continue;
                 }
-                if (strArray3[0] == "none") {
-                    for (int num6 = 1; num6 < strArray3.Length; num6++) {
-                        args.AdvancedWithout = args.AdvancedWithout + strArray3[num6] + " ";
+                if (nameValue[0] == "none") {
+                    for (int j = 1; j < nameValue.Length; j++) {
+                        args.AdvancedWithout = args.AdvancedWithout + nameValue[j] + " ";
                     }
                 }
             }
