@@ -1243,16 +1243,16 @@ namespace Evbedex.GUI {
         }
 
         private void OnPrintDocument_PrintPage(object sender, PrintPageEventArgs e) {
-            float num = 0f;
-            float num2 = 0f;
-            float num3 = 0f;
-            float num4 = 0f;
+            float left = 0f;
+            float top = 0f;
+            float right = 0f;
+            float bottom = 0f;
             IntPtr hdc = e.Graphics.GetHdc();
-            this.Print_GetHardMargins(hdc.ToInt32(), ref num, ref num2, ref num3, ref num4);
+            this.Print_GetHardMargins(hdc.ToInt32(), ref left, ref top, ref right, ref bottom);
             e.Graphics.ReleaseHdc(hdc);
             Image logo = new FHHeadPanel().GetLogo();
-            e.Graphics.DrawImage(logo, ((num3 - num) / 2f) - (((float)logo.Width) / 2f), num2 + 10f);
-            this.printFirstCharOnPage = this.printRTB.FormatRange(false, e, (int)Math.Round((double)num), (int)Math.Round((double)num2), this.printFirstCharOnPage, this.printRTB.TextLength);
+            e.Graphics.DrawImage(logo, ((right - left) / 2f) - (((float)logo.Width) / 2f), top + 10f);
+            this.printFirstCharOnPage = this.printRTB.FormatRange(false, e, (int)Math.Round((double)left), (int)Math.Round((double)top), this.printFirstCharOnPage, this.printRTB.TextLength);
             if (this.printFirstCharOnPage < this.printRTB.TextLength) {
                 e.HasMorePages = true;
             } else {
@@ -1261,18 +1261,18 @@ namespace Evbedex.GUI {
         }
 
         public void Print_GetHardMargins(int hDc, ref float left, ref float top, ref float right, ref float bottom) {
-            float num = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 0x70));
-            float num2 = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 0x71));
-            float num3 = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 8));
-            float num4 = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 10));
-            float num5 = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 4)) / 25.4f;
-            float num6 = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 6)) / 25.4f;
-            float num7 = num3 / num5;
-            num4 /= num6;
-            left = (num / num7) * 100f;
-            top = (num2 / num7) * 100f;
-            bottom = top + (num6 * 100f);
-            right = left + (num5 * 100f);
+            float offsetX = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 0x70));
+            float offsetY = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 0x71));
+            float horzRes = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 8));
+            float vertRes = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 10));
+            float widthInches = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 4)) / 25.4f;
+            float heightInches = Convert.ToSingle(MainForm.GetDeviceCaps(hDc, 6)) / 25.4f;
+            float pixelsPerInch = horzRes / widthInches;
+            vertRes /= heightInches;
+            left = (offsetX / pixelsPerInch) * 100f;
+            top = (offsetY / pixelsPerInch) * 100f;
+            bottom = top + (heightInches * 100f);
+            right = left + (widthInches * 100f);
         }
 
         private int CountOf(string s1, string s2) {
