@@ -728,9 +728,9 @@ namespace Evbedex.GUI {
                     } else {
                         this.fhMainPanel.Top = -this.keyboardScrollMax + (int)this.fhMainPanelTop;
                     }
-                    int num2 = this.fhMainPanelTop - this.fhMainPanel.Top;
-                    if (num2 < this.keyboardScrollMax) {
-                        this.scrollBar.Value = num2;
+                    int scrolled = this.fhMainPanelTop - this.fhMainPanel.Top;
+                    if (scrolled < this.keyboardScrollMax) {
+                        this.scrollBar.Value = scrolled;
                     } else {
                         this.scrollBar.Value = this.keyboardScrollMax;
                         this.fhMainPanel.Top = -this.keyboardScrollMax + (int)this.fhMainPanelTop;
@@ -1276,13 +1276,13 @@ namespace Evbedex.GUI {
         }
 
         private int CountOf(string s1, string s2) {
-            int num = 0;
+            int count = 0;
             int startIndex = 0;
             while ((startIndex = s1.IndexOf(s2, startIndex)) >= 0) {
-                num++;
+                count++;
                 startIndex++;
             }
-            return num;
+            return count;
         }
 
         private void PushFont(FontDetails newfont) {
@@ -1459,22 +1459,22 @@ namespace Evbedex.GUI {
                 int length = newText.Length;
                 this.textLength += length;
             } else {
-                string str2 = s.Replace("\n", " ");
-                str2 = str2.Replace("\r", " ");
+                string newText = s.Replace("\n", " ");
+                newText = newText.Replace("\r", " ");
                 if (!allow_rtf) {
-                    str2 = str2.Replace(@"\", "/");
-                    // braces are RTF's groups: written as text they are escaped, and their escapes take no place on the page
-                    adjust += this.CountOf(str2, "{") + this.CountOf(str2, "}");
-                    str2 = str2.Replace("{", @"\{").Replace("}", @"\}");
+                    newText = newText.Replace(@"\", "/");
+                    // braces are RTF's groups: written as newText they are escaped, and their escapes take no place on the page
+                    adjust += this.CountOf(newText, "{") + this.CountOf(newText, "}");
+                    newText = newText.Replace("{", @"\{").Replace("}", @"\}");
                 }
-                str2 = Regex.Replace(str2, @" +", " ");
-                str2 = str2.Replace("<b>", @"\b ");
-                str2 = str2.Replace("</b>", @"\b0 ");
-                this.responseText = this.responseText + str2;
-                int num2 = str2.Length;
-                num2 -= 3 * this.CountOf(str2, @"\b ");
-                num2 -= 4 * this.CountOf(str2, @"\b0 ");
-                this.textLength += num2 - adjust;
+                newText = Regex.Replace(newText, @" +", " ");
+                newText = newText.Replace("<b>", @"\b ");
+                newText = newText.Replace("</b>", @"\b0 ");
+                this.responseText = this.responseText + newText;
+                int shownLength = newText.Length;
+                shownLength -= 3 * this.CountOf(newText, @"\b ");
+                shownLength -= 4 * this.CountOf(newText, @"\b0 ");
+                this.textLength += shownLength - adjust;
             }
         }
 
