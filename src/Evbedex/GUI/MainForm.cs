@@ -155,7 +155,7 @@ namespace Evbedex.GUI {
                 this.MouseWheel += handler2;
                 this.InitMouseWheel(this, handler2);
             } catch {
-                MessageBox.Show("ERROR: MidaDor Search could not initialize mouse wheel even handler.\nFor assistance, please send email to support@product.example.", "Problem Starting MidaDor Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("ERROR: MidaDor Search could not initialize mouse wheel even handler2.\nFor assistance, please send email to support@product.example.", "Problem Starting MidaDor Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
             try {
@@ -283,13 +283,13 @@ namespace Evbedex.GUI {
             Constants.sApplicationData = FHMain.EBS.sApplicationData;
             FHMain.EBS.sExtensions = (string)key.GetValue("Extensions");
             FHMain.EBS.sFolders = (string)key.GetValue("Folders");
-            bool flag = bool.Parse((string)key.GetValue("AllowBuild"));
+            bool allowBuild = bool.Parse((string)key.GetValue("AllowBuild"));
             if (!FHMain.AutoRun) {
-                FHMain.EBS.bStartBuild = flag;
+                FHMain.EBS.bStartBuild = allowBuild;
             } else {
                 FHMain.EBS.bStartBuild = false;
             }
-            if (!flag) {
+            if (!allowBuild) {
                 FHMain.AutoRunFirstTime = false;
             }
             FHMain.EBS.DBW = new DatabaseWrapper();
@@ -1352,19 +1352,19 @@ namespace Evbedex.GUI {
             }
             FileInfo info = new FileInfo(sFilename);
             FileAttributes attributes = info.Attributes;
-            bool flag;
+            bool isDirectory;
             if ((int)attributes != -1) {
-                flag = (attributes & FileAttributes.Directory) == FileAttributes.Directory;
+                isDirectory = (attributes & FileAttributes.Directory) == FileAttributes.Directory;
             } else {
-                flag = false;
+                isDirectory = false;
             }
             FileSel sel = new FileSel();
             if (!FHMain.EBS.Drives.OnLine(sFilename)) {
                 FHMain.EBS.Drives = new LogicalDrives();
             }
-            bool flag2 = FHMain.EBS.Drives.OnLine(sFilename);
-            if (flag2) {
-                if ((info.Exists || flag)) {
+            bool onLine = FHMain.EBS.Drives.OnLine(sFilename);
+            if (onLine) {
+                if ((info.Exists || isDirectory)) {
                     try {
                         // under Mono only the opener (xdg-open) opens documents and folders
                         if (sel.IsMatch(info.Name) || unix) {
@@ -1374,21 +1374,21 @@ namespace Evbedex.GUI {
                         }
                     } catch (Win32Exception exception) {
                         FHMain.EBS.Drives = new LogicalDrives();
-                        flag2 = FHMain.EBS.Drives.OnLine(sFilename);
-                        if (flag2) {
+                        onLine = FHMain.EBS.Drives.OnLine(sFilename);
+                        if (onLine) {
                             string[] strArray = new string[] { "The file ", sFilename, " could not be opened. It is possible that there is no application on this computer associated with its file type, or the file may be corrupted.\r\n\r\nThe error message from the system was \"", exception.Message, "\"" };
                             new InformationForm(string.Concat(strArray), "Unable to Open File");
                         }
                     }
                 } else {
                     FHMain.EBS.Drives = new LogicalDrives();
-                    flag2 = FHMain.EBS.Drives.OnLine(sFilename);
-                    if (flag2) {
+                    onLine = FHMain.EBS.Drives.OnLine(sFilename);
+                    if (onLine) {
                         new InformationForm("The file " + sFilename + " could not be found.\r\n\r\nIt may have been moved, renamed or deleted after it was indexed.\r\n\r\nIndex data for this file will be removed the next time indexing is performed.", "Unable to Open File");
                     }
                 }
             }
-            if (!flag2) {
+            if (!onLine) {
                 new InformationForm("The drive containing " + sFilename + " is off line.  The file cannot be opened", "Unable to Open File");
             }
         }
@@ -1644,7 +1644,7 @@ namespace Evbedex.GUI {
         public void ShowExtChooser(bool FirstTime) {
             ExtChooserForm form;
             string extensions = "";
-            bool flag = true;
+            bool allowBuild = true;
             RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
             if (FirstTime) {
                 form = new ExtChooserForm();
@@ -1662,22 +1662,22 @@ namespace Evbedex.GUI {
             }
             string text = form.GetExtensions();
             key.SetValue("Extensions", text);
-            flag = bool.Parse((string)key.GetValue("AllowBuild", "true"));
+            allowBuild = bool.Parse((string)key.GetValue("AllowBuild", "true"));
             key.Close();
             form.Dispose();
             if (FHMain.EBS.bBuildRunning) {
                 Constants.CancelBuild = true;
             }
             FHMain.EBS.sExtensions = text;
-            if (flag) {
+            if (allowBuild) {
                 FHMain.EBS.bStartBuild = true;
             }
         }
 
         public void ShowFolderChooser(bool FirstTime) {
             FolderChooserForm form;
-            string str = "";
-            bool flag = true;
+            string folders = "";
+            bool allowBuild = true;
             RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
             if (FirstTime) {
                 form = new FolderChooserForm();
@@ -1686,9 +1686,9 @@ namespace Evbedex.GUI {
                     return;
                 }
             } else {
-                str = (string)key.GetValue("Folders", "");
-                if (str.Length > 0) {
-                    form = new FolderChooserForm(str.Split(new char[] { '|' }, 1024));
+                folders = (string)key.GetValue("Folders", "");
+                if (folders.Length > 0) {
+                    form = new FolderChooserForm(folders.Split(new char[] { '|' }, 1024));
                 } else {
                     form = new FolderChooserForm((string[])null);
                 }
@@ -1698,22 +1698,22 @@ namespace Evbedex.GUI {
                 }
                 
             }
-            str = "";
+            folders = "";
             foreach (string s in form.GetSelectedDirectories()) {
-                str = str + s + "|";
+                folders = folders + s + "|";
             }
-            if (str.Length > 0 && str[str.Length - 1] == '|') {
-                str = str.Substring(0, str.Length - 1);
+            if (folders.Length > 0 && folders[folders.Length - 1] == '|') {
+                folders = folders.Substring(0, folders.Length - 1);
             }
-            key.SetValue("Folders", str);
-            flag = bool.Parse((string)key.GetValue("AllowBuild", "true"));
+            key.SetValue("Folders", folders);
+            allowBuild = bool.Parse((string)key.GetValue("AllowBuild", "true"));
             key.Close();
             form.Dispose();
             if (FHMain.EBS.bBuildRunning) {
                 Constants.CancelBuild = true;
             }
-            FHMain.EBS.sFolders = str;
-            if (flag) {
+            FHMain.EBS.sFolders = folders;
+            if (allowBuild) {
                 FHMain.EBS.bStartBuild = true;
             }
             
