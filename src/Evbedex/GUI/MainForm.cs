@@ -151,11 +151,11 @@ namespace Evbedex.GUI {
                 return;
             }
             try {
-                MouseEventHandler handler2 = new MouseEventHandler(this.OnMainForm_MouseWheel);
-                this.MouseWheel += handler2;
-                this.InitMouseWheel(this, handler2);
+                MouseEventHandler handler = new MouseEventHandler(this.OnMainForm_MouseWheel);
+                this.MouseWheel += handler;
+                this.InitMouseWheel(this, handler);
             } catch {
-                MessageBox.Show("ERROR: MidaDor Search could not initialize mouse wheel even handler2.\nFor assistance, please send email to support@product.example.", "Problem Starting MidaDor Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("ERROR: MidaDor Search could not initialize mouse wheel even handler.\nFor assistance, please send email to support@product.example.", "Problem Starting MidaDor Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
             try {
@@ -780,16 +780,16 @@ namespace Evbedex.GUI {
                 FHMain.EBS.Builder.PauseBuild = false;
                 this.Menu_SetIndexingMode(IndexingMode.Busy);
             } else if (sender == this.mainMenu_Indexing_Pause) {
-                RegistryKey key2 = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
-                key2.SetValue("AllowBuild", "false");
-                key2.Close();
+                RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
+                key.SetValue("AllowBuild", "false");
+                key.Close();
                 FHMain.EBS.bPauseBuild = true;
                 FHMain.EBS.Builder.PauseBuild = true;
                 this.Menu_SetIndexingMode(IndexingMode.Busy);
             } else if (sender == this.mainMenu_Indexing_Stop) {
-                RegistryKey key3 = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
-                key3.SetValue("AllowBuild", "false");
-                key3.Close();
+                RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
+                key.SetValue("AllowBuild", "false");
+                key.Close();
                 Constants.CancelBuild = true;
                 FHMain.EBS.bStartBuild = false;
                 FHMain.EBS.bPauseBuild = false;
@@ -824,14 +824,14 @@ namespace Evbedex.GUI {
                     }
                 }
             } else if (sender == this.mainMenu_Indexing_Move) {
-                MoveIndexForm form2 = new MoveIndexForm(Constants.sApplicationData);
-                if ((form2.ShowDialog() == DialogResult.OK) && (form2.DirectoryPath != "")) {
+                MoveIndexForm form = new MoveIndexForm(Constants.sApplicationData);
+                if ((form.ShowDialog() == DialogResult.OK) && (form.DirectoryPath != "")) {
                     Constants.CancelBuild = true;
                     FHMain.EBS.bStartBuild = false;
                     FHMain.EBS.bPauseBuild = false;
                     FHMain.EBS.Builder.PauseBuild = false;
-                    this.userPrefs.SetFile(form2.DirectoryPath + @"\fhprefs.dat");
-                    FHMain.MoveLocation = form2.DirectoryPath;
+                    this.userPrefs.SetFile(form.DirectoryPath + @"\fhprefs.dat");
+                    FHMain.MoveLocation = form.DirectoryPath;
                     if (Notes.isBigEndian) {
                         FHMain.DoMoveIndex();
                     } else {
@@ -854,9 +854,9 @@ namespace Evbedex.GUI {
                     new RegisterForm().Show();
                 }
             } else if (sender == this.mainMenu_Help_About) {
-                AboutForm form3 = new AboutForm(false);
-                form3.ShowDialog();
-                if (form3.RegisterClicked) {
+                AboutForm form = new AboutForm(false);
+                form.ShowDialog();
+                if (form.RegisterClicked) {
                     if (Notes.QuickCheck() == Notes.UserNote.Registered) {
                         if (MessageBox.Show("You already have registered. Are you sure you want to register again?", "ReRegister", MessageBoxButtons.YesNo) == DialogResult.Yes) {
                             new RegisterForm().Show();
