@@ -1040,28 +1040,27 @@ namespace Evbedex.GUI {
         }
 
         private void MainForm_UpdateResultsFontSize(FHFontSize OldSize) {
-            int num = 0;
-            int num2 = 0;
-            FHFontSize size = OldSize;
-            switch (size) {
+            int oldFontSize = 0;
+            int oldFontSizeSmall = 0;
+            switch (OldSize) {
                 case FHFontSize.Normal:
-                    num = 20;
-                    num2 = 18;
+                    oldFontSize = 20;
+                    oldFontSizeSmall = 18;
                     break;
 
                 case FHFontSize.Larger:
-                    num = 0x18;
-                    num2 = 0x16;
+                    oldFontSize = 0x18;
+                    oldFontSizeSmall = 22;
                     break;
 
                 case FHFontSize.Smaller:
-                    num = 0x12;
-                    num2 = 0x10;
+                    oldFontSize = 0x12;
+                    oldFontSizeSmall = 16;
                     break;
             }
             // both sizes in one pass: a size just set is not taken for an old one (Normal's small 18 is Smaller's large)
-            this.fhMainPanel.rtfArea.Rtf = Regex.Replace(this.fhMainPanel.rtfArea.Rtf, @"\\fs(" + num + "|" + num2 + ")",
-                m => @"\fs" + (m.Groups[1].Value == num.ToString() ? this.fontSize : this.fontSizeSmall));
+            this.fhMainPanel.rtfArea.Rtf = Regex.Replace(this.fhMainPanel.rtfArea.Rtf, @"\\fs(" + oldFontSize + "|" + oldFontSizeSmall + ")",
+                m => @"\fs" + (m.Groups[1].Value == oldFontSize.ToString() ? this.fontSize : this.fontSizeSmall));
             if ((this.fhMainPanelTop - this.fhMainPanel.Top) > this.keyboardScrollMax) {
                 this.fhMainPanel.Top = (this.DisplayRectangle.Height - this.statusBar.Height) - this.fhMainPanel.Height;
                 this.scrollBar.Value = this.keyboardScrollMax;
@@ -1721,7 +1720,7 @@ namespace Evbedex.GUI {
 
         public void ShowPreferences() {
             RegistryKey key;
-            FHFontSize fontSize = this.userPrefs.FontSize;
+            FHFontSize oldSize = this.userPrefs.FontSize;
             FHPrefsData data = new FHPrefsData();
             data.FontSize = this.userPrefs.FontSize;
             data.ExtractSize = this.userPrefs.DefaultExtractSize;
@@ -1735,8 +1734,8 @@ namespace Evbedex.GUI {
             data.IndexSleepTime = (int)key.GetValue("IndexSleepTime", 120);
             key.Close();
             key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-            string info = (string)key.GetValue("MidaDor Search", null);
-            if (info == null) {
+            string autoRunCommand = (string)key.GetValue("MidaDor Search", null);
+            if (autoRunCommand == null) {
                 data.AutoRun = false;
             } else {
                 data.AutoRun = true;
@@ -1770,9 +1769,9 @@ namespace Evbedex.GUI {
             this.userPrefs.DefaultExtractSize = data.ExtractSize;
             FHMain.IndexSleepTime = data.IndexSleepTime;
             this.userPrefs.FontSize = data.FontSize;
-            if (data.FontSize != fontSize) {
+            if (data.FontSize != oldSize) {
                 this.MainForm_UpdateFontSize();
-                this.MainForm_UpdateResultsFontSize(fontSize);
+                this.MainForm_UpdateResultsFontSize(oldSize);
             }
             this.userPrefs.ShowCloseNotice = data.ShowCloseNotice;
             this.closeNoticeForm.ShowAgain = data.ShowCloseNotice;
