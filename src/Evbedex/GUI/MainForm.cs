@@ -305,7 +305,7 @@ namespace Evbedex.GUI {
             key.SetValue("MainWindowHandle", ((IntPtr)base.Handle).ToInt32());
             key.Close();
             this.history = new History(100);
-            this.MinimumSize = new Size(0x22c, 450);
+            this.MinimumSize = new Size(GUIConstants.MIN_CLIENT_WIDTH, GUIConstants.MIN_CLIENT_HEIGHT);
             base.Location = this.userPrefs.ApplicationLocation;
             Rectangle rect = Screen.PrimaryScreen.Bounds;
             if ((((base.Location.X < rect.Left) || (base.Location.Y < rect.Top)) || (base.Location.X > (rect.Right - 150))) || (base.Location.Y > (rect.Bottom - 150))) {
@@ -347,10 +347,10 @@ namespace Evbedex.GUI {
             this.miniQuery.SearchClicked += new EventHandler(this.OnMiniQuery_SearchClicked);
             this.debugWindow = new DebugForm();
             this.diskCallbackCounter = new AtomicCounter();
-            this.diskUpdateTimer = new System.Threading.Timer(new TimerCallback(this.StatusBar_UpdateDiskUsage), null, new TimeSpan(0L), new TimeSpan(0, 5, 0));
+            this.diskUpdateTimer = new System.Threading.Timer(new TimerCallback(this.StatusBar_UpdateDiskUsage), null, new TimeSpan(0L), new TimeSpan(0, GUIConstants.DISK_UPDATE_INTERVAL, 0));
             this.diskUpdatesFast = false;
             this.fontStack = new Stack();
-            this.fontStack.Push(new FontDetails(20));
+            this.fontStack.Push(new FontDetails(GUIConstants.FONT_SIZE_NORMAL));
             this.MainForm_UpdateFontSize();
             base.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
             Graphics graphics = base.CreateGraphics();
@@ -1010,21 +1010,21 @@ namespace Evbedex.GUI {
         private void MainForm_UpdateFontSize() {
             switch (this.userPrefs.FontSize) {
                 case FHFontSize.Normal:
-                    this.fontSize = 20;
+                    this.fontSize = GUIConstants.FONT_SIZE_NORMAL;
                     this.fontSizeSmall = 18;
                     this.fontSizeSmaller = 16;
                     this.fhMainPanel.DisableLargeFont();
                     break;
 
                 case FHFontSize.Larger:
-                    this.fontSize = 24;
+                    this.fontSize = GUIConstants.FONT_SIZE_LARGER;
                     this.fontSizeSmall = 22;
                     this.fontSizeSmaller = 20;
                     this.fhMainPanel.EnableLargeFont();
                     break;
 
                 case FHFontSize.Smaller:
-                    this.fontSize = 18;
+                    this.fontSize = GUIConstants.FONT_SIZE_SMALLER;
                     this.fontSizeSmall = 16;
                     this.fontSizeSmaller = 15;
                     this.fhMainPanel.DisableLargeFont();
@@ -1044,17 +1044,17 @@ namespace Evbedex.GUI {
             int oldFontSizeSmall = 0;
             switch (OldSize) {
                 case FHFontSize.Normal:
-                    oldFontSize = 20;
+                    oldFontSize = GUIConstants.FONT_SIZE_NORMAL;
                     oldFontSizeSmall = 18;
                     break;
 
                 case FHFontSize.Larger:
-                    oldFontSize = 0x18;
+                    oldFontSize = GUIConstants.FONT_SIZE_LARGER;
                     oldFontSizeSmall = 22;
                     break;
 
                 case FHFontSize.Smaller:
-                    oldFontSize = 0x12;
+                    oldFontSize = GUIConstants.FONT_SIZE_SMALLER;
                     oldFontSizeSmall = 16;
                     break;
             }
@@ -1187,7 +1187,7 @@ namespace Evbedex.GUI {
                 } else {
                     this.scrollBar.Maximum = 100;
                 }
-                this.scrollBar.SmallChange = 10;
+                this.scrollBar.SmallChange = GUIConstants.SCROLLBAR_SMALLCHANGE;
                 if ((this.DisplayRectangle.Height - this.statusBar.Height) > 10) {
                     this.scrollBar.LargeChange = this.DisplayRectangle.Height - this.statusBar.Height;
                     if ((((double)this.scrollBar.LargeChange) / ((double)this.scrollBar.Maximum)) > 0.75) {
@@ -1829,7 +1829,7 @@ namespace Evbedex.GUI {
         public void StatusBar_Refresh(FHStatusBarMode mode) {
             if ((((mode == FHStatusBarMode.Paused) || (mode == FHStatusBarMode.Sleeping)) || (mode == FHStatusBarMode.Stopped)) || (mode == FHStatusBarMode.Thinking)) {
                 if (this.diskUpdatesFast) {
-                    this.diskUpdateTimer.Change(new TimeSpan(0L), new TimeSpan(0, 5, 0));
+                    this.diskUpdateTimer.Change(new TimeSpan(0L), new TimeSpan(0, GUIConstants.DISK_UPDATE_INTERVAL, 0));
                     this.diskUpdatesFast = false;
                 }
             } else if (!this.diskUpdatesFast) {
@@ -1845,7 +1845,7 @@ namespace Evbedex.GUI {
         public void StatusBar_Refresh(FHStatusBarInfo info) {
             if ((((info.Mode == FHStatusBarMode.Paused) || (info.Mode == FHStatusBarMode.Sleeping)) || (info.Mode == FHStatusBarMode.Stopped)) || (info.Mode == FHStatusBarMode.Thinking)) {
                 if (this.diskUpdatesFast) {
-                    this.diskUpdateTimer.Change(new TimeSpan(0L), new TimeSpan(0, 5, 0));
+                    this.diskUpdateTimer.Change(new TimeSpan(0L), new TimeSpan(0, GUIConstants.DISK_UPDATE_INTERVAL, 0));
                     this.diskUpdatesFast = false;
                 }
             } else if (!this.diskUpdatesFast) {
