@@ -302,7 +302,7 @@ namespace Evbedex.GUI {
             RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
             string prefFile = ((string)key.GetValue("ApplicationData")) + @"\fhprefs.dat";
             this.userPrefs = new FHUserPrefs(prefFile);
-            key.SetValue("MainWindowHandle", ((IntPtr)base.Handle).ToInt32());
+            key.SetValue("MainWindowHandle", base.Handle.ToInt32());
             key.Close();
             this.history = new History(100);
             this.MinimumSize = new Size(GUIConstants.MIN_CLIENT_WIDTH, GUIConstants.MIN_CLIENT_HEIGHT);
@@ -638,8 +638,7 @@ namespace Evbedex.GUI {
         private void OnKeyboard_DownPress() {
             if (this.scrollBar.Visible) {
                 if ((this.scrollBar.Value + this.scrollBar.SmallChange) <= this.keyboardScrollMax) {
-                    VScrollBar scrollBar = this.scrollBar;
-                    scrollBar.Value += this.scrollBar.SmallChange;
+                    this.scrollBar.Value += this.scrollBar.SmallChange;
                 } else {
                     this.scrollBar.Value = this.keyboardScrollMax;
                 }
@@ -664,8 +663,7 @@ namespace Evbedex.GUI {
         private void OnKeyboard_PageDownPress() {
             if (this.scrollBar.Visible) {
                 if ((this.scrollBar.Value + this.scrollBar.LargeChange) <= this.keyboardScrollMax) {
-                    VScrollBar scrollBar = this.scrollBar;
-                    scrollBar.Value += this.scrollBar.LargeChange;
+                    this.scrollBar.Value += this.scrollBar.LargeChange;
                 } else {
                     this.scrollBar.Value = this.keyboardScrollMax;
                 }
@@ -676,8 +674,7 @@ namespace Evbedex.GUI {
         private void OnKeyboard_PageUpPress() {
             if (this.scrollBar.Visible) {
                 if ((this.scrollBar.Value - this.scrollBar.LargeChange) >= this.scrollBar.Minimum) {
-                    VScrollBar scrollBar = this.scrollBar;
-                    scrollBar.Value -= this.scrollBar.LargeChange;
+                    this.scrollBar.Value -= this.scrollBar.LargeChange;
                 } else {
                     this.scrollBar.Value = this.scrollBar.Minimum;
                 }
@@ -688,8 +685,7 @@ namespace Evbedex.GUI {
         private void OnKeyboard_UpPress() {
             if (this.scrollBar.Visible) {
                 if ((this.scrollBar.Value - this.scrollBar.SmallChange) >= this.scrollBar.Minimum) {
-                    VScrollBar scrollBar = this.scrollBar;
-                    scrollBar.Value -= this.scrollBar.SmallChange;
+                    this.scrollBar.Value -= this.scrollBar.SmallChange;
                 } else {
                     this.scrollBar.Value = this.scrollBar.Minimum;
                 }
@@ -721,19 +717,19 @@ namespace Evbedex.GUI {
                         if ((this.fhMainPanel.Top + heightToScroll) < this.fhMainPanelTop) {
                             this.fhMainPanel.Top += heightToScroll;
                         } else {
-                            this.fhMainPanel.Top = (int)this.fhMainPanelTop;
+                            this.fhMainPanel.Top = this.fhMainPanelTop;
                         }
                     } else if ((-this.fhMainPanel.Top + heightToScroll) < (this.keyboardScrollMax - this.fhMainPanelTop)) {
                         this.fhMainPanel.Top -= heightToScroll;
                     } else {
-                        this.fhMainPanel.Top = -this.keyboardScrollMax + (int)this.fhMainPanelTop;
+                        this.fhMainPanel.Top = -this.keyboardScrollMax + this.fhMainPanelTop;
                     }
                     int scrolled = this.fhMainPanelTop - this.fhMainPanel.Top;
                     if (scrolled < this.keyboardScrollMax) {
                         this.scrollBar.Value = scrolled;
                     } else {
                         this.scrollBar.Value = this.keyboardScrollMax;
-                        this.fhMainPanel.Top = -this.keyboardScrollMax + (int)this.fhMainPanelTop;
+                        this.fhMainPanel.Top = -this.keyboardScrollMax + this.fhMainPanelTop;
                     }
                 }
             }
@@ -1172,7 +1168,7 @@ namespace Evbedex.GUI {
                     this.fhMainPanel.Width = base.Width - this.scrollBar.Width;
                 } else {
                     this.scrollBar.Visible = false;
-                    this.fhMainPanel.Top = (int)this.fhMainPanelTop;
+                    this.fhMainPanel.Top = this.fhMainPanelTop;
                     this.scrollBar.Value = this.scrollBar.Minimum;
                     this.fhMainPanel.Width = base.Width;
                 }
@@ -1193,8 +1189,7 @@ namespace Evbedex.GUI {
                     if ((((double)this.scrollBar.LargeChange) / ((double)this.scrollBar.Maximum)) > 0.75) {
                         this.scrollBar.LargeChange = this.scrollBar.Maximum;
                     }
-                    VScrollBar scrollBar = this.scrollBar;
-                    scrollBar.Maximum += this.scrollBar.LargeChange;
+                    this.scrollBar.Maximum += this.scrollBar.LargeChange;
                     this.keyboardScrollMax = (this.scrollBar.Maximum - this.scrollBar.LargeChange) + 1;
                 }
             }
@@ -1808,7 +1803,7 @@ namespace Evbedex.GUI {
                         this.scrollBar.Value = -this.fhMainPanel.Top + this.fhMainPanelTop;
                     }
                 } else {
-                    this.fhMainPanel.Top = (int)this.fhMainPanelTop;
+                    this.fhMainPanel.Top = this.fhMainPanelTop;
                 }
             }
         }
