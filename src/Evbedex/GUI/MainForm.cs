@@ -259,7 +259,7 @@ namespace Evbedex.GUI {
             }
             RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
             if (((string)key.GetValue("Folders", "")) == "") {
-                InformationForm form = new InformationForm("You will be shown a form to select the folders that you would like MidaDor to search.  \"My Documents\" will be  selected by default.  If you are not sure what to do, leave it selected and click OK.  You can change the folders later through Options in the main menu.");
+                new InformationForm("You will be shown a form to select the folders that you would like MidaDor to search.  \"My Documents\" will be  selected by default.  If you are not sure what to do, leave it selected and click OK.  You can change the folders later through Options in the main menu.");
                 key.Close();
                 this.ShowFolderChooser(true);
             } else {
@@ -268,7 +268,7 @@ namespace Evbedex.GUI {
             if (!this.systemShuttingDown) {
                 key = Registry.CurrentUser.CreateSubKey(@"Software\MidaDor\MidaDorSearch");
                 if (((string)key.GetValue("Extensions", "")) == "") {
-                    InformationForm form2 = new InformationForm("You will be shown a form to select the file types that you would like MidaDor to search.  If you are not sure what to do, leave all items selected and click OK.  You can change the file types later through Options in the main menu.");
+                    new InformationForm("You will be shown a form to select the file types that you would like MidaDor to search.  If you are not sure what to do, leave all items selected and click OK.  You can change the file types later through Options in the main menu.");
                     key.Close();
                     this.ShowExtChooser(true);
                 } else {
@@ -438,8 +438,7 @@ namespace Evbedex.GUI {
         }
 
         private void InitMouseWheel(Control c, MouseEventHandler e) {
-            Type type = typeof(RichTextBox);
-            if (type.IsInstanceOfType(c)) {
+            if (typeof(RichTextBox).IsInstanceOfType(c)) {
                 c.MouseWheel += e;
             }
             foreach (Control control in c.Controls) {
@@ -449,8 +448,7 @@ namespace Evbedex.GUI {
 
         private void InitNotifyIcon() {
             this.notifyIcon = new NotifyIcon();
-            Assembly executingAssembly = Assembly.GetExecutingAssembly();
-            Stream icon = executingAssembly.GetManifestResourceStream("Evbedex.MidaDor16.ico");
+            Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("Evbedex.MidaDor16.ico");
             this.notifyIcon.Icon = new Icon(icon);
             this.notifyIcon.Visible = this.userPrefs.ShowNotifyIcon;
             this.notifyIcon.Text = "MidaDor Search";
@@ -1370,8 +1368,7 @@ namespace Evbedex.GUI {
                         FHMain.EBS.Drives = new LogicalDrives();
                         onLine = FHMain.EBS.Drives.OnLine(sFilename);
                         if (onLine) {
-                            string[] strArray = new string[] { "The file ", sFilename, " could not be opened. It is possible that there is no application on this computer associated with its file type, or the file may be corrupted.\r\n\r\nThe error message from the system was \"", exception.Message, "\"" };
-                            new InformationForm(string.Concat(strArray), "Unable to Open File");
+                            new InformationForm(string.Concat(new string[] { "The file ", sFilename, " could not be opened. It is possible that there is no application on this computer associated with its file type, or the file may be corrupted.\r\n\r\nThe error message from the system was \"", exception.Message, "\"" }), "Unable to Open File");
                         }
                     }
                 } else {
@@ -1450,8 +1447,7 @@ namespace Evbedex.GUI {
                 this.fhMainPanel.rtfArea.ReadOnly = false;
                 this.fhMainPanel.rtfArea.SelectedText = newText;
                 this.fhMainPanel.rtfArea.ReadOnly = true;
-                int length = newText.Length;
-                this.textLength += length;
+                this.textLength += newText.Length;
             } else {
                 string newText = s.Replace("\n", " ");
                 newText = newText.Replace("\r", " ");
@@ -1509,8 +1505,7 @@ namespace Evbedex.GUI {
             if (this.proceduralFormatting) {
                 if (this.fhMainPanel.rtfArea.SelectionFont != null) {
                     Font selectionFont = this.fhMainPanel.rtfArea.SelectionFont;
-                    FontStyle style = FontStyle.Italic;
-                    this.fhMainPanel.rtfArea.SelectionFont = new Font(selectionFont.FontFamily, selectionFont.Size, style);
+                    this.fhMainPanel.rtfArea.SelectionFont = new Font(selectionFont.FontFamily, selectionFont.Size, FontStyle.Italic);
                 }
             } else {
                 FontDetails details = new FontDetails((FontDetails)this.fontStack.Peek());
@@ -1523,8 +1518,7 @@ namespace Evbedex.GUI {
             if (this.proceduralFormatting) {
                 if (this.fhMainPanel.rtfArea.SelectionFont != null) {
                     Font font = this.fhMainPanel.rtfArea.SelectionFont;
-                    FontStyle regular = FontStyle.Regular;
-                    this.fhMainPanel.rtfArea.SelectionFont = new Font(font.FontFamily, font.Size, regular);
+                    this.fhMainPanel.rtfArea.SelectionFont = new Font(font.FontFamily, font.Size, FontStyle.Regular);
                 }
             } else {
                 this.PopFont();
@@ -1535,8 +1529,7 @@ namespace Evbedex.GUI {
             if (this.proceduralFormatting) {
                 if (this.fhMainPanel.rtfArea.SelectionFont != null) {
                     Font selectionFont = this.fhMainPanel.rtfArea.SelectionFont;
-                    FontStyle style = FontStyle.Bold;
-                    this.fhMainPanel.rtfArea.SelectionFont = new Font(selectionFont.FontFamily, selectionFont.Size, style);
+                    this.fhMainPanel.rtfArea.SelectionFont = new Font(selectionFont.FontFamily, selectionFont.Size, FontStyle.Bold);
                 }
             } else {
                 FontDetails details = new FontDetails((FontDetails)this.fontStack.Peek());
@@ -1549,8 +1542,7 @@ namespace Evbedex.GUI {
             if (this.proceduralFormatting) {
                 if (this.fhMainPanel.rtfArea.SelectionFont != null) {
                     Font font = this.fhMainPanel.rtfArea.SelectionFont;
-                    FontStyle regular = FontStyle.Regular;
-                    this.fhMainPanel.rtfArea.SelectionFont = new Font(font.FontFamily, font.Size, regular);
+                    this.fhMainPanel.rtfArea.SelectionFont = new Font(font.FontFamily, font.Size, FontStyle.Regular);
                 }
             } else {
                 this.PopFont();
