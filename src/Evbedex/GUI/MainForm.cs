@@ -1025,12 +1025,12 @@ namespace Evbedex.GUI {
                     break;
             }
             this.fontSizeTrim = 6;
-            FontDetails item = new FontDetails(this.fontSize);
+            FontDetails details = new FontDetails(this.fontSize);
             if (this.fontStack.Count > 0) {
                 this.fontStack.Pop();
             }
             this.fhMainPanel.rtfArea.ResetLineHeight();
-            this.fontStack.Push(item);
+            this.fontStack.Push(details);
         }
 
         private void MainForm_UpdateResultsFontSize(FHFontSize OldSize) {
@@ -1934,7 +1934,7 @@ namespace Evbedex.GUI {
         }
 
         public void PerformSearch(SearchEventArgs search, bool AddToHistory, bool ClearExtracts) {
-            int iError = 0;
+            int iAdjust = 0;
             if (FHMain.MoveIndex) {
                 this.fhMainPanel.rtfArea.Text = "\nYour search can not be completed while the index is being moved. Please try again in a few moments.";
             } else {
@@ -1959,9 +1959,9 @@ namespace Evbedex.GUI {
                         "&date=" + values.AdvancedModified + "&name=" + values.AdvancedFilename;
                     this.Cursor = Cursors.WaitCursor;
                     if (this.errorMessage != "") {
-                        iError = 12;
+                        iAdjust = 12;
                     }
-                    FHMain.EBS.service_request(SearchArgs, this.errorMessage, iError, this.PerformSearch_GetExtractSize(), ClearExtracts);
+                    FHMain.EBS.service_request(SearchArgs, this.errorMessage, iAdjust, this.PerformSearch_GetExtractSize(), ClearExtracts);
                     this.Cursor = Cursors.Default;
                     this.errorMessage = "";
                     this.fhMainPanel.SetSearchValues(values, false);
@@ -1969,9 +1969,9 @@ namespace Evbedex.GUI {
                         this.history.Add(new HistoryEntry(values, HistoryEntryType.SearchEvent));
                         this.History_UpdateButtons();
                     }
-                    SearchEventArgs args2 = new SearchEventArgs(values);
-                    args2.ConstructSimpleQuery();
-                    this.printSearchQuery = args2.SimpleQuery;
+                    SearchEventArgs printArgs = new SearchEventArgs(values);
+                    printArgs.ConstructSimpleQuery();
+                    this.printSearchQuery = printArgs.SimpleQuery;
                     this.fhMainPanel.FocusSearchForm();
                 } else {
                     search.SimpleQuery = this.PerformSearch_CleanupText(search.SimpleQuery);
