@@ -16,7 +16,7 @@ namespace Evbedex.GUI
 		private int				dragX, dragY;	// Coordinates where the left mouse button was pressed
 		private string[]		dragText=new string[1];
 		private int				lockSelection;
-		private bool			Slink=false;
+		private bool			debugLinks=false;
 
 		public LinkNavigation(MainForm CurrentInterface, FHMainPanel CurrentMainPanel, bool ToolTipsEnabled)
 		{
@@ -161,7 +161,7 @@ namespace Evbedex.GUI
 						toolTipState = LinkType.NavShow;
 						mainPanel.rtfArea.SuppressDoubleClicks();
 
-						if (Slink==true)
+						if (debugLinks==true)
 							SetLinkStatus(hLink.Link);
 						else
 							if (Constants.DEFAULT_DEPTH > 11)
@@ -179,7 +179,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavHide;
 
-						if (Slink==true)
+						if (debugLinks==true)
 							SetLinkStatus(hLink.Link);
 						else
 							SetLinkStatus("Hide extract browsing tools.");
@@ -195,7 +195,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavPrev;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -210,7 +210,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavNext;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -226,7 +226,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavLeft;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -242,7 +242,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavRight;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -258,7 +258,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavBegin;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -274,7 +274,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavEnd;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -290,7 +290,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavLess;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -306,7 +306,7 @@ namespace Evbedex.GUI
 						}
 						toolTipState = LinkType.NavMore;
 
-						if (Slink==true)
+						if (debugLinks==true)
 						{
 							SetLinkStatus(GetNavigationArgs(hLink));
 						}
@@ -353,7 +353,7 @@ namespace Evbedex.GUI
 				SetLinkStatus("");
 			}
 
-			if (Slink==true)
+			if (debugLinks==true)
 			{
 				if (hLink!=null)
 				{
@@ -622,9 +622,7 @@ namespace Evbedex.GUI
 				return "";
 			}
 
-			string s = l.Link + L.Link.Substring(7, L.Link.Length - 7);
-			
-			return s;
+			return l.Link + L.Link.Substring(7, L.Link.Length - 7);
 		}
 
 		private void ShowExtract(Hyperlink l)
@@ -637,16 +635,16 @@ namespace Evbedex.GUI
 			};
 			Hyperlink n = links.GetNextLink(L);
 
-			int xLocation = 0, L2;
+			int xLocation = 0, oldLength;
 
 			xLocation = links.GetLinkLocation(L.Index);
-			L2 = L.Length;
+			oldLength = L.Length;
 
 			mainPanel.rtfArea.SuspendUpdate();
 			mainForm.ScrollBar_SetAllowUpdates(false);
 
 			
-			mainPanel.rtfArea.Select(xLocation, L2);
+			mainPanel.rtfArea.Select(xLocation, oldLength);
 			mainPanel.rtfArea.ReadOnly = false;
 			mainPanel.rtfArea.SelectedText = "";
 			mainPanel.rtfArea.ReadOnly = true;
@@ -654,7 +652,7 @@ namespace Evbedex.GUI
 			// update the new text position
 			if (n != null)
 			{
-				n.Distance = n.Distance - L2;
+				n.Distance = n.Distance - oldLength;
 			}
 			
 			L.Length = 0;
