@@ -1478,8 +1478,8 @@ namespace Evbedex.GUI {
             this.textLength++;
         }
 
-        public void Linebreak(int num) {
-            for (int i = 0; i < num; i++) {
+        public void Linebreak(int count) {
+            for (int i = 0; i < count; i++) {
                 if (i == 0) {
                     this.Linebreak();
                 } else {
