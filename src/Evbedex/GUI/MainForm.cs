@@ -1453,7 +1453,7 @@ namespace Evbedex.GUI {
                 newText = newText.Replace("\r", " ");
                 if (!allow_rtf) {
                     newText = newText.Replace(@"\", "/");
-                    // braces are RTF's groups: written as newText they are escaped, and their escapes take no place on the page
+                    // braces are RTF's groups: written as text they are escaped, and their escapes take no place on the page
                     adjust += this.CountOf(newText, "{") + this.CountOf(newText, "}");
                     newText = newText.Replace("{", @"\{").Replace("}", @"\}");
                 }
