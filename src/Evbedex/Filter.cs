@@ -170,25 +170,25 @@ namespace Evbedex
 		//Especially useful if file name is attached to search result.
 		public static string FilterFunnyChars( string s )
 		{
-			string s2 = s;
-			s2 = Regex.Replace( s2, "----+", "---" );
-			s2 = Regex.Replace( s2, "____+", "___" );
-			s2 = Regex.Replace( s2, @"\*\*\*+", "***" );
-			s2 = Regex.Replace( s2, @"\+\+\+\++", "+++" );
-			s2 = Regex.Replace( s2, @"\.\.\.\.+", "..." );
-			s2 = Regex.Replace( s2, @"\'","" );
-			s2 = Regex.Replace( s2, @"\v"," " );
-			s2 = Regex.Replace(s2, @"{", @"(" );
-			s2 = Regex.Replace( s2, @"}", @")" );
-			s2 = Regex.Replace( s2, @"\s+"," " );
-			s2 = Regex.Replace( s2, @"  +"," " );			
-			return s2;
+			string sFiltered = s;
+			sFiltered = Regex.Replace( sFiltered, "----+", "---" );
+			sFiltered = Regex.Replace( sFiltered, "____+", "___" );
+			sFiltered = Regex.Replace( sFiltered, @"\*\*\*+", "***" );
+			sFiltered = Regex.Replace( sFiltered, @"\+\+\+\++", "+++" );
+			sFiltered = Regex.Replace( sFiltered, @"\.\.\.\.+", "..." );
+			sFiltered = Regex.Replace( sFiltered, @"\'","" );
+			sFiltered = Regex.Replace( sFiltered, @"\v"," " );
+			sFiltered = Regex.Replace(sFiltered, @"{", @"(" );
+			sFiltered = Regex.Replace( sFiltered, @"}", @")" );
+			sFiltered = Regex.Replace( sFiltered, @"\s+"," " );
+			sFiltered = Regex.Replace( sFiltered, @"  +"," " );			
+			return sFiltered;
 
 		}
 
 		private void convert_txt_to_txt2( FileInfo txt, EfsStreamWriter swTxt2 )
 		{
-			string sNextStart="", sNextXtra="", sLineToWrite;
+			string sNextStart="", sNextXtra="";
 
 			byte[] bTestUTF = new byte[3];
 
@@ -269,8 +269,7 @@ namespace Evbedex
 						
 					}
 
-					sLineToWrite = sNextXtra + sGoodRun;
-					swTxt2.WriteLine( sLineToWrite );
+					swTxt2.WriteLine( sNextXtra + sGoodRun );
 					sNextXtra = sNextStart;
 					sNextStart = "";
 				
@@ -486,16 +485,16 @@ namespace Evbedex
 			string s_html = sr.ReadToEnd();
 			sr.Close();
 
-			string s2_html;
+			string s_text;
 
 			if ( HTMLOptions.IndexTags )
-				s2_html = s_html; //Do nothing--we're indexing everything!
+				s_text = s_html; //Do nothing--we're indexing everything!
 			else
-				s2_html = Regex.Replace( s_html, "<[^>]*>", "", RegexOptions.Singleline );
+				s_text = Regex.Replace( s_html, "<[^>]*>", "", RegexOptions.Singleline );
 
 			StreamWriter sw = new StreamWriter( outfile, false );
 
-			sw.Write( s2_html );
+			sw.Write( s_text );
 
 			sw.Close();
 
@@ -573,7 +572,7 @@ namespace Evbedex
 				try
 				{
 
-					chars_or_whatever = 1024;
+					chars_or_whatever = BuffSizeForChunk.BuffSize;
 					code = iFilter.GetText(ref chars_or_whatever, stat_mem);
 
 					while ( (code == IFILTER_RETURNED_VALUES.FILTER_OK)
@@ -583,7 +582,7 @@ namespace Evbedex
 						Marshal.Copy( stat_mem, partial_buffer, 0, chars_or_whatever );
 						sw.Write( partial_buffer, 0, chars_or_whatever );
 						
-						chars_or_whatever = 1024;
+						chars_or_whatever = BuffSizeForChunk.BuffSize;
 						code = iFilter.GetText(ref chars_or_whatever, stat_mem);
 					}
 				}
