@@ -1199,22 +1199,22 @@ namespace Evbedex
 		{
 			CurrentTask = "Generating lookup table.";
 
-			Database Index=new Database(name,tw);		// destination database
+			Database db=new Database(name,tw);		// destination database
 			DatabaseReader dbr = new DatabaseReader();
 
-			dbr.OpenIndexText(Index);
+			dbr.OpenIndexText(db);
 
 			if (!Constants.CancelBuild) 
 			{
-				Index.CopyInfo(Info,Efs);
+				db.CopyInfo(Info,Efs);
 
-				Index.GenerateHash(dbr,UpdateStatusBar);
-				Index.CloseHashWriter(UpdateStatusBar);
+				db.GenerateHash(dbr,UpdateStatusBar);
+				db.CloseHashWriter(UpdateStatusBar);
 
-				Index.CloseDatabaseWriter(Info);
+				db.CloseDatabaseWriter(Info);
 			}
 
-			Index = null;
+			db = null;
 
 			dbr.Close();
 			GC.Collect();
@@ -1414,11 +1414,11 @@ namespace Evbedex
 					{
 						first_text = sz.Substring(0,Math.Min(80,sz.Length));
 
-						int n63;
+						int lastSpace;
 
-						if ((n63 = first_text.LastIndexOf(" "))>0)
+						if ((lastSpace = first_text.LastIndexOf(" "))>0)
 						{
-							first_text = first_text.Substring(0,n63);
+							first_text = first_text.Substring(0,lastSpace);
 						}
 					}
 
@@ -1825,8 +1825,8 @@ namespace Evbedex
 		{
 			if (PauseBuild)
 			{
-				string vbn;
-				vbn = CurrentTask;
+				string savedTask;
+				savedTask = CurrentTask;
 				CurrentTask = "Paused.";
 
 				GUI.FHStatusBarInfo fsbi = new GUI.FHStatusBarInfo();
@@ -1858,7 +1858,7 @@ namespace Evbedex
 					UpdateIndexingMenu.Invoke(this,GUI.IndexingMode.Indexing);
 				}
 
-				CurrentTask = vbn;
+				CurrentTask = savedTask;
 			}
 		}
 	}
