@@ -226,14 +226,12 @@ namespace Evbedex
 			bool build_secondary = false;
 
 			bool FirstTwo;
-			int fntemp=0;
 
 			if(!Database.Validate("primary"))
 			{
 				build_secondary = true;
 				IdxNumber = 1;
 				fn = BuildFreshPrimary(DBW,Info,fn,batch);
-				fntemp++;
 			}
 
 			if (!Database.Validate("secondary"))
@@ -283,7 +281,6 @@ namespace Evbedex
 				if (Constants.CancelBuild) {CurrentTask = "Stopped."; return true;}
 
 				IdxNumber = 1;
-				fntemp++;
 			}
 
 			if (Mode == IndexMode.Sample && !Constants.CancelBuild)
@@ -802,7 +799,6 @@ namespace Evbedex
 			FileSystemInfo[] infoArray;		// for the files in that directory
 			FileSystemInfo[] dirs;		// for the subdirectories
 			string fn;						// each file name
-			string fn2;						// another file
 			InfoEntry s_InfoE;			// single info structure
 
 			FileInfo fi,fib;					// the file's info
@@ -810,8 +806,7 @@ namespace Evbedex
 			DateTime st;
 			int dircnt=0;
 
-			fn = s_CurrentDir.Replace(@"\","/");
-			show_scanning_status(fn);
+			show_scanning_status(s_CurrentDir.Replace(@"\","/"));
 
 			dirInf = new DirectoryInfo(s_CurrentDir);
 			try
@@ -850,12 +845,12 @@ namespace Evbedex
 						{
 							Folders[foldernum].SupportedFiles++;
 
-							fn2 = s_CurrentDir+@"\"+_FSys.Name;
-							fi = new FileInfo(fn2);
+							fn = s_CurrentDir+@"\"+_FSys.Name;
+							fi = new FileInfo(fn);
 
-							if (Info.Contains(fn2))
+							if (Info.Contains(fn))
 							{
-								s_InfoE = Info.Get(fn2);
+								s_InfoE = Info.Get(fn);
 
 								if (!s_InfoE.bIndexed)
 								{
@@ -900,7 +895,7 @@ namespace Evbedex
 							{
 								//create new iNum
 								Info.iLastN--;
-								s_InfoE = Info.Add(DBW, fn2, "Untitled", Info.iLastN);
+								s_InfoE = Info.Add(DBW, fn, "Untitled", Info.iLastN);
 
 								if (s_InfoE != null)
 								{
@@ -921,10 +916,7 @@ namespace Evbedex
 
 								Folders[foldernum].ListedFiles++;
 
-								bool bSuppContent;
-
-								bSuppContent = Constants.regSupportedContent.IsMatch(_FSys.Name) || textFS.IsMatch(_FSys.Name);
-								s_InfoE.bSupportedContent = bSuppContent;
+								s_InfoE.bSupportedContent = Constants.regSupportedContent.IsMatch(_FSys.Name) || textFS.IsMatch(_FSys.Name);
 
 								if (s_InfoE.Mode >= Mode)
 								{
@@ -1022,9 +1014,8 @@ namespace Evbedex
 				if(Drives.OnLine(Folders[ddd].Pathname))
 				{
 					Folders[ddd].OnLine = true;
-					string FilePath = Folders[ddd].Pathname;
 
-					newf += GetDirs(DBW,Info,FilePath,0,folderCount,ddd);
+					newf += GetDirs(DBW,Info,Folders[ddd].Pathname,0,folderCount,ddd);
 				}
 				else
 				{
