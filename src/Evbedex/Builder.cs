@@ -206,15 +206,15 @@ namespace Evbedex
 
 			if (Mode > IndexMode.Sample)
 			{
-				batch = 5000;
+				batch = Constants.MAX_BATCH_SIZE;
 			}
 			else if (Info.TrueIndexedTotalCount > 892)
 			{
-				batch = 5000;
+				batch = Constants.MAX_BATCH_SIZE;
 			}
 			else if (Info.IndexedTotalCount > 892)
 			{
-				batch = 5000;
+				batch = Constants.MAX_BATCH_SIZE;
 			}
 			else
 			{
@@ -250,13 +250,13 @@ namespace Evbedex
 			{
 				PauseCheck();
 				if (Constants.CancelBuild) {CurrentTask = "Stopped."; return true;}
-				if (batch < 5000)
+				if (batch < Constants.MAX_BATCH_SIZE)
 				{
 					batch *= 2;
 				}
 				else
 				{
-					batch = 5000;
+					batch = Constants.MAX_BATCH_SIZE;
 				}
 
 				if (FirstTwo)
@@ -1332,13 +1332,13 @@ namespace Evbedex
 			switch (newmode)
 			{
 				case IndexMode.Sample:
-					if (src_stream.Length > 20000)
+					if (src_stream.Length > Constants.SAMPLE_THRESHOLD)
 					{
 						do_trigger = true;
 						apply_cut = true;
 						lWordStart = 0;
-						lWordLimit = 2000;
-						lWordTrigger = (src_stream.Length - lWordLimit)/4;
+						lWordLimit = Constants.SAMPLE_SIZE;
+						lWordTrigger = (src_stream.Length - lWordLimit)/Constants.SAMPLE_COUNT;
 					}
 					else
 					{
@@ -1421,7 +1421,7 @@ namespace Evbedex
 					sa = Regex.Split(sz,@"\W");		// break it into words
 					foreach (string sa1 in sa)
 					{
-						if (ht.Count > 30000)
+						if (ht.Count > Constants.MAX_IDX_HASH_SIZE)
 						{
 							net_word_count = WriteIdxFile(s_InfoE, "", wide, ht, apply_cut, w_pos/4);
 							wide++;
@@ -1452,7 +1452,7 @@ namespace Evbedex
 							{
 								if (!bInvalidWord)
 								{
-									if (lft < 4)
+									if (lft < Constants.MAX_PHRASE)
 									{
 										lft++;
 									}
@@ -1467,7 +1467,7 @@ namespace Evbedex
 								myword_count++;
 								w_pos++;
 
-								if (myword_count<=4000 || do_trigger)
+								if (myword_count<=Constants.ALWAYS_INDEX_DEPTH || do_trigger)
 								{//write all words before 4000
 									ewinc=1;
 								}
@@ -1560,7 +1560,7 @@ namespace Evbedex
 								break;
 							}
 
-							lWordLimit = lWordStart + 2000;
+							lWordLimit = lWordStart + Constants.SAMPLE_SIZE;
 							src_stream.Position = lWordStart;
 							trigger_tripped = true;
 						}
@@ -1739,7 +1739,7 @@ namespace Evbedex
 					{
 						frac = ia[0]/wordc;
 
-						if (et2.IndexOf(' ') < 0 ? frac > 0.000000001 : frac > 0.001)
+						if (et2.IndexOf(' ') < 0 ? frac > Constants.INDEX_CUTOFF_WORD : frac > Constants.INDEX_CUTOFF_PHRASE)
 						{
 							written++;
 							iy.WriteLine(et2);
@@ -1773,7 +1773,7 @@ namespace Evbedex
 					{
 						frac = ia[0]/wordc;
 
-						if (et2.IndexOf(' ') < 0 ? frac > 0.000000001 : frac > 0.001)
+						if (et2.IndexOf(' ') < 0 ? frac > Constants.INDEX_CUTOFF_WORD : frac > Constants.INDEX_CUTOFF_PHRASE)
 						{
 							written++;
 							iy.WriteLine("K "+et2);
