@@ -72,18 +72,18 @@ using System.Security.Principal;
             }
         }
 
-        private static MoveInfoEventHandler bz;
+        private static MoveInfoEventHandler moveInfoHandler;
         public static event MoveInfoEventHandler MoveInfo
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-            	bz += value;
+            	moveInfoHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-            	bz -= value;
+            	moveInfoHandler -= value;
             }
         }
 
@@ -755,7 +755,7 @@ using System.Security.Principal;
                 EBS.DBW.MoveDatabase(MoveLocation);
                 
                 // move efs
-                EBS.G.Invoke(bz, new object[] {"Moving other database files...", false});
+                EBS.G.Invoke(moveInfoHandler, new object[] {"Moving other database files...", false});
                 File.Move(Constants.EFS_PATH,
                             MoveLocation + "\\midador.efs");
                 Constants.EFS_PATH = MoveLocation + "\\midador.efs";
@@ -782,7 +782,7 @@ using System.Security.Principal;
                 EBS.G.diskUpdateTimer.Change(new TimeSpan(0), new TimeSpan(0));
                 EBS.G.diskUpdateTimer.Change(new TimeSpan(0), new TimeSpan(0, 0, 5, 0, 0));
 
-                EBS.G.Invoke(bz, new object[] {"", true});
+                EBS.G.Invoke(moveInfoHandler, new object[] {"", true});
             }
         }
         
