@@ -202,10 +202,10 @@ using System.Security.Principal;
 	}
         try {
             IndexTimeLimit = bool.Parse("" + rk.GetValue("IndexTimeLimit", "false"));
-            IndexSleepTime = (int)rk.GetValue("IndexSleepTime", 120);
+            IndexSleepTime = (int)rk.GetValue("IndexSleepTime", Constants.DEFAULT_SLEEP);
             IndexTimeStart = (string)rk.GetValue("IndexTimeStart", DateTime.MinValue.ToShortDateString());
             IndexTimeEnd = (string)rk.GetValue("IndexTimeEnd", DateTime.MinValue.ToShortDateString());
-            IndexNetworkAccessDelayMsec = (int)rk.GetValue("NetworkAccessDelayMsec", 0);
+            IndexNetworkAccessDelayMsec = (int)rk.GetValue("NetworkAccessDelayMsec", Constants.DEFAULT_NETWORK_ACCESS_DELAY_MSEC);
         } catch {
             MessageBox.Show("ERROR: MidaDor Search could not access a configuration value." + 
                     "\nFor assistance, please send email to support@deskindex.example.",
@@ -496,7 +496,7 @@ using System.Security.Principal;
                 rk = Registry.CurrentUser.OpenSubKey("Software\\MidaDor\\MidaDorSearch", true);
                 itemp = (Int32)rk.GetValue("IndexSleepTime", 0);
                 if (itemp <= 0)
-                    rk.SetValue("IndexSleepTime", 120);
+                    rk.SetValue("IndexSleepTime", Constants.DEFAULT_SLEEP);
                 rk.Close();
             } catch {
                 // silent fail
