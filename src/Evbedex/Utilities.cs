@@ -31,7 +31,7 @@ namespace Evbedex
                 c = 'K';
             }
 
-            string s, format;
+            string format;
             
             if (c == 'K')
             {
@@ -42,9 +42,7 @@ namespace Evbedex
                 format = "{0:f1}" + c;
             }
 
-            s = String.Format(format, tmp);
-
-            return s;
+            return String.Format(format, tmp);
         }
 
 		public static UInt64 GetFreeDiskSpace(char drive)
