@@ -54,8 +54,6 @@ namespace Evbedex
                 return false;
             }
 
-            // Message id for the message
-            string messageId = id;
             // The actual size of the message to extract
             int actualMsgLength = 0;
             // Storing the number bytes read from the mailbox file at one time
