@@ -154,7 +154,7 @@ namespace Evbedex
         {
             // the contents of the header can be strapped on to the results of the query
             mbx.Seek (offset, SeekOrigin.Begin);
-            int count = Math.Min (4096, length);
+            int count = Math.Min (BuffSize, length);
             count = mbx.Read (buff, 0, count);
             string linefrom = Encoding.ASCII.GetString (buff, 0, header.Length);
             if (!linefrom.Equals (header))
