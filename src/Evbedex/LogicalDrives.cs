@@ -19,8 +19,8 @@ namespace Evbedex
             ManagementObjectSearcher searcher = new ManagementObjectSearcher( "SELECT * FROM Win32_LogicalDisk WHERE drivetype = 0 OR drivetype = 1 OR drivetype = 3 OR drivetype = 4 OR drivetype = 5 OR drivetype = 6");
             ManagementObjectCollection moc = searcher.Get();
             LogicalDriveInfo ldi;
-            foreach(ManagementObject mo1 in moc) {
-                ldi = new LogicalDriveInfo((string) mo1["deviceid"], Convert.ToUInt32(mo1["drivetype"]), Convert.ToUInt32(mo1["configmanagererrorcode"]));
+            foreach(ManagementObject mo in moc) {
+                ldi = new LogicalDriveInfo((string) mo["deviceid"], Convert.ToUInt32(mo["drivetype"]), Convert.ToUInt32(mo["configmanagererrorcode"]));
                 table.Add (ldi.DeviceID, ldi);
             }
         }
