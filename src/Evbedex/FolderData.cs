@@ -39,7 +39,7 @@ namespace Evbedex
 			public Folders(int i)
 			{
 				// Creates an empty dataset.
-				this.folderData = new FolderData[checked((uint)i)];
+				this.folderData = new FolderData[i];
 				
 				// Allows for data collection on files.
 				this.scanning = true;
