@@ -577,9 +577,9 @@ namespace Evbedex
                     v1DataOK = false;
                     return;
                 }
-                v1Data.TrackTitle = CleanString(Encoding.Default.GetString(myV1Data, 3, FRAMES_TO_SAMPLE));
-                v1Data.Artist = CleanString(Encoding.Default.GetString(myV1Data, 33, FRAMES_TO_SAMPLE));
-                v1Data.Album = CleanString(Encoding.Default.GetString(myV1Data, 63, FRAMES_TO_SAMPLE));
+                v1Data.TrackTitle = CleanString(Encoding.Default.GetString(myV1Data, 3, 30));
+                v1Data.Artist = CleanString(Encoding.Default.GetString(myV1Data, 33, 30));
+                v1Data.Album = CleanString(Encoding.Default.GetString(myV1Data, 63, 30));
                 v1Data.Year = CleanString(Encoding.Default.GetString(myV1Data, 93, 4));
                 v1Data.Comment = CleanString(Encoding.Default.GetString(myV1Data, 97, 28));
                 v1Data.TrackNum = myV1Data[126].ToString();
