@@ -1311,7 +1311,7 @@ namespace Evbedex
 			wide = 1;
 			pos = 0;
 
-			if ((int)s_InfoE.Mode >= (int)mode)
+			if (s_InfoE.Mode >= mode)
 			{
 				src_stream.Close();
 				return 0;
