@@ -15,8 +15,8 @@ using System.Security.Principal;
 
     public class FHMain : System.Windows.Forms.Control
     {
-        const int WS_SHOWNORMAL = 1;
-        const int WS_SHOWMAXIMIZED = 3;
+        const int SW_SHOWNORMAL = 1;
+        const int SW_SHOWMAXIMIZED = 3;
         const int WM_QUERYENDSESSION = 0x0011;
         public static string MoveLocation = "";
 
@@ -440,7 +440,7 @@ using System.Security.Principal;
                 BringMainFormToFront(false);
                 return;
             }
-            ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+            ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
             SetForegroundWindow(instance.MainWindowHandle);
         }
 
@@ -448,9 +448,9 @@ using System.Security.Principal;
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\MidaDor\\MidaDorSearch");
             IntPtr x = new IntPtr((Int32)rk.GetValue("MainWindowHandle"));
             if (!Maximize)
-                ShowWindowAsync(x, WS_SHOWNORMAL);
+                ShowWindowAsync(x, SW_SHOWNORMAL);
             else
-                ShowWindowAsync(x, WS_SHOWMAXIMIZED);
+                ShowWindowAsync(x, SW_SHOWMAXIMIZED);
             SetForegroundWindow(x);
             rk.Close();
         }
