@@ -1662,7 +1662,7 @@ namespace Evbedex
 			int[] ia=new int[3];
 			float wordc,frac;
 			IndexEntry newrec;
-			byte[] bytes2 = new byte[1024];
+			byte[] bytes = new byte[1024];
 			int pointer;
 			int written;
 
@@ -1731,9 +1731,9 @@ namespace Evbedex
 						iy.WriteLine(et2);
 
 						newrec = new IndexEntry(e.iNum,ia[0],ia[1]);
-						pointer = newrec.Encode(bytes2,0);
+						pointer = newrec.Encode(bytes,0);
 
-						iy.Write(bytes2,0,pointer);
+						iy.Write(bytes,0,pointer);
 					}
 					else if (filter == true)
 					{
@@ -1745,9 +1745,9 @@ namespace Evbedex
 							iy.WriteLine(et2);
 
 							newrec = new IndexEntry(e.iNum,ia[0],ia[1]);
-							pointer = newrec.Encode(bytes2,0);
+							pointer = newrec.Encode(bytes,0);
 
-							iy.Write(bytes2,0,pointer);
+							iy.Write(bytes,0,pointer);
 						}
 					}
 					else
@@ -1756,9 +1756,9 @@ namespace Evbedex
 						iy.WriteLine(et2);
 
 						newrec = new IndexEntry(e.iNum,ia[0],ia[1]);
-						pointer = newrec.Encode(bytes2,0);
+						pointer = newrec.Encode(bytes,0);
 
-						iy.Write(bytes2,0,pointer);
+						iy.Write(bytes,0,pointer);
 					}
 				}
 				else
